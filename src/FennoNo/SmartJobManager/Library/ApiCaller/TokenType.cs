@@ -1,0 +1,1 @@
+namespace FennoNo.SmartJobManager.Library.ApiCaller { public enum TokenType { ClientCredentials, TrustedUser, LoginInfo } }

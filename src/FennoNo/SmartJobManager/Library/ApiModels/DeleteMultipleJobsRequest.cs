@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace FennoNo.SmartJobManager.Library.ApiModels
+{
+	public class DeleteMultipleJobsRequest
+	{
+		public List<int> JobsIds { get; set; }
+	}
+}

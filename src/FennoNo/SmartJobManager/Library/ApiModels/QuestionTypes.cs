@@ -1,0 +1,1 @@
+namespace FennoNo.SmartJobManager.Library.ApiModels { public enum QuestionTypes { Form = 0, Dialog = 1 } }

@@ -1,0 +1,2 @@
+using System.Threading.Tasks; using FennoNo.SmartJobManager.Library.ApiModels; using FennoNo.SmartJobManager.Library.UdpCaller;
+namespace FennoNo.SmartJobManager.Library.Notification { public interface INotificationProvider { void ShowJob(Job job,bool isExternal=false); void ShowPopup(PopupAction action); void ShowLogin(bool isExternal=false); void ShowSettings(); void ShowAbout(); Task<bool> ShowQuestion(Question question); } }

@@ -1,0 +1,1 @@
+namespace FennoNo.SmartJobManager.Library.Search { public enum SearchProperty { Code, Name, CodeOrName } }

@@ -1,0 +1,1 @@
+namespace FennoNo.SmartJobManager.Library.Session { public enum ServerCompatibility { Compatible, Version82LowerThanMinimum, Version90LowerThanMinimum } }

@@ -1,0 +1,10 @@
+namespace FennoNo.SmartJobManager.Library.ViewModels
+{
+	public class CreditBalanceViewModel : BalanceViewModel
+	{
+		public CreditBalanceViewModel(string name, string balance, string tooltip, bool isBalancePositive)
+			: base(name, balance, tooltip, isBalancePositive)
+		{
+		}
+	}
+}

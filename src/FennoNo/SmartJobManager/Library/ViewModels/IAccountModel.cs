@@ -1,0 +1,8 @@
+namespace FennoNo.SmartJobManager.Library.ViewModels
+{
+
+    public interface IAccountModel
+    {
+        bool IsLimitReached { get; }
+    }
+}

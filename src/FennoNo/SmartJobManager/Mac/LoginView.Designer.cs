@@ -1,0 +1,14 @@
+using AppKit;
+using Foundation;
+using System.CodeDom.Compiler;
+
+namespace FennoNo.SmartJobManager.Mac
+{
+    [Register("LoginView")]
+    partial class LoginView
+    {
+        void ReleaseDesignerOutlets()
+        {
+        }
+    }
+}

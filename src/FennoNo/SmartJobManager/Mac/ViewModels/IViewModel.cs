@@ -1,0 +1,1 @@
+namespace FennoNo.SmartJobManager.Mac.ViewModels { public interface IViewModel { void OnViewClose(); } }

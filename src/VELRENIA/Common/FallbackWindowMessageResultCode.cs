@@ -1,0 +1,12 @@
+using System;
+
+namespace VELRENIA.Common
+{
+    [Serializable]
+    public enum FallbackWindowMessageResultCode
+    {
+        Ok,
+        Canceled,
+        NoPrintersAvailable
+    }
+}

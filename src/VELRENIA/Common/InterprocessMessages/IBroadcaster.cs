@@ -1,0 +1,7 @@
+namespace VELRENIA.Common.InterprocessMessages
+{
+    public interface IBroadcaster
+    {
+        void Broadcast<T>(T message);
+    }
+}

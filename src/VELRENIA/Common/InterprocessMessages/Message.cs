@@ -1,0 +1,11 @@
+using System;
+using Newtonsoft.Json;
+
+namespace VELRENIA.Common.InterprocessMessages
+{
+    public struct Message
+    {
+        public string Type;
+        public object Object;
+    }
+}

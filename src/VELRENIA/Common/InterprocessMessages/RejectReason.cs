@@ -1,0 +1,14 @@
+namespace VELRENIA.Common.InterprocessMessages
+{
+    public enum RejectReason {
+        DontReject,
+        Color,
+        Simplex,
+        Quota,
+        Credit,
+        CreditAndQuota,
+        OfflinePrinting,
+        Deleted,
+        NoInformation
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+
+namespace VELRENIA.Common.InterprocessMessages
+{
+    [Serializable]
+	public class SettingsChanged
+	{
+		public SettingsChanged()
+		{
+		}
+	}
+}
