@@ -373,7 +373,7 @@ namespace FennoNo.SmartJobManager.Mac
             // The project id and account reference are read through the main-thread helpers, so
             // this may be awaited from any thread. Unlike ExecuteAction, exceptions reach the
             // caller.
-            await JobManager.Print(_job, SessionManager.CurrentSession.User.Username, GetProjectIdOnMainThread(), GetAccountReferenceOnMainThread(), isPrintWithoutUserInteraction: true);
+            await JobManager.Print(_job, SessionManager.CurrentSession.User.Username, GetProjectIdOnMainThread(), GetAccountReferenceOnMainThread(), noUserInteraction: true);
         }
 
         #region Private Methods
@@ -396,7 +396,7 @@ namespace FennoNo.SmartJobManager.Mac
                     switch (action)
                     {
                         case JobManager.JobActions.Print:
-                            await JobManager.Print(_job, SessionManager.CurrentSession.User.Username, GetProjectIdOnMainThread(), GetAccountReferenceOnMainThread());
+                            await JobManager.Print(_job, SessionManager.CurrentSession.User.Username, GetProjectIdOnMainThread(), GetAccountReferenceOnMainThread(), false);
                             break;
 
                         case JobManager.JobActions.PrintAll:

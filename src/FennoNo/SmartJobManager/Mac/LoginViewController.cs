@@ -89,7 +89,7 @@ namespace FennoNo.SmartJobManager.Mac {
 		}
 
 		void RefreshUserList () {
-			if (UniversalSettings.AuthenticationType != SmartJobManager.Library.AuthenticationType.UserList) {
+			if (UniversalSettings.AuthenticationType != UniversalSettings.AuthenticationModes.UserList) {
 				return;
 			}
 
@@ -154,7 +154,7 @@ namespace FennoNo.SmartJobManager.Mac {
 		async Task TryLoginAsync (UserValidate validate) {
 			Model.IsLoading = true;
 			User user;
-			if (UniversalSettings.AuthenticationType == AuthenticationType.UserList) {
+			if (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserList) {
 				string username = string.Empty;
 				if (UniversalSettings.RememberMeOption && UniversalSettings.HasUserAuthenticationInfo) {
 					username = validate.LoginInfo.User;
@@ -194,7 +194,7 @@ namespace FennoNo.SmartJobManager.Mac {
 				});
 			}
 
-			SessionManager.CreateUserSession (user, rememberMe: Model.RememberMe);
+			SessionManager.CreateUserSession (user, timeout: Model.RememberMe);
 			if (SessionManager.UserSession != null
 				&& TimeSpan.Compare(SessionManager.UserSession.SessionTimeout, TimeSpan.Zero) == 0
 				&& JobManager.JobCount == 0

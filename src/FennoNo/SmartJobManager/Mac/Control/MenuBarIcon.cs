@@ -2,6 +2,7 @@ using System;
 using System.Timers;
 using AppKit;
 using CoreGraphics;
+using Foundation;
 using System.Threading.Tasks;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Session;

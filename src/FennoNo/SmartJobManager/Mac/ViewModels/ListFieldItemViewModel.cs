@@ -1,7 +1,5 @@
 using Foundation;
 using FennoNo.SmartJobManager.Library.ApiModels;
-using FennoNo.SmartJobManager.Library.Helper;
-using FennoNo.SmartJobManager.Library.Properties;
 
 namespace FennoNo.SmartJobManager.Mac.ViewModels
 {

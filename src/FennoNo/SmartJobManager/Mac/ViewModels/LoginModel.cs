@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Foundation;
 using FennoNo.SmartJobManager.Library;
-using FennoNo.SmartJobManager.Library.Authentication;
-using FennoNo.SmartJobManager.Library.Helper;
 
 namespace FennoNo.SmartJobManager.Mac.ViewModels
 {

@@ -1,0 +1,523 @@
+// Stand-in for the macOS AppKit binding: the application, its delegate and main thread, controllers with the nib
+// loader, popovers, windows, the status bar, alerts and the workspace. Only the members the program calls. Nothing
+// is drawn: what a user would see is printed as one line (see Foundation.Screen), and standard input plays the
+// user's hand (see Hand.cs).
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using CoreGraphics;
+using Foundation;
+using ObjCRuntime;
+
+namespace AppKit
+{
+	public class NSResponder : NSObject
+	{
+		public NSResponder() { }
+		public NSResponder(IntPtr handle) : base(handle) { }
+		protected NSResponder(NSObjectFlag t) : base(t) { }
+		public NSResponder(NSCoder coder) : base(coder) { }
+
+		public virtual bool BecomeFirstResponder() => true;
+		public virtual void KeyUp(NSEvent theEvent) { }
+		public virtual void KeyDown(NSEvent theEvent) { }
+	}
+
+	public class NSEvent : NSObject
+	{
+		public string Characters { get; set; }
+	}
+
+	public class NSApplicationDelegate : NSObject
+	{
+		public virtual void DidFinishLaunching(NSNotification notification) { }
+		public virtual void WillTerminate(NSNotification notification) { }
+		public virtual bool ApplicationShouldTerminateAfterLastWindowClosed(NSApplication sender) => false;
+	}
+
+	public enum NSApplicationActivationPolicy { Regular, Accessory, Prohibited }
+
+	[Flags]
+	public enum NSApplicationActivationOptions : ulong { ActivateAllWindows = 1, ActivateIgnoringOtherApps = 2 }
+
+	public class NSApplication : NSResponder
+	{
+		public static NSApplication SharedApplication { get; } = new NSApplication();
+
+		public NSApplicationDelegate Delegate { get; set; }
+		public NSApplicationActivationPolicy ActivationPolicy { get; set; }
+
+		/// <summary>The popover or window in front, which standard input's commands are aimed at.</summary>
+		public NSObject FrontTarget { get; internal set; }
+
+		public static void Init() { }
+
+		/// <summary>
+		/// Creates the class registered as "AppDelegate" (as the main nib would), calls its AwakeFromNib and
+		/// DidFinishLaunching, then runs the main thread's queue until Terminate, Ctrl+C or SIGTERM, then WillTerminate.
+		/// </summary>
+		public static void Main(string[] args)
+		{
+			var type = Assembly.GetEntryAssembly().GetTypes().FirstOrDefault(t => t.GetCustomAttribute<RegisterAttribute>()?.Name == "AppDelegate");
+			var app = SharedApplication;
+			using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; MainThread.Stop(); }))
+			using (PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; MainThread.Stop(); }))
+			{
+				MainThread.BeginInvokeWhenRunning(() =>
+				{
+					app.Delegate = (NSApplicationDelegate)Activator.CreateInstance(type);
+					app.Delegate.AwakeFromNib();
+					app.Delegate.DidFinishLaunching(new NSNotification(app));
+					Hand.Start();
+				});
+				MainThread.Run();
+			}
+			app.Delegate?.WillTerminate(new NSNotification(app));
+		}
+
+		public void Terminate(NSObject sender) => MainThread.Stop();
+
+		public void ActivateIgnoringOtherApps(bool flag) { }
+
+		public nint RunModalForWindow(NSWindow window)
+		{
+			window.MakeKeyAndOrderFront(this);
+			return 0;
+		}
+
+		public void StopModal() { }
+
+		/// <summary>Calls the target's method marked [Action]/[Export] with that selector.</summary>
+		public bool SendAction(Selector theAction, NSObject theTarget, NSObject sender)
+		{
+			var method = FindAction(theTarget?.GetType(), theAction.Name);
+			if (method == null)
+				return false;
+			var parameters = method.GetParameters();
+			method.Invoke(theTarget, parameters.Length == 0 ? null : new object[] { parameters[0].ParameterType.IsInstanceOfType(sender) ? sender : null });
+			return true;
+		}
+
+		internal static MethodInfo FindAction(Type type, string selector)
+		{
+			for (var t = type; t != null; t = t.BaseType)
+			{
+				var method = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+					.FirstOrDefault(m => m.GetCustomAttribute<ExportAttribute>()?.Selector == selector && m.GetParameters().Length <= 1);
+				if (method != null)
+				{
+					// a partial method's attribute sits on its declaration; the body is the same method
+					return method;
+				}
+			}
+			return null;
+		}
+	}
+
+	public class NSRunningApplication : NSObject
+	{
+		public static NSRunningApplication CurrentApplication { get; } = new NSRunningApplication();
+
+		public bool Activate(NSApplicationActivationOptions options) => true;
+	}
+
+	/// <summary>Plays Interface Builder's loader: outlets still null get a new instance of their declared type.</summary>
+	public static class Nib
+	{
+		const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+		public static void FillOutlets(NSObject owner)
+		{
+			for (var t = owner.GetType(); t != null && t != typeof(NSObject); t = t.BaseType)
+			{
+				foreach (var property in t.GetProperties(All).Where(p => p.GetCustomAttribute<OutletAttribute>() != null && p.CanWrite))
+				{
+					if (property.GetValue(owner) == null)
+						property.SetValue(owner, Create(property.PropertyType));
+				}
+			}
+		}
+
+		/// <summary>A registered class named like the nib, or else the given type, as the nib's top object.</summary>
+		public static T CreateTop<T>(string nibName) where T : NSObject
+		{
+			var type = nibName == null ? null : AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
+				.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } })
+				.FirstOrDefault(x => typeof(T).IsAssignableFrom(x) && x.GetCustomAttribute<RegisterAttribute>(false)?.Name == nibName);
+			return (T)Create(type ?? typeof(T));
+		}
+
+		internal static object Create(Type type)
+		{
+			var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+			var ctor = type.GetConstructor(flags, null, Type.EmptyTypes, null);
+			object created = ctor != null ? ctor.Invoke(null) : type.GetConstructor(flags, null, new[] { typeof(IntPtr) }, null).Invoke(new object[] { IntPtr.Zero });
+			if (created is NSTableView table && table.TableColumns().Length == 0)
+			{
+				// the program's table delegates address up to two columns
+				table.AddColumn(new NSTableColumn("0"));
+				table.AddColumn(new NSTableColumn("1"));
+			}
+			return created;
+		}
+	}
+
+	public class NSViewController : NSResponder
+	{
+		NSView view;
+		bool loading;
+
+		public NSViewController() { }
+		public NSViewController(IntPtr handle) : base(handle) { }
+		protected NSViewController(NSObjectFlag t) : base(t) { }
+		public NSViewController(NSCoder coder) : base(coder) { }
+		public NSViewController(string nibNameOrNull, NSBundle nibBundleOrNull) { NibName = nibNameOrNull; }
+
+		public string NibName { get; }
+		public virtual NSObject RepresentedObject { get; set; }
+		public string Title { get; set; }
+		public CGSize PreferredContentSize { get; set; }
+		public bool IsViewLoaded => view != null;
+
+		/// <summary>Read for the first time, it loads the nib: outlets, then AwakeFromNib and ViewDidLoad.</summary>
+		public NSView View
+		{
+			get
+			{
+				if (view == null && !loading)
+				{
+					loading = true;
+					view = Nib.CreateTop<NSView>(NibName);
+					Nib.FillOutlets(this);
+					AwakeFromNib();
+					ViewDidLoad();
+				}
+				return view;
+			}
+			set { view = value; }
+		}
+
+		public virtual void ViewDidLoad() { }
+		public virtual void ViewWillAppear() { }
+		public virtual void ViewDidAppear() { }
+		public virtual void ViewWillDisappear() { }
+		public virtual void ViewDidDisappear() { }
+	}
+
+	public class NSWindowController : NSResponder
+	{
+		NSWindow window;
+		readonly string windowNibName;
+		bool loading;
+
+		public NSWindowController() { }
+		public NSWindowController(IntPtr handle) : base(handle) { }
+		protected NSWindowController(NSObjectFlag t) : base(t) { }
+		public NSWindowController(NSCoder coder) : base(coder) { }
+		public NSWindowController(string windowNibName) { this.windowNibName = windowNibName; }
+		public NSWindowController(NSWindow window) { this.window = window; window.WindowController = this; }
+
+		public string WindowNibName => windowNibName;
+
+		/// <summary>Read for the first time, it loads the nib: the window, outlets, then AwakeFromNib and WindowDidLoad.</summary>
+		public NSWindow Window
+		{
+			get
+			{
+				if (window == null && !loading)
+				{
+					loading = true;
+					WindowWillLoad();
+					window = Nib.CreateTop<NSWindow>(windowNibName);
+					window.WindowController = this;
+					Nib.FillOutlets(this);
+					Nib.FillOutlets(window);
+					window.AwakeFromNib();
+					AwakeFromNib();
+					WindowDidLoad();
+				}
+				return window;
+			}
+			set { window = value; }
+		}
+
+		public virtual void WindowWillLoad() { }
+		public virtual void WindowDidLoad() { }
+
+		public virtual void ShowWindow(NSObject sender) => Window.MakeKeyAndOrderFront(sender);
+
+		public virtual void Close() => Window?.Close();
+	}
+
+	[Flags]
+	public enum NSWindowStyle : ulong
+	{
+		Borderless = 0, Titled = 1, Closable = 2, Miniaturizable = 4, Resizable = 8, FullSizeContentView = 1 << 15
+	}
+
+	public enum NSWindowButton { CloseButton, MiniaturizeButton, ZoomButton, ToolbarButton, DocumentIconButton, DocumentVersionsButton = 6, FullScreenButton }
+	public enum NSWindowTitleVisibility { Visible, Hidden }
+	public enum NSWindowLevel : long { Normal = 0, Floating = 3, ModalPanel = 8 }
+	public enum NSWindowAnimationBehavior { Default = 0, None = 2, DocumentWindow, UtilityWindow, AlertPanel }
+	public enum NSBackingStore : ulong { Retained, Nonretained, Buffered }
+
+	public class NSWindow : NSResponder
+	{
+		readonly System.Collections.Generic.Dictionary<NSWindowButton, NSButton> buttons = new System.Collections.Generic.Dictionary<NSWindowButton, NSButton>();
+
+		public NSWindow() { }
+		public NSWindow(IntPtr handle) : base(handle) { }
+		protected NSWindow(NSObjectFlag t) : base(t) { }
+		public NSWindow(NSCoder coder) : base(coder) { }
+		public NSWindow(CGRect contentRect, NSWindowStyle aStyle, NSBackingStore bufferingType, bool deferCreation) { Frame = contentRect; StyleMask = aStyle; }
+
+		public string Title { get; set; }
+		public CGRect Frame { get; set; } = new CGRect(0, 0, 480, 320);
+		public NSView ContentView { get; set; } = new NSView();
+		public NSViewController ContentViewController { get; set; }
+		public NSWindowController WindowController { get; set; }
+		public NSWindowStyle StyleMask { get; set; }
+		public NSWindowLevel Level { get; set; }
+		public NSWindowTitleVisibility TitleVisibility { get; set; }
+		public bool TitlebarAppearsTransparent { get; set; }
+		public NSWindowAnimationBehavior AnimationBehavior { get; set; }
+		public bool MovableByWindowBackground { get; set; }
+		public bool IsVisible { get; private set; }
+		public NSObject Delegate { get; set; }
+		public NSScreen Screen => NSScreen.MainScreen;
+
+		public event EventHandler WillClose;
+
+		public NSButton StandardWindowButton(NSWindowButton b)
+		{
+			if (!buttons.TryGetValue(b, out var button))
+				buttons[b] = button = new NSButton();
+			return button;
+		}
+
+		public void SetFrame(CGRect frameRect, bool display) => Frame = frameRect;
+		public void SetFrame(CGRect frameRect, bool display, bool animate) => Frame = frameRect;
+		public void Center() { }
+		public bool MakeFirstResponder(NSResponder responder) => true;
+
+		public virtual void MakeKeyAndOrderFront(NSObject sender)
+		{
+			IsVisible = true;
+			NSApplication.SharedApplication.FrontTarget = (NSObject)WindowController ?? (NSObject)ContentViewController ?? this;
+			Foundation.Screen.Print($"window shown: {(WindowController ?? (NSObject)this).GetType().Name}");
+		}
+
+		public void OrderFront(NSObject sender) => MakeKeyAndOrderFront(sender);
+
+		public void OrderOut(NSObject sender) => Hide();
+
+		public virtual void Close()
+		{
+			WillClose?.Invoke(this, EventArgs.Empty);
+			Hide();
+		}
+
+		public virtual void PerformClose(NSObject sender) => Close();
+
+		void Hide()
+		{
+			if (!IsVisible)
+				return;
+			IsVisible = false;
+			var app = NSApplication.SharedApplication;
+			if (app.FrontTarget == WindowController || app.FrontTarget == ContentViewController || app.FrontTarget == this)
+				app.FrontTarget = null;
+			Foundation.Screen.Print($"window closed: {(WindowController ?? (NSObject)this).GetType().Name}");
+		}
+	}
+
+	public enum NSPopoverBehavior { ApplicationDefined, Transient, Semitransient }
+	public enum NSRectEdge { MinXEdge, MinYEdge, MaxXEdge, MaxYEdge }
+
+	public class NSPopover : NSResponder
+	{
+		public NSPopoverBehavior Behavior { get; set; }
+		public NSViewController ContentViewController { get; set; }
+		public CGSize ContentSize { get; set; }
+		public bool Animates { get; set; }
+		public bool Shown { get; private set; }
+
+		/// <summary>Shows the content controller: its view is loaded, it appears, and it is the target in front.</summary>
+		public void Show(CGRect relativePositioningRect, NSView positioningView, NSRectEdge preferredEdge)
+		{
+			var controller = ContentViewController;
+			_ = controller.View;
+			Shown = true;
+			NSApplication.SharedApplication.FrontTarget = controller;
+			Foundation.Screen.Print($"popover shown: {controller.GetType().Name}");
+			controller.ViewWillAppear();
+			controller.ViewDidAppear();
+		}
+
+		public void Close()
+		{
+			if (!Shown)
+				return;
+			Shown = false;
+			if (NSApplication.SharedApplication.FrontTarget == ContentViewController)
+				NSApplication.SharedApplication.FrontTarget = null;
+			Foundation.Screen.Print($"popover closed: {ContentViewController?.GetType().Name}");
+		}
+
+		public void PerformClose(NSObject sender) => Close();
+	}
+
+	public enum NSStatusItemLength { Variable = -1, Square = -2 }
+
+	public class NSStatusBar : NSObject
+	{
+		public static NSStatusBar SystemStatusBar { get; } = new NSStatusBar();
+
+		public NSStatusItem Icon { get; private set; }
+
+		public NSStatusItem CreateStatusItem(NSStatusItemLength length)
+		{
+			Icon = new NSStatusItem();
+			Foundation.Screen.Print("menu-bar icon set up");
+			return Icon;
+		}
+	}
+
+	public class NSStatusItem : NSObject
+	{
+		public NSStatusBarButton Button { get; } = new NSStatusBarButton();
+	}
+
+	public class NSStatusBarButton : NSButton
+	{
+		public NSStatusBarButton()
+		{
+			Window = new NSWindow { Frame = new CGRect(0, NSScreen.MainScreen.Frame.Height - 22, 22, 22) };
+			Bounds = new CGRect(0, 0, 22, 22);
+		}
+	}
+
+	public class NSScreen : NSObject
+	{
+		public static NSScreen MainScreen { get; } = new NSScreen();
+		public CGRect Frame { get; } = new CGRect(0, 0, 1440, 900);
+		public CGRect VisibleFrame { get; } = new CGRect(0, 0, 1440, 878);
+	}
+
+	public class NSAppearance : NSObject
+	{
+		public const string NameAqua = "NSAppearanceNameAqua";
+		public const string NameDarkAqua = "NSAppearanceNameDarkAqua";
+		public static NSAppearance CurrentAppearance { get; set; } = new NSAppearance { Name = NameAqua };
+		public string Name { get; set; }
+		public static NSAppearance GetAppearance(string name) => new NSAppearance { Name = name };
+	}
+
+	public enum NSAlertStyle { Warning, Informational, Critical }
+
+	public class NSAlert : NSObject
+	{
+		readonly System.Collections.Generic.List<NSButton> buttons = new System.Collections.Generic.List<NSButton>();
+
+		public string MessageText { get; set; }
+		public string InformativeText { get; set; }
+		public NSAlertStyle AlertStyle { get; set; }
+		public NSImage Icon { get; set; }
+		public NSWindow Window { get; } = new NSWindow();
+		public NSButton[] Buttons => buttons.ToArray();
+
+		public NSButton AddButton(string title)
+		{
+			var button = new NSButton { Title = title };
+			buttons.Add(button);
+			return button;
+		}
+
+		/// <summary>Prints the message and answers with its first button.</summary>
+		public nint RunModal()
+		{
+			Foundation.Screen.Print($"alert: {MessageText}" + (string.IsNullOrEmpty(InformativeText) ? "" : $": {InformativeText}"));
+			return 1000;
+		}
+
+		public void BeginSheetForResponse(NSWindow window, Action<nint> onEnded) => onEnded?.Invoke(RunModal());
+
+		public nint RunSheetModal(NSWindow window) => RunModal();
+	}
+
+	public class NSWorkspace : NSObject
+	{
+		public static NSWorkspace SharedWorkspace { get; } = new NSWorkspace();
+
+		public bool OpenUrl(NSUrl url)
+		{
+			Foundation.Screen.Print($"workspace opens: {url}");
+			return true;
+		}
+
+		public bool OpenFile(string fullPath)
+		{
+			Foundation.Screen.Print($"workspace opens: {fullPath}");
+			return true;
+		}
+	}
+
+	public class NSAnimationContext : NSObject
+	{
+		static NSAnimationContext current;
+		public static NSAnimationContext CurrentContext => current ?? (current = new NSAnimationContext());
+		public double Duration { get; set; }
+		public Action CompletionHandler { get; set; }
+
+		public static void BeginGrouping() => current = new NSAnimationContext();
+
+		/// <summary>Nothing animates: the completion runs at once.</summary>
+		public static void EndGrouping()
+		{
+			var handler = CurrentContext.CompletionHandler;
+			current = null;
+			handler?.Invoke();
+		}
+
+		public static void RunAnimation(Action<NSAnimationContext> changes, Action completionHandler)
+		{
+			changes(new NSAnimationContext());
+			completionHandler?.Invoke();
+		}
+	}
+
+	public class NSValueTransformer : NSObject
+	{
+		static readonly System.Collections.Generic.Dictionary<string, NSValueTransformer> named = new System.Collections.Generic.Dictionary<string, NSValueTransformer>();
+		public static void SetValueTransformer(NSValueTransformer transformer, string name) => named[name] = transformer;
+		public static NSValueTransformer GetValueTransformer(string name) => named.TryGetValue(name, out var t) ? t : null;
+		public virtual NSObject TransformedValue(NSObject value) => value;
+		public virtual NSObject ReverseTransformedValue(NSObject value) => value;
+	}
+
+	public class NSFormatter : NSObject
+	{
+		public NSFormatter() { }
+		public NSFormatter(IntPtr handle) : base(handle) { }
+		public NSFormatter(NSCoder coder) : base(coder) { }
+
+		public virtual string StringFor(NSObject value) => value?.ToString();
+		public virtual bool IsPartialStringValid(string partialString, out string newString, out NSString error)
+		{
+			newString = partialString;
+			error = null;
+			return true;
+		}
+	}
+
+	public class NSNumberFormatter : NSFormatter
+	{
+		public NSNumberFormatter() { }
+		public NSNumberFormatter(IntPtr handle) : base(handle) { }
+		public NSNumberFormatter(NSCoder coder) : base(coder) { }
+		public bool AllowsFloats { get; set; }
+		public NSNumber Minimum { get; set; }
+		public NSNumber Maximum { get; set; }
+	}
+}
