@@ -59,7 +59,7 @@ namespace AppKit
 		/// </summary>
 		public static void Main(string[] args)
 		{
-			var type = Assembly.GetEntryAssembly().GetTypes().FirstOrDefault(t => t.GetCustomAttribute<RegisterAttribute>()?.Name == "AppDelegate");
+			var type = Nib.Registered(typeof(NSApplicationDelegate), "AppDelegate");
 			var app = SharedApplication;
 			using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; MainThread.Stop(); }))
 			using (PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; MainThread.Stop(); }))
@@ -142,11 +142,13 @@ namespace AppKit
 		/// <summary>A registered class named like the nib, or else the given type, as the nib's top object.</summary>
 		public static T CreateTop<T>(string nibName) where T : NSObject
 		{
-			var type = nibName == null ? null : AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
-				.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } })
-				.FirstOrDefault(x => typeof(T).IsAssignableFrom(x) && x.GetCustomAttribute<RegisterAttribute>(false)?.Name == nibName);
-			return (T)Create(type ?? typeof(T));
+			return (T)Create((nibName == null ? null : Registered(typeof(T), nibName)) ?? typeof(T));
 		}
+
+		/// <summary>The class of the given kind registered under that name in the loaded assemblies.</summary>
+		public static Type Registered(Type kind, string name) => AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
+			.SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } })
+			.FirstOrDefault(x => kind.IsAssignableFrom(x) && x.GetCustomAttribute<RegisterAttribute>(false)?.Name == name);
 
 		internal static object Create(Type type)
 		{

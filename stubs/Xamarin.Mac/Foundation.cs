@@ -228,7 +228,8 @@ namespace Foundation
 	/// <summary>The main thread: a queue that NSApplication.Main runs. Without a running loop, work runs at once.</summary>
 	public static class MainThread
 	{
-		static BlockingCollection<Action> queue = new BlockingCollection<Action>();
+		static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+		static volatile bool stopped;
 		static int threadId = -1;
 
 		public static bool IsRunning { get; private set; }
@@ -277,15 +278,19 @@ namespace Foundation
 			threadId = Environment.CurrentManagedThreadId;
 			IsRunning = true;
 			SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
-			foreach (var action in queue.GetConsumingEnumerable())
+			stopped = false;
+			while (!stopped)
 			{
+				if (!queue.TryTake(out var action, 100))
+					continue;
 				try { action(); }
 				catch (Exception ex) { Console.Error.WriteLine("Unhandled exception on the main thread: " + ex); }
 			}
 			IsRunning = false;
+			SynchronizationContext.SetSynchronizationContext(null);
 		}
 
-		public static void Stop() => queue.CompleteAdding();
+		public static void Stop() => stopped = true;
 
 		class MainThreadContext : SynchronizationContext
 		{
