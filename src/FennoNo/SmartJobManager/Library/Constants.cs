@@ -39,6 +39,7 @@ namespace FennoNo.SmartJobManager.Library
           switch (targetFramework)
           {
             case "Xamarin.Mac":
+            case ".NET 10.0":
               _currentPlatform = Platforms.Mac;
               break;
 

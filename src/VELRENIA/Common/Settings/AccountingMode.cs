@@ -15,6 +15,10 @@ namespace VELRENIA.Common.Settings
         /// <summary>
         /// Agregate only if online printing is to be restricted because of some accounting limit (e.g. by User Limits, Job Limits and Cost Limits).
         /// </summary>
-        OnlyOnline = 2
+        OnlyOnline = 2,
+        /// <summary>
+        /// No accounting: offline jobs are printed without any check.
+        /// </summary>
+        Off = 3
     }
 }

@@ -1,7 +1,6 @@
 using log4net;
 using Microsoft.CSharp.RuntimeBinder;
 using FennoNo.SmartJobManager.Library.ApiModels;
-using FennoNo.SmartJobManager.Library.Exceptions;
 using FennoNo.SmartJobManager.Library.Search;
 using FennoNo.SmartJobManager.Library.Session;
 using Newtonsoft.Json;
@@ -324,7 +323,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 }
                 else
                 {
-                    decimal balance = creditAccount.Limits.Price.Value;
+                    double balance = creditAccount.Limits.Price.Value;
                     credit = new CreditInfo { Balance = new CreditBalance { Amount = (double)balance } };
                 }
 
@@ -374,7 +373,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
 
             try
             {
-                return await _ccHttpClientV3.GetAsync<UserPriceList>($"priceList?userId={userId}", ignoreNotifications: true, ignoreCodes: (HttpStatusCode)UnprocessableEntityStatusCode);
+                return await _ccHttpClientV3.GetAsync<UserPriceList>($"priceList?userId={userId}", throwExceptionOnIgnoreCodes: true, ignoreCodes: (HttpStatusCode)UnprocessableEntityStatusCode);
             }
             catch (SmartJobManagerApiException ex) when ((int)ex.StatusCode == UnprocessableEntityStatusCode)
             {

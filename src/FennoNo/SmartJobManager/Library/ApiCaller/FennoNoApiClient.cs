@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using log4net;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Extensions;
-using FennoNo.SmartJobManager.Library.Models.Accounting;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Session;
 using FennoNo.SmartJobManager.Library.UdpCaller;

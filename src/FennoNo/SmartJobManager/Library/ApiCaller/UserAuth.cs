@@ -6,16 +6,16 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
     {
         public UserAuth(string username, string pwd)
         {
-            User = new User(username, pwd);
+            User = new UserCredentials(username, pwd);
         }
 
         [JsonProperty(PropertyName = "user")]
-        User User { get; }
+        UserCredentials User { get; }
     }
 
-    internal class User
+    internal class UserCredentials
     {
-        public User(string username, string pwd)
+        public UserCredentials(string username, string pwd)
         {
             Username = username;
             Pwd = pwd;

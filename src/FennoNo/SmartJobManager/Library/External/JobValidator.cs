@@ -12,7 +12,7 @@ namespace FennoNo.SmartJobManager.Library.External
 {
     internal static class JobValidator
     {
-        public static log4net.ILog log;
+        public static log4net.ILog log = log4net.LogManager.GetLogger(typeof(JobValidator));
 
         public static JobValidationResult ValidateExternalJob(Job job, AccountingMode accountingMode)
         {

@@ -539,7 +539,7 @@ namespace FennoNo.SmartJobManager.Library.Notification
                 default:
                     break;
 
-                case UniversalSettings.AuthenticationModes.UserSession:
+                case UniversalSettings.AuthenticationModes.UserList:
                 case UniversalSettings.AuthenticationModes.Authentication:
                     if (SessionManager.UserSession == null)
                     {
@@ -662,7 +662,7 @@ namespace FennoNo.SmartJobManager.Library.Notification
                     }
                     else if (SessionManager.UserSession == null &&
                         (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.Authentication
-                        || UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserSession))
+                        || UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserList))
                     {
                         notificationProvider.ShowLogin(true);
                         if (SessionManager.UserSession == null)
