@@ -338,6 +338,12 @@ namespace Foundation
 	{
 		public byte[] Bytes { get; private set; }
 		public static NSData FromArray(byte[] buffer) => new NSData { Bytes = buffer };
+
+		public bool Save(string file, bool auxiliaryFile)
+		{
+			File.WriteAllBytes(file, Bytes);
+			return true;
+		}
 	}
 
 	public class NSUrl : NSObject

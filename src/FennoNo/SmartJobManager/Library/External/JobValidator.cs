@@ -3,7 +3,6 @@ using VELRENIA.Common.Settings;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Session;
-using FennoNo.SmartJobManager.Library.Settings;
 using FennoNo.SmartJobManager.Library.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +11,7 @@ namespace FennoNo.SmartJobManager.Library.External
 {
     internal static class JobValidator
     {
-        public static log4net.ILog log;
+        public static log4net.ILog log = log4net.LogManager.GetLogger(typeof(JobValidator));
 
         public static JobValidationResult ValidateExternalJob(Job job, AccountingMode accountingMode)
         {
