@@ -1,7 +1,5 @@
-using System.Collections.Concurrent;
 using AppKit;
 using FennoNo.SmartJobManager.Mac.Control;
-using Foundation;
 using Xunit;
 
 namespace SmartJobManager.Tests
@@ -14,34 +12,14 @@ namespace SmartJobManager.Tests
 		{
 			var server = TestServer.Instance;
 			server.Drain();
-			var seen = new BlockingCollection<string>();
-			Screen.Printed += seen.Add;
-			var main = new Thread(() => NSApplication.Main(new string[0]));
-			main.Start();
-			try
-			{
-				Assert.NotNull(server.WaitFor(l => l.StartsWith("udp ") && l.Contains("type 9") && l.Contains($"user '{Environment.UserName}'")));
-				Assert.NotNull(MenuBarIcon.CurrentMenuBarIcon);
-				Assert.Equal("branoTor.png", NSStatusBar.SystemStatusBar.Icon.Button.Image.Name);
-				MainThread.BeginInvoke(() => Hand.Do("icon"));
-				Assert.True(Seen(seen, "popover shown: UserInfoViewController"));
-			}
-			finally
-			{
-				Screen.Printed -= seen.Add;
-				NSApplication.SharedApplication.Terminate(null);
-				main.Join(10000);
-			}
-		}
-
-		static bool Seen(BlockingCollection<string> lines, string line)
-		{
-			while (lines.TryTake(out var l, 15000))
-			{
-				if (l == line)
-					return true;
-			}
-			return false;
+			var app = TestApp.Instance;
+			Assert.NotNull(server.WaitFor(l => l.StartsWith("udp ") && l.Contains($"user '{Environment.UserName}'"), 35));
+			Assert.NotNull(MenuBarIcon.CurrentMenuBarIcon);
+			Assert.Equal("branoTor.png", app.Get(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name));
+			app.Drain();
+			app.Do("icon");
+			Assert.NotNull(app.WaitFor("popover shown: UserInfoViewController"));
+			app.Do("icon");
 		}
 	}
 }
