@@ -1,5 +1,5 @@
 // Stands in for the print server's operator side: a person drives it from standard input, one
-// command a line (put a held job in, send the client packets, list jobs and balances, mute heartbeats).
+// command a line (put a held job in, send the client packets, list jobs and balances, mute heartbeats, set the reported version).
 using System.Text.Json;
 
 namespace PrintServer;
@@ -7,7 +7,7 @@ namespace PrintServer;
 static class Commands
 {
 	const string Help = "commands: job <user> <queueId> [name] [pages] [colorPages] | settings | resources <user> | "
-		+ "popup <user> <type 1-4> <title> <text...> | jobs | balances [user] | mute | unmute | quit";
+		+ "popup <user> <type 1-4> <title> <text...> | jobs | balances [user] | mute | unmute | version <v> | quit";
 
 	public static void Run(Action quit)
 	{
@@ -51,6 +51,9 @@ static class Commands
 			case "unmute":
 				Udp.Muted = false;
 				return "keep-alives are answered again; known senders: " + Udp.Known();
+			case "version" when a.Length >= 2:
+				lock (Store.Gate) Store.Data.Config["version"] = a[1];
+				return "server/config now reports version " + a[1];
 			case "quit":
 				quit();
 				return "stopping";

@@ -321,8 +321,7 @@ namespace FennoNo.SmartJobManager.Library.Session
             }
 
             IsConnecting = true;
-            // Stops automatic retries while this attempt runs; a failed attempt returns without
-            // restarting the timer.
+            // Stops automatic retries while this attempt runs; a failed attempt restarts the timer.
             reconnectionTimer.Stop();
 
             User user;
@@ -380,8 +379,10 @@ namespace FennoNo.SmartJobManager.Library.Session
             catch (Exception ex)
             {
                 // Every failure above, including an unparsable server version and the user errors
-                // thrown above, is logged here, and the method returns without connecting.
+                // thrown above, is logged here, and the method returns without connecting after
+                // arming the reconnection timer.
                 log.Info($"Failed connecting to server {UniversalSettings.FennoNoAddress}:{UniversalSettings.Port}, reconnecting in 1,5 minutes", ex, false);
+                reconnectionTimer.Start();
                 return;
             }
 
