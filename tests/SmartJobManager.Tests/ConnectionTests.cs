@@ -22,13 +22,13 @@ namespace SmartJobManager.Tests
 		/// <summary>Leaves the program connected in the default mode, nobody logged in, timers and server as found.</summary>
 		public void Dispose()
 		{
+			Timer("connectionCheckerTimer").Interval = 60000;
+			Timer("reconnectionTimer").Interval = 30000;
+			Timer("reconnectionTimer").Stop();
 			SessionManager.UserSession?.Logout();
 			server.Command("unmute");
 			server.Command("version 11.0.0");
 			ClientVersion(null);
-			Timer("connectionCheckerTimer").Interval = 60000;
-			Timer("reconnectionTimer").Interval = 30000;
-			Timer("reconnectionTimer").Stop();
 			Reconnect();
 			app.Run(() => MenuBarIcon.CurrentMenuBarIcon.HidePopover());
 		}
