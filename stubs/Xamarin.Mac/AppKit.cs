@@ -61,6 +61,8 @@ namespace AppKit
 		{
 			var type = Nib.Registered(typeof(NSApplicationDelegate), "AppDelegate");
 			var app = SharedApplication;
+			// a Mac user's home always holds its preferences folder
+			System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Preferences"));
 			using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; MainThread.Stop(); }))
 			using (PosixSignalRegistration.Create(PosixSignal.SIGINT, c => { c.Cancel = true; MainThread.Stop(); }))
 			{
@@ -192,6 +194,12 @@ namespace AppKit
 					loading = true;
 					view = Nib.CreateTop<NSView>(NibName);
 					Nib.FillOutlets(this);
+					if (view.GetType() != typeof(NSView))
+					{
+						// the nib's own view class: its outlets and AwakeFromNib too
+						Nib.FillOutlets(view);
+						view.AwakeFromNib();
+					}
 					AwakeFromNib();
 					ViewDidLoad();
 				}
@@ -349,7 +357,9 @@ namespace AppKit
 		public void Show(CGRect relativePositioningRect, NSView positioningView, NSRectEdge preferredEdge)
 		{
 			var controller = ContentViewController;
-			_ = controller.View;
+			var window = controller.View.Window = new NSWindow();
+			// the popover's window: closing it closes the popover while it shows this controller
+			window.WillClose += (s, e) => { if (ContentViewController == controller) Close(); };
 			Shown = true;
 			NSApplication.SharedApplication.FrontTarget = controller;
 			Foundation.Screen.Print($"popover shown: {controller.GetType().Name}");

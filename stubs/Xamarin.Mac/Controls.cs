@@ -159,6 +159,8 @@ namespace AppKit
 			Activated?.Invoke(this, EventArgs.Empty);
 			if (Action != null)
 				NSApplication.SharedApplication.SendAction(Action, Target, this);
+			foreach (var recognizer in GestureRecognizers.OfType<NSClickGestureRecognizer>())
+				recognizer.Click();
 		}
 	}
 
@@ -181,8 +183,9 @@ namespace AppKit
 		public bool Bordered { get; set; } = true;
 		public bool Transparent { get; set; }
 		public NSAttributedString AttributedTitle { get; set; }
-		public NSCellStateValue State { get => state; set { WillChangeValue("state"); state = value; DidChangeValue("state"); } }
-		public override string Text => buttonType == NSButtonType.Switch || buttonType == NSButtonType.Radio || buttonType == NSButtonType.PushOnPushOff
+		public NSCellStateValue State { get => state; set { WillChangeValue("state"); state = value; stateSet = true; DidChangeValue("state"); } }
+		bool stateSet; // a button whose state the code sets is a check box in its nib
+		public override string Text => stateSet || buttonType == NSButtonType.Switch || buttonType == NSButtonType.Radio || buttonType == NSButtonType.PushOnPushOff
 			? $"[{(State == NSCellStateValue.On ? "x" : " ")}] {Title}" : Title;
 
 		public void SetButtonType(NSButtonType aType) => buttonType = aType;
@@ -232,6 +235,9 @@ namespace AppKit
 		/// <summary>What typing does: the text changes, the "value" binding and Changed hear of it.</summary>
 		public virtual void Type(string text)
 		{
+			// the field's formatter judges what is typed, and may change it
+			if (Formatter != null && !Formatter.IsPartialStringValid(text, out var newText, out _))
+				text = newText ?? StringValue;
 			StringValue = text;
 			UpdateBinding("value", new NSString(text));
 			Changed?.Invoke(this, EventArgs.Empty);
@@ -291,7 +297,7 @@ namespace AppKit
 			SelectionChanged?.Invoke(this, EventArgs.Empty);
 		}
 
-		public override string Text => $"{StringValue} [{string.Join("|", items)}]";
+		public override string Text => $"{(items.Count == 0 && selectedIndex >= 0 ? "#" + selectedIndex : StringValue)} [{string.Join("|", items)}]";
 	}
 
 	public class NSMenu : NSObject

@@ -103,8 +103,13 @@ namespace AppKit
 		static object Outlet(NSObject owner, string name)
 		{
 			var property = owner.GetType().GetProperty(name, All);
-			return property?.GetCustomAttribute<OutletAttribute>() != null ? property.GetValue(owner) : null;
+			if (property?.GetCustomAttribute<OutletAttribute>() != null)
+				return property.GetValue(owner);
+			return owner is NSViewController c && NibView(c) is NSView view ? Outlet(view, name) : null;
 		}
+
+		/// <summary>The controller's view when it is the nib's own view class (with outlets and actions of its own).</summary>
+		static NSView NibView(NSViewController controller) => controller.IsViewLoaded && controller.View.GetType() != typeof(NSView) ? controller.View : null;
 
 		static IEnumerable<(string Name, object Value)> Outlets(object owner) =>
 			owner.GetType().GetProperties(All).Where(p => p.GetCustomAttribute<OutletAttribute>() != null).Select(p => (p.Name, p.GetValue(owner)));
@@ -113,6 +118,8 @@ namespace AppKit
 		static IEnumerable<NSObject> Responders(NSObject front)
 		{
 			yield return front;
+			if (front is NSViewController c && NibView(c) is NSView view)
+				yield return view;
 			foreach (var collection in Outlets(front).Select(o => o.Value).OfType<NSCollectionView>())
 			{
 				foreach (var item in collection.VisibleItems)
@@ -135,6 +142,8 @@ namespace AppKit
 			}
 			Screen.Print($"front: {front.GetType().Name}");
 			Print(front, "  ");
+			if (front is NSViewController c && NibView(c) is NSView view)
+				Print(view, "  ");
 		}
 
 		static void Print(NSObject owner, string indent)
