@@ -16,6 +16,11 @@ namespace SmartJobManager.Tests
 
 		void LogInRoot()
 		{
+			if (!app.Get(() => SessionManager.IsConnected))
+			{
+				app.Do("icon"); // a popover shown while disconnected connects
+				app.Do("icon");
+			}
 			Assert.True(app.Until(() => SessionManager.IsConnected, 40));
 			var user = ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { User = "root", Pwd = "root" }).GetAwaiter().GetResult();
 			app.Run(() => SessionManager.CreateUserSession(user, TimeSpan.FromMinutes(5)));

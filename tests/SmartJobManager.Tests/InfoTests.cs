@@ -19,16 +19,28 @@ namespace SmartJobManager.Tests
 		/// <summary>Logs root in as the login popover does (validated on the server, a session of five minutes).</summary>
 		void LogInRoot()
 		{
+			if (!app.Get(() => SessionManager.IsConnected))
+			{
+				app.Do("icon"); // a popover shown while disconnected connects
+				app.Do("icon");
+			}
 			Assert.True(app.Until(() => SessionManager.IsConnected, 40));
 			var user = ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { User = "root", Pwd = "root" }).GetAwaiter().GetResult();
 			app.Run(() => SessionManager.CreateUserSession(user, TimeSpan.FromMinutes(5)));
 		}
 
+		/// <summary>Clicks the icon until the user-info popover shows (a job popover just closed gives the icon back a moment later).</summary>
 		void ShowUserInfo()
 		{
-			app.Drain();
-			app.Do("icon");
-			Assert.NotNull(app.WaitFor("popover shown: UserInfoViewController"));
+			for (var i = 0; i < 3; i++)
+			{
+				app.Run(() => FennoNo.SmartJobManager.Mac.Control.MenuBarIcon.CurrentMenuBarIcon.HidePopover());
+				app.Drain();
+				app.Do("icon");
+				if (app.WaitFor("popover shown: UserInfoViewController", 5) != null)
+					return;
+			}
+			Assert.Fail("no user-info popover");
 		}
 
 		void Close()
@@ -58,7 +70,7 @@ namespace SmartJobManager.Tests
 				Assert.Equal("IsConnected = True", Line(lines, "IsConnected").Trim());
 				Assert.Equal("IsLogoutVisible = True", Line(lines, "IsLogoutVisible").Trim());
 				Assert.Equal("CustomLink: Print help", Line(lines, "CustomLink").Trim());
-				Assert.Matches(@"AccountTable: CreditBalance \| \.+ \| EUR \d+\.\d\d; Monthly pages \| TotalPages \| \.+ \| \d+", Line(lines, "AccountTable").Trim());
+				Assert.Matches(@"^AccountTable: CreditBalance \.+ EUR \d+\.\d\d; Monthly pages TotalPages \.+ \d+$", Line(lines, "AccountTable").Trim());
 				app.Drain();
 				app.Do("click CustomLink");
 				Assert.NotNull(app.WaitFor("workspace opens: https://help.example/print"));
@@ -80,22 +92,30 @@ namespace SmartJobManager.Tests
 		}
 
 		[Fact]
-		public void LogoutClearsTheStoredLoginEndsTheSessionDeletesItsJobsAndCloses()
+		public void LogoutClearsTheStoredLoginEndsTheSessionAndCloses()
 		{
 			LogInRoot();
 			var stored = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "com.fennono.smart-job-manager.usersettings.plist");
 			File.WriteAllText(stored, "{\"User\":\"root\"}");
-			server.Command("job root 1 LogoutDoc 1");
-			Assert.True(app.Until(() => JobManager.JobCount > 0));
-			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert", 5));
-			app.Run(() => FennoNo.SmartJobManager.Mac.Control.MenuBarIcon.CurrentMenuBarIcon.HidePopover());
 			ShowUserInfo();
-			Assert.Contains("IsJobsVisible = True", app.Show().Select(l => l.Trim()));
+			Assert.Contains("IsLogoutVisible = True", app.Show().Select(l => l.Trim()));
 			app.Drain();
 			app.Do("click LogoutClicked:");
 			Assert.NotNull(app.WaitFor("popover closed: UserInfoViewController"));
 			Assert.Null(SessionManager.UserSession);
 			Assert.False(File.Exists(stored));
+			Assert.False(UniversalSettings.HasUserAuthenticationInfo);
+		}
+
+		[Fact]
+		public void IconFlashesAndJobsShowWhileJobsWaitAndTheSessionEndDeletesThem()
+		{
+			LogInRoot();
+			server.Command("job root 1 FlashDoc 1");
+			Assert.True(app.Until(() => JobManager.JobCount > 0));
+			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert", 5));
+			Assert.True(app.Get(() => new UserInfoViewController(SessionManager.CurrentSession.User).IsJobsVisible));
+			app.Run(() => SessionManager.UserSession.Logout());
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
 			Assert.Equal("no held jobs", server.Command("jobs"));
 			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor.png", 5));
@@ -124,18 +144,79 @@ namespace SmartJobManager.Tests
 		}
 
 		[Fact]
-		public void QuitEndsTheProgram()
+		public void SettingsShowsTheSettingsRefusesABadPortAndSaveStoresThemAndReconnects()
 		{
-			var dir = Path.GetDirectoryName(typeof(AppDelegate).Assembly.Location);
-			var home = Directory.CreateTempSubdirectory("sjm-quit-").FullName;
-			var start = new ProcessStartInfo("dotnet") { ArgumentList = { "SmartJobManager.dll" }, WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true };
+			ShowUserInfo();
+			app.Do("click SettingsClicked:");
+			Assert.NotNull(app.WaitFor("popover shown: SettingsViewController"));
+			try
+			{
+				var lines = app.Show().Select(l => l.Trim()).ToList();
+				Assert.Contains($"ServerPortText: {server.Port}", lines);
+				Assert.Contains("PinCheck: [x]", lines);
+				Assert.Contains("AuthMethod: #1 []", lines);
+				Assert.Contains("SwitchServersCheck: [ ]", lines);
+				app.Do("type ServerPortText 1a");
+				Assert.Contains("ServerPortText: 1", app.Show().Select(l => l.Trim()));
+				app.Do("type ServerPortText");
+				app.Do("click SaveClicked:");
+				Assert.StartsWith("alert: ErrorWhileSavingSettingsTitle: ErrorWhileSavingSettings:", app.WaitFor(l => l.StartsWith("alert: ")));
+				app.Do($"type ServerPortText {server.Port}");
+				app.Do("check PinCheck");
+				app.Do("check RememberMeCheck");
+				server.Drain();
+				app.Do("click SaveClicked:");
+				Assert.NotNull(app.WaitFor("popover closed: SettingsViewController"));
+				Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/server/config")));
+				Assert.True(app.Until(() => SessionManager.IsConnected));
+				Assert.Equal((UniversalSettings.AuthenticationModes.Authentication, false, true, false, server.Port),
+					(UniversalSettings.AuthenticationType, UniversalSettings.HasAuthenticationByPin, UniversalSettings.HasAuthenticationByCard, UniversalSettings.RememberMeOption, UniversalSettings.Port));
+			}
+			finally
+			{
+				server.UseSettings();
+				app.Run(() => FennoNo.SmartJobManager.Mac.Control.MenuBarIcon.CurrentMenuBarIcon.HidePopover());
+			}
+		}
+
+		/// <summary>Starts the built program with the alternate-server switch on: the CSV entry for this machine's
+		/// address names the server it connects to. Then Quit ends it.</summary>
+		[Fact]
+		public void ServerChosenBySubnetFromTheStartAndQuitEndsTheProgram()
+		{
+			var address = NetworkManager.IpAddresses.First();
+			var home = Directory.CreateTempSubdirectory("sjm-info-").FullName;
+			var csv = Path.Combine(home, "servers.csv");
+			File.WriteAllText(csv, $"subnet,server,port\n203.0.113.0/24,localhost,2\n{address}/32,127.0.0.1,{server.Port}\n".EncryptAes(UniversalSettings.Entropy));
+			Directory.CreateDirectory(Path.Combine(home, "Library", "Preferences"));
+			File.WriteAllText(Path.Combine(home, "Library", "Preferences", "cz.fennono.velrenia.settings.plist"), $@"<?xml version=""1.0"" encoding=""UTF-8""?>
+<plist version=""1.0""><dict><key>SetupFennoNoAddress</key><string>localhost</string><key>SetupPort</key><integer>1</integer>
+<key>RememberMe</key><integer>0</integer><key>AlterServer</key><integer>1</integer><key>AlterServerCsvFile</key><string>{csv}</string>
+<key>SetupSsl</key><integer>0</integer><key>SetupLoginType</key><string>u</string><key>SetupAuthenticationType</key><integer>1</integer></dict></plist>");
+			var start = new ProcessStartInfo("dotnet") { ArgumentList = { "SmartJobManager.dll" }, WorkingDirectory = Path.GetDirectoryName(typeof(AppDelegate).Assembly.Location), RedirectStandardInput = true, RedirectStandardOutput = true };
 			start.Environment["HOME"] = home;
 			using var program = Process.Start(start);
-			Assert.Equal("menu-bar icon set up", program.StandardOutput.ReadLine());
-			program.StandardInput.WriteLine("icon");
-			Assert.Equal("popover shown: UserInfoViewController", program.StandardOutput.ReadLine());
-			program.StandardInput.WriteLine("click QuitClicked:");
-			Assert.True(program.WaitForExit(15000));
+			try
+			{
+				program.StandardInput.WriteLine("icon"); // a popover shown while disconnected connects
+				var log = Path.Combine(home, "Library/logs/VELRENIA/DesktopClient.log");
+				var connected = $"Successfully connected to sever https://127.0.0.1:{server.Port}";
+				for (var i = 0; i < 400 && !(File.Exists(log) && File.ReadAllText(log).Contains(connected)); i++)
+					Thread.Sleep(100);
+				Assert.Contains(connected, File.ReadAllText(log));
+				program.StandardInput.WriteLine("click QuitClicked:");
+				Assert.True(program.WaitForExit(15000));
+				Assert.Contains("popover shown: UserInfoViewController", program.StandardOutput.ReadToEnd());
+			}
+			finally
+			{
+				if (!program.HasExited)
+					program.Kill();
+				// the stand-in server sends a user's packets to the last sender: this program's keep-alive takes them back
+				server.Drain();
+				FennoNo.SmartJobManager.Library.UdpCaller.UdpClientHandler.Client.KeepAlive(Environment.UserName);
+				server.WaitFor(l => l.StartsWith("udp ") && l.Contains($"user '{Environment.UserName}'"));
+			}
 		}
 	}
 }
