@@ -1,6 +1,6 @@
 // Stands in for the print server: HTTPS REST API under /api/v2 and /api/v3 on 127.0.0.1 with a
 // self-signed certificate made at start, the UDP service on 127.0.0.1:11112, and operator commands
-// on standard input. Usage: PrintServer <httpsPort> [seedFile]
+// on standard input. Usage: PrintServer <httpsPort> [seedFile] [loopbackAddress]
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -10,16 +10,18 @@ using PrintServer;
 
 if (args.Length < 1 || !int.TryParse(args[0], out var port))
 {
-	Console.Error.WriteLine("usage: PrintServer <httpsPort> [seedFile]");
+	Console.Error.WriteLine("usage: PrintServer <httpsPort> [seedFile] [loopbackAddress]");
 	return 2;
 }
 var seedFile = args.Length > 1 ? args[1] : Path.Combine(AppContext.BaseDirectory, "seed.json");
+// another loopback address (127.0.0.2, ...) lets a second server run beside one on 127.0.0.1
+var address = args.Length > 2 ? IPAddress.Parse(args[2]) : IPAddress.Loopback;
 Store.Load(seedFile);
-Udp.Start();
+Udp.Start(address);
 
 var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
 builder.Logging.ClearProviders();
-builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port, l => l.UseHttps(MakeCertificate())));
+builder.WebHost.ConfigureKestrel(k => k.Listen(address, port, l => l.UseHttps(MakeCertificate())));
 var app = builder.Build();
 
 // Logs each request on one line, checks the bearer token, and turns errors into the server's error body.
@@ -75,7 +77,7 @@ foreach (var g in new[] { app.MapGroup("/api/v2"), app.MapGroup("/api/v3") })
 
 app.Lifetime.ApplicationStarted.Register(() =>
 {
-	Console.WriteLine($"print server stand-in: https://127.0.0.1:{port}/api/v2 and /api/v3, udp 127.0.0.1:{Udp.Port}, seed {seedFile}");
+	Console.WriteLine($"print server stand-in: https://{address}:{port}/api/v2 and /api/v3, udp {address}:{Udp.Port}, seed {seedFile}");
 	Console.WriteLine("users: " + string.Join(", ", Store.Data.Users.Select(u => $"{u.Id} {u.Username}")) + "; queues: "
 		+ string.Join(", ", Store.Data.Queues.Select(q => $"{q.Id} {q.Name}")) + "; type 'help' for commands");
 	new Thread(() => Commands.Run(app.Lifetime.StopApplication)) { IsBackground = true, Name = "stdin" }.Start();

@@ -16,9 +16,9 @@ static class Udp
 	static readonly Dictionary<string, (string Name, IPEndPoint EndPoint)> senders = new(StringComparer.OrdinalIgnoreCase);
 	static UdpClient socket;
 
-	public static void Start()
+	public static void Start(IPAddress address)
 	{
-		socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port));
+		socket = new UdpClient(new IPEndPoint(address, Port));
 		new Thread(Receive) { IsBackground = true, Name = "UDP" }.Start();
 	}
 

@@ -68,13 +68,13 @@ namespace SmartJobManager.Tests
 		static void ClientVersion(string version) => typeof(UniversalSettings)
 			.GetField("_projectVersion", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, version == null ? null : new Version(version));
 
-		/// <summary>Sends a packet as the server would (from 127.0.0.1) to the port the program's keep-alives come from.</summary>
+		/// <summary>Sends a packet as the server would (from its address) to the port the program's keep-alives come from.</summary>
 		static void Send(int type, string user, string message = null)
 		{
 			var socket = (UdpClient)typeof(UdpClientHandler).GetField("udpClient", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(UdpClientHandler.Client);
 			var port = ((IPEndPoint)socket.Client.LocalEndPoint).Port;
 			var bytes = BitConverter.GetBytes(type).Concat(Encoding.UTF8.GetBytes(user + "\0" + (message == null ? "" : message + "\0"))).ToArray();
-			using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			using var udp = new UdpClient(new IPEndPoint(IPAddress.Parse(TestServer.Instance.Address), 0));
 			udp.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, port));
 		}
 
@@ -102,7 +102,7 @@ namespace SmartJobManager.Tests
 			else if (start == "RefreshJobs")
 				Send(2, Environment.UserName);
 			else
-				UniversalSettings.StoreSettingsForMac(new UniversalSettings { SetupFennoNoAddress = "127.0.0.1", SetupPort = server.Port,
+				UniversalSettings.StoreSettingsForMac(new UniversalSettings { SetupFennoNoAddress = server.Address, SetupPort = server.Port,
 					RememberMe = 1, AlterServerCsvFile = "", SetupLoginType = "puc", SetupAuthenticationType = 1 });
 			Assert.True(app.Until(() => SessionManager.IsConnected));
 			Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/server/config")));

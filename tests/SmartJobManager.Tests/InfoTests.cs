@@ -187,7 +187,7 @@ namespace SmartJobManager.Tests
 			var address = NetworkManager.IpAddresses.First();
 			var home = Directory.CreateTempSubdirectory("sjm-info-").FullName;
 			var csv = Path.Combine(home, "servers.csv");
-			File.WriteAllText(csv, $"subnet,server,port\n203.0.113.0/24,localhost,2\n{address}/32,127.0.0.1,{server.Port}\n".EncryptAes(UniversalSettings.Entropy));
+			File.WriteAllText(csv, $"subnet,server,port\n203.0.113.0/24,localhost,2\n{address}/32,{server.Address},{server.Port}\n".EncryptAes(UniversalSettings.Entropy));
 			Directory.CreateDirectory(Path.Combine(home, "Library", "Preferences"));
 			File.WriteAllText(Path.Combine(home, "Library", "Preferences", "cz.fennono.velrenia.settings.plist"), $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <plist version=""1.0""><dict><key>SetupFennoNoAddress</key><string>localhost</string><key>SetupPort</key><integer>1</integer>
@@ -200,7 +200,7 @@ namespace SmartJobManager.Tests
 			{
 				program.StandardInput.WriteLine("icon"); // a popover shown while disconnected connects
 				var log = Path.Combine(home, "Library/logs/VELRENIA/DesktopClient.log");
-				var connected = $"Successfully connected to sever https://127.0.0.1:{server.Port}";
+				var connected = $"Successfully connected to sever https://{server.Address}:{server.Port}";
 				for (var i = 0; i < 400 && !(File.Exists(log) && File.ReadAllText(log).Contains(connected)); i++)
 					Thread.Sleep(100);
 				Assert.Contains(connected, File.ReadAllText(log));

@@ -18,6 +18,9 @@ namespace SmartJobManager.Tests
 
 		public int Port { get; }
 
+		/// <summary>A loopback address of this run's own, so that another run's server may hold UDP 11112 beside it.</summary>
+		public string Address { get; } = "127.0.0." + (2 + Environment.ProcessId % 250);
+
 		[ModuleInitializer]
 		internal static void GiveTheProgramItsOwnHome()
 		{
@@ -33,7 +36,7 @@ namespace SmartJobManager.Tests
 			Port = ((IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
 			var dll = typeof(TestServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "PrintServer").Value;
-			process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, Port.ToString() }, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
+			process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, Port.ToString(), Path.Combine(Path.GetDirectoryName(dll), "seed.json"), Address }, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false });
 			process.OutputDataReceived += (s, e) => { if (e.Data != null) output.Add(e.Data); };
 			process.BeginOutputReadLine();
 			AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { process.Kill(); } catch { } };
@@ -47,7 +50,7 @@ namespace SmartJobManager.Tests
 
 		bool Listening()
 		{
-			try { using (new TcpClient("127.0.0.1", Port)) return true; }
+			try { using (new TcpClient(Address, Port)) return true; }
 			catch (SocketException) { return false; }
 		}
 
@@ -58,7 +61,7 @@ namespace SmartJobManager.Tests
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "cz.fennono.velrenia.settings.plist"), $@"<?xml version=""1.0"" encoding=""UTF-8""?>
 <plist version=""1.0""><dict>
-<key>SetupFennoNoAddress</key><string>127.0.0.1</string><key>SetupPort</key><integer>{Port}</integer>
+<key>SetupFennoNoAddress</key><string>{Address}</string><key>SetupPort</key><integer>{Port}</integer>
 <key>RememberMe</key><integer>{rememberMe}</integer><key>AlterServer</key><integer>0</integer>
 <key>AlterServerCsvFile</key><string></string><key>SetupSsl</key><integer>0</integer>
 <key>SetupLoginType</key><string>{loginTypes}</string><key>SetupAuthenticationType</key><integer>{authenticationType}</integer>
