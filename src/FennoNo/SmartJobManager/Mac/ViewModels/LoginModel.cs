@@ -131,7 +131,11 @@ namespace FennoNo.SmartJobManager.Mac.ViewModels
 			}
 		}
 
-		public readonly Dictionary<int, TimeSpan> RememberTimersDictionary;
+		public readonly Dictionary<int, TimeSpan> RememberTimersDictionary = new Dictionary<int, TimeSpan> {
+			{ 0, TimeSpan.Zero }, { 1, TimeSpan.FromMinutes (5) }, { 2, TimeSpan.FromMinutes (10) },
+			{ 3, TimeSpan.FromMinutes (15) }, { 4, TimeSpan.FromMinutes (30) }, { 5, TimeSpan.FromHours (1) },
+			{ 6, TimeSpan.FromHours (2) }, { 7, TimeSpan.FromHours (4) }, { 8, TimeSpan.FromHours (8) }
+		};
 		public TimeSpan RememberMe {
 			get {
 				if (!UniversalSettings.RememberMeOption) {
@@ -156,6 +160,13 @@ namespace FennoNo.SmartJobManager.Mac.ViewModels
 				WillChangeValue ("LoginTime");
 				_loginTime = value;
 				DidChangeValue ("LoginTime");
+			}
+		}
+
+		[Export ("HideLoginButton")]
+		public bool HideLoginButton {
+			get {
+				return IsLoading || ShowCardPanel;
 			}
 		}
 

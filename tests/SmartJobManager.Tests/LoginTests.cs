@@ -1,0 +1,282 @@
+using System.Reflection;
+using AppKit;
+using FennoNo.SmartJobManager.Library;
+using FennoNo.SmartJobManager.Library.ApiModels;
+using FennoNo.SmartJobManager.Library.Notification;
+using FennoNo.SmartJobManager.Library.Session;
+using FennoNo.SmartJobManager.Mac;
+using Foundation;
+using Newtonsoft.Json;
+using ObjCRuntime;
+using Xunit;
+
+namespace SmartJobManager.Tests
+{
+	/// <summary>The login popover: credentials, user list, remember me, session timeout.</summary>
+	public class LoginTests
+	{
+		static string CredentialsFile => Path.Combine(Environment.GetEnvironmentVariable("HOME"), "com.fennono.smart-job-manager.usersettings.plist");
+
+		/// <summary>Opens the login popover from the user-info popover's Login link.</summary>
+		static LoginViewController OpenLogin(TestApp app)
+		{
+			Connect(app);
+			app.Drain();
+			app.Do("icon");
+			Expect(app, "popover shown: UserInfoViewController");
+			app.Do("click LoginClicked:");
+			Expect(app, "popover shown: LoginViewController");
+			return app.Get(() => (LoginViewController)NSApplication.SharedApplication.FrontTarget);
+		}
+
+		/// <summary>Waits for a printed line; on failure tells what was printed instead.</summary>
+		static void Expect(TestApp app, string line, int seconds = 15)
+		{
+			var seen = new List<string>();
+			Assert.True(app.WaitFor(l => { seen.Add(l); return l == line; }, seconds) != null, line + " not among:\n" + string.Join("\n", seen));
+		}
+
+		/// <summary>Waits for the login popover to close and ShowLogin to give the icon back its user-info popover.</summary>
+		static void Closed(TestApp app, int seconds = 15)
+		{
+			Expect(app, "popover closed: LoginViewController", seconds);
+			Thread.Sleep(1000);
+		}
+
+		/// <summary>Connects as the first popover would, unless connected.</summary>
+		static void Connect(TestApp app)
+		{
+			if (!SessionManager.IsConnected)
+				SessionManager.Connect().Wait();
+			Assert.True(app.Until(() => SessionManager.IsConnected, 30));
+		}
+
+		/// <summary>Leaves the program logged out, without remembered credentials, at the default settings.</summary>
+		static void CleanUp(TestApp app, LoginViewController login = null)
+		{
+			if (login != null && !LoginViewController.IsClosed)
+				app.Run(() => typeof(LoginViewController).GetMethod("Close", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, null));
+			app.Run(() => SessionManager.UserSession?.Logout());
+			Thread.Sleep(1000); // ShowLogin gives the icon back its user-info popover once it sees the login closed
+			File.Delete(CredentialsFile);
+			TestServer.Instance.UseSettings();
+		}
+
+		[Theory]
+		[InlineData("LoginByPasswordClick:", "Model.Username alice", "Model.Password alice1", "LoginClick:")]
+		[InlineData("LoginByPinClick:", "Model.Password 1234", null, "LoginClick:")]
+		[InlineData("LoginByCardClick:", "Model.Card CA000002", null, "CardTextChanged:")]
+		public void GoodCredentialMakesAUserSession(string mode, string first, string second, string action)
+		{
+			var server = TestServer.Instance;
+			var app = TestApp.Instance;
+			var changes = 0;
+			EventHandler changed = (s, e) => changes++;
+			var login = OpenLogin(app);
+			try
+			{
+				SessionManager.SessionChanged += changed;
+				app.Do("click " + mode);
+				app.Do("type " + first);
+				if (second != null)
+					app.Do("type " + second);
+				app.Do("type Model.LoginTime 1");
+				server.Drain();
+				app.Do("click " + action);
+				Expect(app, "popover closed: LoginViewController");
+				Assert.True(LoginViewController.IsClosed);
+				Assert.Equal("alice", app.Get(() => SessionManager.UserSession?.User.Username));
+				Assert.Equal(TimeSpan.FromMinutes(5), SessionManager.UserSession.SessionTimeout);
+				Assert.NotEmpty(SessionManager.UserSession.User.Balances);
+				Assert.True(changes > 0);
+				Assert.NotNull(server.WaitFor(l => l.StartsWith("udp ") && l.Contains("user 'alice'")));
+				Assert.False(File.Exists(CredentialsFile));
+			}
+			finally
+			{
+				SessionManager.SessionChanged -= changed;
+				CleanUp(app, login);
+			}
+		}
+
+		[Theory]
+		[InlineData(1, "LoginByPasswordClick:", "Model.Username alice", "Model.Password wrong", "LoginClick:")]
+		[InlineData(1, "LoginByPasswordClick:", null, null, "LoginClick:")]
+		[InlineData(1, "LoginByPinClick:", "Model.Password 9999", null, "LoginClick:")]
+		[InlineData(1, "LoginByCardClick:", "Model.Card CA999999", null, "CardTextChanged:")]
+		[InlineData(0, null, null, null, "LoginClick:")]
+		public void BadCredentialOrNoUserPickedShowsLoginFailed(int authenticationType, string mode, string first, string second, string action)
+		{
+			var app = TestApp.Instance;
+			TestServer.Instance.UseSettings(authenticationType);
+			var login = OpenLogin(app);
+			try
+			{
+				foreach (var line in new[] { mode, first, second }.Where(l => l != null))
+					app.Do((line.EndsWith(":") ? "click " : "type ") + line);
+				app.Do("click " + action);
+				Assert.True(app.Until(() => login.Model.ShowLoginFailed, 3));
+				Assert.False(LoginViewController.IsClosed);
+				Assert.Same(login, app.Get(() => NSApplication.SharedApplication.FrontTarget));
+				Assert.Null(SessionManager.UserSession);
+				Assert.True(app.Until(() => !login.Model.ShowLoginFailed && !login.Model.IsLoading, 10));
+			}
+			finally
+			{
+				CleanUp(app, login);
+			}
+		}
+
+		[Fact]
+		public void UserListNarrowsBySearchAndLogsInThePickedUser()
+		{
+			var app = TestApp.Instance;
+			TestServer.Instance.UseSettings(0);
+			var login = OpenLogin(app);
+			try
+			{
+				var table = app.Get(() => (NSTableView)login.ValueForKey(new NSString("UserTable")));
+				Assert.True(app.Until(() => table.Text.Contains("alice") && table.Text.Contains("carol")));
+				Thread.Sleep(1000); // AwakeFromNib and ViewWillAppear both load the list
+				app.Run(() =>
+				{
+					var search = (NSSearchField)login.ValueForKey(new NSString("UsersSearchField"));
+					search.Target = login;
+					search.Action = new Selector("UsersSearchChanged:");
+				});
+				app.Do("type UsersSearchField car");
+				Assert.True(app.Until(() => !table.Text.Contains("alice")));
+				Assert.Contains("carol", app.Get(() => table.Text));
+				app.Do("select UserTable 0");
+				app.Do("type Model.LoginTime 1");
+				app.Do("click LoginClick:");
+				Expect(app, "popover closed: LoginViewController");
+				Assert.Equal("carol", app.Get(() => SessionManager.UserSession?.User.Username));
+			}
+			finally
+			{
+				CleanUp(app, login);
+			}
+		}
+
+		[Fact]
+		public void RememberMeStoresTheCredentialsLogsInFromThemAndLogoutClearsThem()
+		{
+			var server = TestServer.Instance;
+			var app = TestApp.Instance;
+			var login = OpenLogin(app);
+			try
+			{
+				app.Do("type Model.Username alice");
+				app.Do("type Model.Password alice1");
+				app.Do("click LoginClick:");
+				Closed(app);
+				Assert.True(File.Exists(CredentialsFile));
+				Assert.DoesNotContain("alice1", File.ReadAllText(CredentialsFile));
+				Assert.Equal(TimeSpan.Zero, SessionManager.UserSession.SessionTimeout);
+
+				// The next start: no session, the settings read again; opening the user info logs in from the file.
+				app.Run(() => SessionManager.UserSession.Logout());
+				server.UseSettings();
+				app.Drain();
+				app.Do("icon");
+				Expect(app, "popover shown: LoginViewController");
+				Closed(app);
+				Assert.Equal("alice", app.Get(() => SessionManager.UserSession?.User.Username));
+				Assert.Equal(TimeSpan.FromHours(8), SessionManager.UserSession.SessionTimeout);
+
+				// The connection comes back while the user info is open.
+				app.Do("icon");
+				Expect(app, "popover shown: UserInfoViewController");
+				SessionManager.Disconnect();
+				Assert.Null(SessionManager.UserSession);
+				app.Drain();
+				SessionManager.Connect().Wait();
+				Closed(app, 30);
+				Assert.Equal("alice", app.Get(() => SessionManager.UserSession?.User.Username));
+
+				app.Do("icon");
+				Expect(app, "popover shown: UserInfoViewController");
+				app.Do("click LogoutClicked:");
+				Assert.Null(SessionManager.UserSession);
+				Assert.False(File.Exists(CredentialsFile));
+			}
+			finally
+			{
+				CleanUp(app, login);
+			}
+		}
+
+		[Fact]
+		public void SessionTimeoutEndsTheSession()
+		{
+			var app = TestApp.Instance;
+			Connect(app);
+			var root = app.Get(() => SessionManager.MachineSession.User);
+			var ended = 0;
+			EventHandler changed = (s, e) => { if (SessionManager.UserSession == null) ended++; };
+			try
+			{
+				app.Run(() => SessionManager.CreateUserSession(root, TimeSpan.FromSeconds(2)));
+				SessionManager.SessionChanged += changed;
+				Assert.NotNull(SessionManager.UserSession);
+				Assert.True(app.Until(() => SessionManager.UserSession == null, 10));
+				Assert.Equal(1, ended);
+				Assert.Equal(0, JobManager.JobCount);
+			}
+			finally
+			{
+				SessionManager.SessionChanged -= changed;
+				CleanUp(app);
+			}
+		}
+
+		[Theory]
+		[InlineData(1, "puc", true, true, true)]
+		[InlineData(1, "pc", false, true, true)]
+		[InlineData(1, "c", false, false, true)]
+		[InlineData(0, "puc", false, false, false)]
+		[InlineData(2, "puc", false, false, false)]
+		public void LoginTypesFollowTheAuthenticationTypeAndLetters(int authenticationType, string letters, bool password, bool pin, bool card)
+		{
+			TestServer.Instance.UseSettings(authenticationType, letters);
+			try
+			{
+				Assert.Equal(password, UniversalSettings.HasAuthenticationByUserAndPassword);
+				Assert.Equal(pin, UniversalSettings.HasAuthenticationByPin);
+				Assert.Equal(card, UniversalSettings.HasAuthenticationByCard);
+				Assert.Equal(authenticationType == 0, new FennoNo.SmartJobManager.Mac.ViewModels.LoginModel().ShowUserList);
+			}
+			finally
+			{
+				TestServer.Instance.UseSettings();
+			}
+		}
+
+		[Theory]
+		[InlineData(1, 1, true, false)]
+		[InlineData(1, 0, true, true)]
+		[InlineData(2, 1, false, true)]
+		public void RememberedCredentialsFileRoundTrip(int authenticationType, int rememberMe, bool loaded, bool keptOnReset)
+		{
+			var stored = new AuthInfo { User = "alice", Pwd = "alice1".EncryptAes(UniversalSettings.Entropy), Pin = "1234".EncryptAes(UniversalSettings.Entropy) };
+			File.WriteAllText(CredentialsFile, JsonConvert.SerializeObject(stored));
+			TestServer.Instance.UseSettings(authenticationType, rememberMe: rememberMe);
+			try
+			{
+				Assert.Equal(loaded, UniversalSettings.HasUserAuthenticationInfo);
+				if (loaded)
+				{
+					Assert.Equal(("alice", "alice1", "1234"), (UniversalSettings.UserAuthenticationInfo.User, UniversalSettings.UserAuthenticationInfo.Pwd, UniversalSettings.UserAuthenticationInfo.Pin));
+				}
+				UniversalSettings.ResetUserAuthInfoSettings();
+				Assert.Equal(keptOnReset, File.Exists(CredentialsFile));
+			}
+			finally
+			{
+				File.Delete(CredentialsFile);
+				TestServer.Instance.UseSettings();
+			}
+		}
+	}
+}
