@@ -67,7 +67,13 @@ foreach (var g in new[] { app.MapGroup("/api/v2"), app.MapGroup("/api/v3") })
 	g.MapGet("/jobs/paused", (HttpRequest r) => Reply(_ => Store.JobsJson(r.Query["submitter"])));
 	g.MapPost("/jobs/process", async (HttpRequest r) => Reply(b => Store.Process(b["jobsIds"].AsArray().Select(x => (int)x),
 		(string)b["owner"], (int?)b["projectId"], (string)b["account"]), await Body(r)));
-	g.MapPost("/jobs/{id:int}/script", async (int id, HttpRequest r) => Reply(b => Store.Answer(id, b.AsObject()), await Body(r)));
+	// A job no longer held (deleted or printed meanwhile) answers 205 Reset Content: the client resets it.
+	g.MapPost("/jobs/{id:int}/script", async (int id, HttpRequest r) =>
+	{
+		var b = await Body(r);
+		lock (Store.Gate) if (!Store.Jobs.Any(j => j.Id == id)) return Results.StatusCode(205);
+		return Reply(x => Store.Answer(id, x.AsObject()), b);
+	});
 	g.MapPost("/jobs/delete", async (HttpRequest r) => Reply(b => new { count = Store.DeleteJobs(b.AsArray().Select(x => (int)x)) }, await Body(r)));
 	g.MapGet("/projects", (HttpContext c) => Reply(_ => Store.ProjectsJson((c.Items["token"] as Token)?.User, Int(c.Request, "limit", 100), c.Request.Query["query"])));
 	g.MapPatch("/projects/{id:int}", async (int id, HttpContext c) => Reply(b => Store.SetFavorite(TokenUser(c), id, (bool)b["favorite"]), await Body(c.Request)));

@@ -79,7 +79,7 @@ namespace FennoNo.SmartJobManager.Mac
 			foreach (ButtonField button in _currentQuestion.Buttons) {
 				_buttonDataSource.Data.Add (new FieldViewModel (button));
 			}
-			foreach (Field input in _currentQuestion.Inputs) {
+			foreach (Field input in _currentQuestion.Inputs.Where (x => x.Type == FieldTypes.List || x.Type == FieldTypes.MultiSelect)) {
 				_inputDataSource.Data.Add (new FieldViewModel (input));
 			}
 			QuestionFieldsCollection.ReloadData ();

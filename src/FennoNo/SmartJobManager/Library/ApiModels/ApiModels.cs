@@ -225,7 +225,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
         [JsonIgnore]
         public string QueueName { get; set; }
 
-        [JsonIgnore]
+        [JsonProperty("etag")]
         public string Etag { get; set; }
 
         [JsonIgnore]

@@ -438,13 +438,13 @@ namespace FennoNo.SmartJobManager.Library.Notification
                     }
                 }
             }
-            result = await ApiCallerAccessor.Caller.PrintJobs(listToPrint, username, project, account, null);
-            // The anchor is left out of the bulk removal below, so it is unloaded only after
-            // CurrentJobId has been cleared.
-            listToPrint.Remove(job.Id);
-
             try
             {
+                result = await ApiCallerAccessor.Caller.PrintJobs(listToPrint, username, project, account, null);
+                // The anchor is left out of the bulk removal below, so it is unloaded only after
+                // CurrentJobId has been cleared.
+                listToPrint.Remove(job.Id);
+
                 if (await QuestionManager.ManageQuestionsAsync(result))
                 {
                     lock (jobsLock)
@@ -462,6 +462,10 @@ namespace FennoNo.SmartJobManager.Library.Notification
                 // Only a 205 response has an effect; any other API error raised here is dropped.
                 if (ex.StatusCode == HttpStatusCode.ResetContent)
                     ResetJob(job);
+            }
+            finally
+            {
+                CurrentJobId = null;
             }
         }
 

@@ -126,6 +126,11 @@ namespace FennoNo.SmartJobManager.Library.Session
 
         public static void ResetIdleChecker()
         {
+            lock (idleLock)
+            {
+                idleCheckerTimer.Stop();
+                idleCheckerTimer.Start();
+            }
         }
 
         /// <summary>

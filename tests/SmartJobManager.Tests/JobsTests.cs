@@ -1,0 +1,323 @@
+// Held jobs (popover, account and project selection, print, print all, delete, delete all, idle checker) and the
+// server's questions after printing, driven through the running program against the stand-in server.
+using System.Collections.ObjectModel;
+using System.Reflection;
+using AppKit;
+using FennoNo.SmartJobManager.Library.ApiCaller;
+using FennoNo.SmartJobManager.Library.ApiModels;
+using FennoNo.SmartJobManager.Library.Notification;
+using FennoNo.SmartJobManager.Library.Session;
+using FennoNo.SmartJobManager.Library.ViewModels;
+using FennoNo.SmartJobManager.Mac;
+using Foundation;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace SmartJobManager.Tests
+{
+	public class JobsTests
+	{
+		const BindingFlags Private = BindingFlags.Static | BindingFlags.NonPublic;
+		readonly TestServer server = TestServer.Instance;
+		readonly TestApp app = TestApp.Instance;
+
+		void Login(string username = "root")
+		{
+			Assert.True(app.Until(() => SessionManager.IsConnected, 60));
+			var user = ApiCallerAccessor.Caller.GetUser(username, true).Result;
+			app.Run(() => SessionManager.CreateUserSession(user, TimeSpan.FromMinutes(10)));
+			app.Drain();
+			server.Drain();
+		}
+
+		/// <summary>Logging out ends the user session, which deletes the jobs still held.</summary>
+		void Logout()
+		{
+			app.Run(() => SessionManager.UserSession?.Logout());
+			Assert.True(app.Until(() => JobManager.JobCount == 0));
+			Assert.Equal("no held jobs", server.Command("jobs"));
+		}
+
+		JobNotificationViewController JobPopover()
+		{
+			Assert.NotNull(app.WaitFor("popover shown: JobNotificationViewController"));
+			return app.Get(() => (JobNotificationViewController)NSApplication.SharedApplication.FrontTarget);
+		}
+
+		static NSTableView Table(NSObject controller, string name) => (NSTableView)controller.ValueForKey(new NSString(name));
+
+		string Printed(string name) => server.WaitFor(l => l.StartsWith("printed job") && l.Contains($"'{name}'"));
+
+		[Fact]
+		public void AccountThenProjectSelectionPrintsWithBoth()
+		{
+			Login();
+			server.Command("job root 2 Report 3");
+			var popover = JobPopover();
+			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert", 5));
+			Assert.True(app.Get(() => popover.IsAccountSelectionScreenActive && popover.IsForwardVisible && !popover.IsPrintVisible));
+			app.Do("select AccountTable 1");
+			app.Do("click NextButtonClicked:");
+			Assert.True(app.Get(() => !popover.IsAccountSelectionScreenActive && popover.IsBackVisible && popover.IsPrintEnabled));
+			app.Run(() => NSApplication.SharedApplication.SendAction(new ObjCRuntime.Selector("AdvancedSearchModeSelected:"), popover, new NSButton { Tag = 1 }));
+			app.Do("type Model.ProjectSearch R-");
+			app.Do("click ProjectSearchChanged:");
+			var projects = Table(popover, "ProjectTable");
+			Assert.True(app.Until(() => projects.RowCount == 1));
+			app.Run(() => ((NSButton)projects.Rows[0][0].Subviews[0]).PerformClick(null));
+			Assert.NotNull(server.WaitFor(l => l.Contains("PATCH /api/v2/projects/3 -> 200")));
+			app.Do("select ProjectTable 0");
+			app.Do("click PrintButtonClicked:");
+			Assert.EndsWith("account quota-root, project R-010", Printed("Report"));
+			Assert.NotNull(app.WaitFor("popover closed: JobNotificationViewController"));
+			app.Run(() => ApiCallerAccessor.Caller.UpdateProject(3, false).Wait());
+			app.Run(() => { SessionManager.CurrentSession.SearchMode = 0; SessionManager.CurrentSession.ProjectSearch = null; });
+			Logout();
+		}
+
+		[Fact]
+		public void PrintAllDeleteAndDeleteAll()
+		{
+			Login();
+			server.Command("job root 1 First 1");
+			var popover = JobPopover();
+			server.Command("job root 1 Second 2");
+			Assert.True(app.Until(() => JobManager.JobCount == 2 && popover.Model.IsApplyToAllVisible));
+			app.Do("select AccountTable 0");
+			app.Do("check ApplyToAll");
+			app.Do("click NextButtonClicked:");
+			app.Do("select ProjectTable 0");
+			server.Drain();
+			app.Do("click PrintButtonClicked:");
+			Assert.NotNull(Printed("First"));
+			Assert.NotNull(Printed("Second"));
+			Assert.True(app.Until(() => JobManager.JobCount == 0));
+
+			server.Command("job root 1 Lone 1");
+			JobPopover();
+			app.Do("click DeleteButtonClicked:");
+			Assert.True(app.Until(() => JobManager.JobCount == 0));
+			Assert.Equal("no held jobs", server.Command("jobs"));
+
+			server.Command("job root 1 Third 1");
+			JobPopover();
+			server.Command("job root 1 Fourth 1");
+			Assert.True(app.Until(() => JobManager.JobCount == 2));
+			app.Do("check ApplyToAll");
+			app.Do("click DeleteButtonClicked:");
+			Assert.True(app.Until(() => JobManager.JobCount == 0));
+			Assert.Equal("no held jobs", server.Command("jobs"));
+			Logout();
+		}
+
+		/// <summary>Without accounts and projects nothing is to be chosen: the job is printed without the popover.</summary>
+		[Fact]
+		public void NoChoicePrintsWithoutThePopover()
+		{
+			var info = SessionManager.CurrentServerInfo;
+			Login();
+			info.Quota.Enabled = info.Credit.Enabled = info.Projects.Enabled = false;
+			try
+			{
+				server.Command("job root 1 Quiet 1");
+				Assert.EndsWith("account credit", Printed("Quiet"));
+				Assert.Null(app.WaitFor(l => l.StartsWith("popover shown: JobNotification"), 1));
+			}
+			finally
+			{
+				info.Quota.Enabled = info.Credit.Enabled = info.Projects.Enabled = true;
+			}
+			Logout();
+		}
+
+		/// <summary>Jobs still pending after the idle time are deleted; so are they when the program ends.</summary>
+		[Fact]
+		public void IdleCheckerAndExitDeletePendingJobs()
+		{
+			var timer = (System.Timers.Timer)typeof(SessionManager).GetProperty("idleCheckerTimer", Private).GetValue(null);
+			Login();
+			server.Command("job root 1 Idle 1");
+			JobPopover();
+			timer.Interval = 500;
+			try
+			{
+				Assert.NotNull(app.WaitFor("popover closed: JobNotificationViewController"));
+				Assert.True(app.Until(() => JobManager.JobCount == 0 && SessionManager.UserSession == null));
+			}
+			finally
+			{
+				timer.Interval = 300000;
+			}
+			Assert.Equal("no held jobs", server.Command("jobs"));
+
+			Login();
+			server.Command("job root 1 Exit 1");
+			JobPopover();
+			app.Run(() => NSApplication.SharedApplication.Delegate.WillTerminate(null));
+			Assert.Equal("no held jobs", server.Command("jobs"));
+			Logout();
+		}
+
+		/// <summary>Jobs of another owner are dropped; an all-hidden question is answered without a popover.</summary>
+		[Fact]
+		public void OtherOwnersJobsAreDroppedAndHiddenQuestionsAnsweredSilently()
+		{
+			Login("alice");
+			var id = int.Parse(server.Command("job root 4 Tagged 1").Split(' ')[2]);
+			Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/jobs/paused")));
+			Thread.Sleep(500);
+			Assert.Equal(0, JobManager.JobCount);
+			var response = ApiCallerAccessor.Caller.PrintJobs(new List<int> { id }, "root", null, "credit").Result;
+			Assert.Single(response.Scripts);
+			Assert.True(QuestionManager.ManageQuestionsAsync(response).Result);
+			Assert.EndsWith("answers {\"2\":{\"1\":\"auto\"}}", Printed("Tagged"));
+			Assert.Null(app.WaitFor(l => l.StartsWith("popover shown"), 1));
+			Logout();
+		}
+
+		[Fact]
+		public void QuestionsAreAskedAnsweredAndTheJobPrinted()
+		{
+			Login();
+			server.Command("job root 3 Asked 1");
+			JobPopover();
+			app.Do("click NextButtonClicked:");
+			app.Do("click PrintButtonClicked:");
+			Assert.NotNull(app.WaitFor("popover shown: UserInteractionViewController"));
+			Assert.True(QuestionManager.IsQuestionDisplayed);
+			var lines = app.Show();
+			Assert.Contains(lines, l => l.Contains("InputFieldsCollection: 1 items"));
+			Assert.Contains(lines, l => l.Contains("QuestionFieldsCollection: 2 items"));
+			app.Run(() =>
+			{
+				var list = (NSCollectionView)NSApplication.SharedApplication.FrontTarget.ValueForKey(new NSString("InputFieldsCollection"));
+				var radio = ((NSCollectionView)list.VisibleItems[0].ValueForKey(new NSString("ListFieldItemCollection"))).VisibleItems[1];
+				var button = (NSButton)radio.ValueForKey(new NSString("RadioButton"));
+				button.State = NSCellStateValue.On;
+				NSApplication.SharedApplication.SendAction(new ObjCRuntime.Selector("RadioButtonChanged:"), radio, button);
+			});
+			app.Do("click QuestionButtonClicked: 1");
+			Assert.EndsWith("answers {\"1\":{\"1\":\"\",\"2\":\"research\",\"4\":true}}", Printed("Asked"));
+			Assert.True(app.Until(() => JobManager.JobCount == 0));
+			Logout();
+		}
+
+		/// <summary>A job gone from the server while its question is shown: the answer is refused with 205 and the job reset.</summary>
+		[Fact]
+		public void AnswerForAGoneJobResetsIt()
+		{
+			Login();
+			server.Command("job root 3 Gone 1");
+			var popover = JobPopover();
+			var reset = false;
+			app.Run(() => popover.Model.ShowedJob.Job.JobReseted += (s, e) => reset = true);
+			app.Do("click NextButtonClicked:");
+			app.Do("click PrintButtonClicked:");
+			Assert.NotNull(app.WaitFor("popover shown: UserInteractionViewController"));
+			ApiCallerAccessor.Caller.DeleteJobs(new List<int> { popover.Model.ShowedJob.Id }).Wait();
+			app.Do("click QuestionButtonClicked: 1");
+			Assert.True(app.Until(() => reset));
+			Assert.Equal(1, JobManager.JobCount);
+			Logout();
+		}
+
+		static Job NewJob(int id, string etag, int minutes, int owner = 1, string account = null, bool project = false, int pages = 1,
+			int copies = 1, int paper = 5, bool? duplex = false, double? price = 1)
+		{
+			var job = new Job { Id = id, Etag = etag, DateSql = DateTime.Today.AddMinutes(minutes), Owner = new JobOwner { Id = owner }, PaymentAccount = account,
+				PageCount = pages, ColorCount = pages / 2, Copies = copies, Paper = paper, Duplex = duplex, PriceRange = price == null ? null : new Price { Min = price.Value, Max = price.Value * 2 } };
+			if (project)
+				job.RequiredActions.Add(Job.RequiredAction.Project);
+			return job;
+		}
+
+		/// <summary>Runs the action on a job list of JobManager's own, with no popover passes, and puts the real one back.</summary>
+		static void WithJobs(ObservableCollection<Job> jobs, Action action)
+		{
+			var field = typeof(JobManager).GetField("_jobsNeedingAction", Private);
+			Assert.Equal(0, JobManager.JobCount);
+			field.SetValue(null, jobs);
+			try { action(); }
+			finally { field.SetValue(null, null); }
+		}
+
+		[Fact]
+		public void AddJobsMergesTheServerList()
+		{
+			var one = NewJob(1, "a", 1);
+			var two = NewJob(2, "b", 2);
+			var jobs = new ObservableCollection<Job> { one, two, NewJob(3, "x", 3) };
+			var fromServer = new List<Job> { NewJob(1, "c", 1, price: 5), NewJob(2, "b", 2, price: 7), NewJob(4, "d", 4) };
+			WithJobs(jobs, () =>
+			{
+				typeof(JobManager).GetMethod("AddJobs", Private).Invoke(null, new object[] { fromServer });
+				var merged = ((ObservableCollection<Job>)typeof(JobManager).GetField("_jobsNeedingAction", Private).GetValue(null)).ToList();
+				Assert.Equal(new[] { 4, 2, 1 }, merged.Select(x => x.Id));
+				Assert.Same(fromServer[0], merged[2]);
+				Assert.Same(two, merged[1]);
+				Assert.Equal(7, two.PriceRange.Min);
+			});
+		}
+
+		[Fact]
+		public void MultipleJobsInfoSumsMixedJobs()
+		{
+			var jobs = new ObservableCollection<Job> { NewJob(1, "a", 1, pages: 3, copies: 2, duplex: true), NewJob(2, "b", 2, pages: 5, paper: 6, price: null), NewJob(3, "c", 3, price: 2) };
+			WithJobs(jobs, () =>
+			{
+				var info = JobManager.MultipleJobsInfo;
+				Assert.Equal(6 + 5 + 1, info.PageCount);
+				Assert.Equal(2 + 2 + 0, info.ColorCount);
+				Assert.Equal(-1, info.Paper);
+				Assert.Null(info.Duplex);
+				Assert.Equal((3, 6), (info.PriceRange.Min, info.PriceRange.Max));
+			});
+		}
+
+		[Theory]
+		[InlineData(1, null, false, true)]
+		[InlineData(2, null, false, false)]
+		[InlineData(1, "credit", false, false)]
+		[InlineData(1, null, true, false)]
+		public void JobCompatibleNeedsSameOwnerAccountAndProjectNeed(int owner, string account, bool project, bool compatible)
+		{
+			Assert.Equal(compatible, JobManager.JobCompatible(NewJob(1, "a", 1), NewJob(2, "b", 2, owner, account, project)));
+		}
+
+		[Theory]
+		[InlineData(null, 1, false, false)]
+		[InlineData(null, 1, true, true)]
+		[InlineData(null, 2, false, true)]
+		[InlineData("credit", 2, false, false)]
+		public void AccountSelectionRule(string paymentAccount, int count, bool limitReached, bool needed)
+		{
+			var accounts = Enumerable.Range(0, count).Select(i => (IAccountModel)new AccountViewModel("r" + i, "n", "0", "credit", limitReached)).ToList();
+			Assert.Equal(needed, JobManager.NeedAccountSelection(NewJob(1, "a", 1, account: paymentAccount), false, accounts));
+		}
+
+		[Theory]
+		[InlineData(true, 2, true)]
+		[InlineData(true, 1, false)]
+		[InlineData(false, 2, false)]
+		public void ProjectSelectionRule(bool enabled, int count, bool needed)
+		{
+			var projects = Enumerable.Range(0, count).Select(i => new Project { Id = i }).ToList();
+			Assert.Equal(needed, JobManager.NeedProjectSelection(NewJob(1, "a", 1), false, enabled, projects));
+		}
+
+		/// <summary>Each field type's answer as the popover leaves it: text kept, list choice, clicked button true, others left out.</summary>
+		[Fact]
+		public void AnswersTakeEachFieldsValue()
+		{
+			var json = "[{\"id\":1,\"fields\":[{\"id\":1,\"type\":500,\"value\":\"note\"},{\"id\":2,\"type\":501,\"value\":\"sales\",\"items\":[]},"
+				+ "{\"id\":3,\"type\":502,\"value\":false},{\"id\":4,\"type\":504,\"value\":false},{\"id\":5,\"type\":505,\"value\":\"h\"}]}]";
+			_ = ApiCallerAccessor.Caller;
+			var questions = JsonConvert.DeserializeObject<Questions>(json);
+			var fields = questions[0].Fields;
+			Assert.IsType<ButtonField>(fields[3]);
+			fields[1].Value = "support";
+			fields[3].Value = true;
+			Assert.Equal("{\"1\":{\"1\":\"note\",\"2\":\"support\",\"4\":true,\"5\":\"h\"}}", JsonConvert.SerializeObject(questions.Answers));
+		}
+	}
+}
