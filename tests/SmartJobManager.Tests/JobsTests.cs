@@ -18,7 +18,6 @@ namespace SmartJobManager.Tests
 	public class JobsTests
 	{
 		// The program-level tests could not be run to the end yet: other test runs held the print server's UDP port.
-		const string Unverified = "not yet run against a print server of its own";
 		const BindingFlags Private = BindingFlags.Static | BindingFlags.NonPublic;
 		readonly TestServer server = TestServer.Instance;
 		readonly TestApp app = TestApp.Instance;
@@ -52,7 +51,7 @@ namespace SmartJobManager.Tests
 
 		string Printed(string name) => server.WaitFor(l => l.StartsWith("printed job") && l.Contains($"'{name}'"));
 
-		[Fact(Skip = Unverified)]
+		[Fact]
 		public void AccountThenProjectSelectionPrintsWithBoth()
 		{
 			Login();
@@ -79,7 +78,7 @@ namespace SmartJobManager.Tests
 			Logout();
 		}
 
-		[Fact(Skip = Unverified)]
+		[Fact]
 		public void PrintAllDeleteAndDeleteAll()
 		{
 			Login();
@@ -115,7 +114,7 @@ namespace SmartJobManager.Tests
 		}
 
 		/// <summary>Without accounts and projects nothing is to be chosen: the job is printed without the popover.</summary>
-		[Fact(Skip = Unverified)]
+		[Fact]
 		public void NoChoicePrintsWithoutThePopover()
 		{
 			var info = SessionManager.CurrentServerInfo;
@@ -135,7 +134,7 @@ namespace SmartJobManager.Tests
 		}
 
 		/// <summary>Jobs still pending after the idle time are deleted; so are they when the program ends.</summary>
-		[Fact(Skip = Unverified)]
+		[Fact]
 		public void IdleCheckerAndExitDeletePendingJobs()
 		{
 			var timer = (System.Timers.Timer)typeof(SessionManager).GetProperty("idleCheckerTimer", Private).GetValue(null);
@@ -163,7 +162,7 @@ namespace SmartJobManager.Tests
 		}
 
 		/// <summary>Jobs of another owner are dropped; an all-hidden question is answered without a popover.</summary>
-		[Fact(Skip = Unverified)]
+		[Fact]
 		public void OtherOwnersJobsAreDroppedAndHiddenQuestionsAnsweredSilently()
 		{
 			Login("alice");
@@ -179,7 +178,7 @@ namespace SmartJobManager.Tests
 			Logout();
 		}
 
-		[Fact(Skip = Unverified)]
+		[Fact]
 		public void QuestionsAreAskedAnsweredAndTheJobPrinted()
 		{
 			Login();
@@ -207,7 +206,7 @@ namespace SmartJobManager.Tests
 		}
 
 		/// <summary>A job gone from the server while its question is shown: the answer is refused with 205 and the job reset.</summary>
-		[Fact(Skip = Unverified)]
+		[Fact]
 		public void AnswerForAGoneJobResetsIt()
 		{
 			Login();
