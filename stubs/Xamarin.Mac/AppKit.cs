@@ -47,6 +47,10 @@ namespace AppKit
 
 		public NSApplicationDelegate Delegate { get; set; }
 		public NSApplicationActivationPolicy ActivationPolicy { get; set; }
+		/// <summary>The main menu as the main nib would give it: application, File, Edit and Window, each with an empty
+		/// submenu (no window is listed).</summary>
+		public NSMenu Menu { get; set; } = new NSMenu { Items = { new NSMenuItem("App") { Submenu = new NSMenu() },
+			new NSMenuItem("File") { Submenu = new NSMenu() }, new NSMenuItem("Edit") { Submenu = new NSMenu() }, new NSMenuItem("Window") { Submenu = new NSMenu() } } };
 
 		/// <summary>The popover or window in front, which standard input's commands are aimed at.</summary>
 		public NSObject FrontTarget { get; internal set; }
@@ -218,9 +222,11 @@ namespace AppKit
 		protected NSWindowController(NSObjectFlag t) : base(t) { }
 		public NSWindowController(NSCoder coder) : base(coder) { }
 		public NSWindowController(string windowNibName) { this.windowNibName = windowNibName; }
+		public NSWindowController(string windowNibName, NSObject owner) : this(windowNibName) { }
 		public NSWindowController(NSWindow window) { this.window = window; window.WindowController = this; }
 
 		public string WindowNibName => windowNibName;
+		public bool IsWindowLoaded => window != null;
 
 		/// <summary>Read for the first time, it loads the nib: the window, outlets, then AwakeFromNib and WindowDidLoad.</summary>
 		public NSWindow Window
@@ -285,11 +291,16 @@ namespace AppKit
 		public bool TitlebarAppearsTransparent { get; set; }
 		public NSWindowAnimationBehavior AnimationBehavior { get; set; }
 		public bool MovableByWindowBackground { get; set; }
+		public bool IsOpaque { get; set; } = true;
+		public bool ShowsToolbarButton { get; set; }
+		public bool CanHide { get; set; } = true;
 		public bool IsVisible { get; private set; }
 		public NSObject Delegate { get; set; }
 		public NSScreen Screen => NSScreen.MainScreen;
 
 		public event EventHandler WillClose;
+		/// <summary>Raised when the window is put in front, and when it leaves the screen.</summary>
+		public event EventHandler DidBecomeKey, DidResignKey;
 
 		public NSButton StandardWindowButton(NSWindowButton b)
 		{
@@ -299,6 +310,8 @@ namespace AppKit
 		}
 
 		public void SetFrame(CGRect frameRect, bool display) => Frame = frameRect;
+		public void SetFrameOrigin(CGPoint aPoint) => Frame = new CGRect(aPoint, Frame.Size);
+		public void RecalculateKeyViewLoop() { }
 		public void SetFrame(CGRect frameRect, bool display, bool animate) => Frame = frameRect;
 		public void Center() { }
 		public bool MakeFirstResponder(NSResponder responder) => true;
@@ -308,6 +321,7 @@ namespace AppKit
 			IsVisible = true;
 			NSApplication.SharedApplication.FrontTarget = (NSObject)WindowController ?? (NSObject)ContentViewController ?? this;
 			Foundation.Screen.Print($"window shown: {(WindowController ?? (NSObject)this).GetType().Name}");
+			DidBecomeKey?.Invoke(this, EventArgs.Empty);
 		}
 
 		public void OrderFront(NSObject sender) => MakeKeyAndOrderFront(sender);
@@ -331,6 +345,7 @@ namespace AppKit
 			if (app.FrontTarget == WindowController || app.FrontTarget == ContentViewController || app.FrontTarget == this)
 				app.FrontTarget = null;
 			Foundation.Screen.Print($"window closed: {(WindowController ?? (NSObject)this).GetType().Name}");
+			DidResignKey?.Invoke(this, EventArgs.Empty);
 		}
 	}
 

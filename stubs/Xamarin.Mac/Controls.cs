@@ -310,6 +310,7 @@ namespace AppKit
 		public bool Enabled { get; set; } = true;
 		public nint Tag { get; set; }
 		public NSCellStateValue State { get; set; }
+		public NSMenu Submenu { get; set; }
 		public override string ToString() => Title;
 	}
 
@@ -383,6 +384,7 @@ namespace AppKit
 
 		public NSUserInterfaceLayoutOrientation Orientation { get; set; }
 		public NSStackViewDistribution Distribution { get; set; }
+		public NSLayoutAttribute Alignment { get; set; }
 		public double Spacing { get; set; }
 		public NSView[] ArrangedSubviews => arranged.ToArray();
 		public NSView[] Views => arranged.ToArray();
@@ -410,7 +412,7 @@ namespace AppKit
 
 		public List<NSView[]> Rows { get; } = new List<NSView[]>();
 
-		public NSObject AddRow(NSView[] views)
+		public NSObject AddRow(params NSView[] views)
 		{
 			Rows.Add(views);
 			foreach (var v in views)
@@ -531,6 +533,9 @@ namespace AppKit
 		public nint RowCount => rows.Count;
 		public bool AllowsEmptySelection { get; set; } = true;
 		public bool AllowsMultipleSelection { get; set; }
+		public bool AllowsColumnSelection { get; set; }
+		public NSView HeaderView { get; set; } = new NSView();
+		public CGSize IntercellSpacing { get; set; }
 
 		public event EventHandler SelectionDidChange;
 
@@ -657,6 +662,7 @@ namespace AppKit
 
 		/// <summary>An image that carries its name; no art is needed.</summary>
 		public static NSImage ImageNamed(string name) => new NSImage { Name = name };
+		public NSObject Copy() => new NSImage { Name = Name, Size = Size, Template = Template };
 
 		public override string ToString() => Name;
 	}

@@ -56,6 +56,9 @@ namespace CoreGraphics
 		public void AddLineToPoint(double x, double y) => Elements.Add(("line", new[] { new CGPoint(x, y) }));
 		public void AddCurveToPoint(double cp1x, double cp1y, double cp2x, double cp2y, double x, double y)
 			=> Elements.Add(("curve", new[] { new CGPoint(cp1x, cp1y), new CGPoint(cp2x, cp2y), new CGPoint(x, y) }));
+		public void MoveToPoint(CGPoint point) => MoveToPoint(point.X, point.Y);
+		public void AddLineToPoint(CGPoint point) => AddLineToPoint(point.X, point.Y);
+		public void AddCurveToPoint(CGPoint cp1, CGPoint cp2, CGPoint point) => AddCurveToPoint(cp1.X, cp1.Y, cp2.X, cp2.Y, point.X, point.Y);
 		public void CloseSubpath() => Elements.Add(("close", new CGPoint[0]));
 	}
 }
@@ -94,5 +97,11 @@ namespace ObjCRuntime
 		public Selector(string name) { Name = name; }
 		public string Name { get; }
 		public override string ToString() => Name;
+	}
+
+	public class Class
+	{
+		public Class(string name) { Name = name; }
+		public string Name { get; }
 	}
 }

@@ -64,6 +64,9 @@ namespace Foundation
 
 		public virtual string Description => ToString();
 
+		/// <summary>The Objective-C class: here the registered name, else the .NET type's name.</summary>
+		public ObjCRuntime.Class Class => new ObjCRuntime.Class(GetType().GetCustomAttribute<RegisterAttribute>(false)?.Name ?? GetType().Name);
+
 		public virtual void AwakeFromNib() { }
 
 		public void InvokeOnMainThread(Action action) => MainThread.Invoke(action);

@@ -3,6 +3,7 @@ using Foundation;
 using AppKit;
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.Settings;
+using UniversalSettings = FennoNo.SmartJobManager.Library.Settings.UniversalSettings;
 
 namespace FennoNo.SmartJobManager.Mac
 {

@@ -16,6 +16,7 @@ using FennoNo.SmartJobManager.Library.ViewModels;
 using FennoNo.SmartJobManager.Mac.Control;
 using FennoNo.SmartJobManager.Mac.UiControls;
 using FennoNo.SmartJobManager.Mac.ViewModels;
+using AccountViewModel = FennoNo.SmartJobManager.Mac.ViewModels.AccountViewModel;
 using System.Threading.Tasks;
 using System.Timers;
 
@@ -440,7 +441,7 @@ namespace FennoNo.SmartJobManager.Mac
             {
                 if (GetSelectedAccount() != null)
                 {
-                    return SessionManager.LanguageController.GetTranslation("Account") + " " + GetSelectedAccount().Name;
+                    return SessionManager.LanguageController.GetTranslation("Account") + " " + GetSelectedAccount().Text;
                 }
 
                 return string.Empty;
@@ -477,7 +478,7 @@ namespace FennoNo.SmartJobManager.Mac
         public async Task PrintWithoutUserInteractionAsync()
         {
             await JobManager.Print(_job, SessionManager.CurrentSession.User.Username, GetProjectIdOnMainThread(),
-                                     GetAccountReferenceOnMainThread(), withoutUserInteraction: true);
+                                     GetAccountReferenceOnMainThread(), noUserInteraction: true);
         }
 
         private async void ExecuteAction(JobManager.JobActions action)
@@ -493,7 +494,7 @@ namespace FennoNo.SmartJobManager.Mac
                         case JobManager.JobActions.Print:
                             {
                                 await JobManager.Print(_job, SessionManager.CurrentSession.User.Username, GetProjectIdOnMainThread(),
-                                              GetAccountReferenceOnMainThread(), withoutUserInteraction: false);
+                                              GetAccountReferenceOnMainThread(), noUserInteraction: false);
                                 break;
                             }
 

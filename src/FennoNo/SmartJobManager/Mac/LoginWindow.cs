@@ -104,7 +104,7 @@ namespace FennoNo.SmartJobManager.Mac
 
 		private void RefreshUserList()
 		{
-			if (UniversalSettings.AuthenticationType != AuthenticationType.Method1_UsernameOnly)
+			if (UniversalSettings.AuthenticationType != UniversalSettings.AuthenticationModes.UserList)
 			{
 				return;
 			}
@@ -137,7 +137,7 @@ namespace FennoNo.SmartJobManager.Mac
 		private async void OkClicked(NSObject sender)
 		{
 			var userName = string.Empty;
-			if (UniversalSettings.AuthenticationType == AuthenticationType.Method1_UsernameOnly && UserTable.SelectedRow > -1)
+			if (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserList && UserTable.SelectedRow > -1)
 			{
 				userName = Datasource.Data[(int)UserTable.SelectedRow].Username;
 			}

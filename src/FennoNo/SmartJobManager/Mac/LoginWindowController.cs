@@ -4,6 +4,7 @@ using System.Timers;
 using AppKit;
 using System.Threading.Tasks;
 using FennoNo.SmartJobManager.Library.Settings;
+using UniversalSettings = FennoNo.SmartJobManager.Library.Settings.UniversalSettings;
 using System.IO;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using Newtonsoft.Json;

@@ -5,6 +5,7 @@ using log4net;
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.Extensions;
 using FennoNo.SmartJobManager.Library.Settings;
+using UniversalSettings = FennoNo.SmartJobManager.Library.Settings.UniversalSettings;
 using System.IO;
 using FennoNoSmartJobManager.FennoNo.SmartJobManager.Mac;
 using FennoNo.SmartJobManager.Mac.Control;

@@ -206,6 +206,14 @@ namespace FennoNo.SmartJobManager.Mac
 		}
 
 		/// <summary>
+		/// The window generation's constructor; the popover takes no messages from the service.
+		/// </summary>
+		public UserInfoViewController(User user, VELRENIA.Common.InterprocessMessages.MessageManager messageManager)
+			: this(user)
+		{
+		}
+
+		/// <summary>
 		/// Every constructor calls this, so the notification provider exists before any action or
 		/// login runs.
 		/// </summary>

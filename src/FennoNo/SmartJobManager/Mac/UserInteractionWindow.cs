@@ -203,7 +203,7 @@ namespace FennoNo.SmartJobManager.Mac
 
 			foreach (var button in _currentQuestion.Buttons)
 			{
-				var lowerId = button.Id.ToLower();
+				var lowerId = Convert.ToString(button.Id).ToLower();
 
 				if (pottentialPossitiveConfirmingButtons.Where(id => id == lowerId).Any())
 				{

@@ -228,6 +228,10 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
         [JsonIgnore]
         public string Etag { get; set; }
 
+        /// <summary>What the user decided on an external print request; null until decided.</summary>
+        [JsonIgnore]
+        public VELRENIA.Common.InterprocessMessages.RejectReason? RejectReason { get; set; }
+
         [JsonIgnore]
         public string Price {
             get

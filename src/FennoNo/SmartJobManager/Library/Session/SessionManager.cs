@@ -90,7 +90,7 @@ namespace FennoNo.SmartJobManager.Library.Session
             }
         }
 
-        private static System.Timers.Timer idleCheckerTimer
+        internal static System.Timers.Timer idleCheckerTimer
         {
             get
             {
@@ -285,7 +285,8 @@ namespace FennoNo.SmartJobManager.Library.Session
             SessionChanged?.Invoke(null, EventArgs.Empty);
         }
 
-        public static async Task Connect()
+        /// <param name="usePingForTimer">False leaves out the connection checker that PingLogin packets restart.</param>
+        public static async Task Connect(bool usePingForTimer = true)
         {
             if (UniversalSettings.IsUnsecureCommunicationAllowed())
             {
@@ -390,9 +391,11 @@ namespace FennoNo.SmartJobManager.Library.Session
 
             // Paired with the unsubscribe in Disconnect; this handler restarts the connection
             // checker on each PingLogin.
-            FennoNo.SmartJobManager.Library.UdpCaller.UdpClientHandler.PacketReceived += UdpClientHandler_PacketReceived;
-
-            connectionCheckerTimer.Start();
+            if (usePingForTimer)
+            {
+                FennoNo.SmartJobManager.Library.UdpCaller.UdpClientHandler.PacketReceived += UdpClientHandler_PacketReceived;
+                connectionCheckerTimer.Start();
+            }
 
             IsReconnecting = IsConnecting = false;
             // Set last, so ConnectionStateChanged listeners find the sessions and timers already
@@ -402,11 +405,17 @@ namespace FennoNo.SmartJobManager.Library.Session
             log.Info("Successfully connected to sever " + ApiCallerAccessor.Caller.BaseAddress);
         }
 
-        public static void Disconnect()
+        /// <param name="disconnectFromService">True drops the service connection as well.</param>
+        public static void Disconnect(bool disconnectFromService = false)
         {
             // Sessions are disposed before the flag drops, so the setter's UserSession?.Logout
             // finds no session and no server logout or SessionEnded happens on disconnect.
-            if (!IsConnected) return;
+            if (!IsConnected)
+            {
+                if (disconnectFromService)
+                    IsConnectedToService = false;
+                return;
+            }
 
             if (MachineSession != null)
             {
@@ -424,6 +433,8 @@ namespace FennoNo.SmartJobManager.Library.Session
             }
 
             IsConnectedToServer = false;
+            if (disconnectFromService)
+                IsConnectedToService = false;
         }
 
         public static void CreateUserSession(User user, TimeSpan timeout)

@@ -71,6 +71,19 @@ namespace FennoNo.SmartJobManager.Library.Session
             OnSessionEnded();
         }
 
+        /// <summary>
+        /// Starts the session timeout over; a session without a timeout has no timer.
+        /// </summary>
+        public void StartSessionTimeoutTimer()
+        {
+            _sessionTimer?.Start();
+        }
+
+        public void StopSessionTimeoutTimer()
+        {
+            _sessionTimer?.Stop();
+        }
+
         public override void Dispose()
         {
             if (_sessionTimer != null)

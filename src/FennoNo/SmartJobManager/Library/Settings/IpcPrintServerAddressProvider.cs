@@ -6,6 +6,8 @@ using VELRENIA.Common.Settings;
 
 namespace FennoNo.SmartJobManager.Library.Settings
 {
+    using ServerInfo = VELRENIA.Common.Settings.ServerInfo;
+
     /// <summary>
     /// Provides print <see cref="ServerInfo"/> via IPC.
     /// </summary>

@@ -19,11 +19,14 @@ using FennoNo.SmartJobManager.Library.Extensions;
 using FennoNo.SmartJobManager.Library.Session;
 using Newtonsoft.Json;
 using Security;
+using Authorization = Security.Authorization;
 using NSDictionary = Claunia.PropertyList.NSDictionary;
 using NSObject = Claunia.PropertyList.NSObject;
 
 namespace FennoNo.SmartJobManager.Library.Settings
 {
+	using ServerInfo = VELRENIA.Common.Settings.ServerInfo;
+
 	public class UniversalSettings
     {
 		public enum AuthenticationModes

@@ -23,9 +23,26 @@ namespace FennoNo.SmartJobManager.Mac.Control
 			Initialize();
 		}
 
+		/// <summary>
+		/// Searches with the given searcher; given projects (those cached for an external job) are the data
+		/// instead of the first projects from the server.
+		/// </summary>
+		public ProjectListDataSource(ObjectListApiSearcher<Project> searcher, List<Project> projects = null)
+		{
+			Searcher = searcher;
+			_projects = projects;
+			Initialize();
+		}
+
+		private readonly List<Project> _projects;
+
 		protected override async Task InitializeData()
 		{
-			if (SessionManager.CurrentServerInfo.Projects.Enabled)
+			if (_projects != null)
+			{
+				Data = _projects;
+			}
+			else if (SessionManager.CurrentServerInfo.Projects.Enabled)
 			{
 				try
 				{

@@ -2,7 +2,7 @@ using FennoNo.SmartJobManager.Library.ApiModels;
 
 namespace FennoNo.SmartJobManager.Mac.ViewModels
 {
-	public class AccountViewModel
+	public class AccountViewModel : FennoNo.SmartJobManager.Library.ViewModels.IAccountModel
 	{
 		public AccountViewModel(string reference, string text, bool isLimitReached)
 		{

@@ -22,12 +22,14 @@ namespace FennoNo.SmartJobManager.Mac.ViewModels
 		const string ShowedJobDetailsString = "ShowedJobDetails";
 		const string MultipleJobsDetailsString = "MultipleJobsDetails";
 		const string ProjectSearchString = "ProjectSearch"; 
+		const string IsProjectSearchingString = "IsProjectSearching";
 
 		JobModel _showedJob;
 		JobModel _multipleJobsInfo;
 		bool _areOptionsVisible;
 		string _projectSearch;
 		bool _isLoading;
+		bool _isProjectSearching;
 
 		[Export ("ShowedJob")]
 		public JobModel ShowedJob {
@@ -130,6 +132,18 @@ namespace FennoNo.SmartJobManager.Mac.ViewModels
 				_isLoading = value;
 				DidChangeValue (IsLoadingString);
 				DidChangeValue (ProjectTableEnabledString);
+			}
+		}
+
+		[Export ("IsProjectSearching")]
+		public bool IsProjectSearching {
+			get {
+				return _isProjectSearching;
+			}
+			set {
+				WillChangeValue (IsProjectSearchingString);
+				_isProjectSearching = value;
+				DidChangeValue (IsProjectSearchingString);
 			}
 		}
 

@@ -131,6 +131,23 @@ namespace FennoNo.SmartJobManager.Mac.ViewModels
 			}
 		}
 
+		string _pin {
+			get;
+			set;
+		}
+
+		[Export ("Pin")]
+		public string Pin {
+			get {
+				return _pin;
+			}
+			set {
+				WillChangeValue ("Pin");
+				_pin = value;
+				DidChangeValue ("Pin");
+			}
+		}
+
 		public readonly Dictionary<int, TimeSpan> RememberTimersDictionary;
 		public TimeSpan RememberMe {
 			get {

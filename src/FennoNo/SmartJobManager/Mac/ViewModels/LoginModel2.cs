@@ -2,6 +2,7 @@ using System;
 using Foundation;
 using System.Collections.Generic;
 using FennoNo.SmartJobManager.Library.Settings;
+using UniversalSettings = FennoNo.SmartJobManager.Library.Settings.UniversalSettings;
 using FennoNo.SmartJobManager.Library;
 
 namespace FennoNo.SmartJobManager.Mac.ViewModels

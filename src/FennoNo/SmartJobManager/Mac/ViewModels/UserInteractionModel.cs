@@ -13,6 +13,10 @@ namespace FennoNo.SmartJobManager.Mac.ViewModels
 			DisplayedQuestion = question;
 		}
 
+		public UserInteractionModel (JobNotificationModel jobNotificationModel, Question question) : this (question)
+		{
+		}
+
 		[Export ("Title")]
 		public string Title {
 			get {

@@ -4,7 +4,6 @@ using AppKit;
 using CoreAnimation;
 using CoreGraphics;
 using Foundation;
-using FennoNo.SmartJobManager.Library.UI.Helpers;
 
 namespace FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters
 {

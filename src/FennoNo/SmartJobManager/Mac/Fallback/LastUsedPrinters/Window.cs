@@ -2,7 +2,6 @@ using System;
 using AppKit;
 using CoreGraphics;
 using Foundation;
-using FennoNo.SmartJobManager.Library.UI.Helpers;
 
 namespace FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters
 {

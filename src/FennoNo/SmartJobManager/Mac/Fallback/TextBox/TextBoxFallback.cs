@@ -1,7 +1,5 @@
 using System;
 using Foundation;
-using FennoNo.SmartJobManager.Library.Tracking;
-using FennoNo.SmartJobManager.Library.UI.Helpers;
 using FennoNo.SmartJobManager.Library.Session;
 
 namespace FennoNo.SmartJobManager.Mac.Fallback.TextBox
