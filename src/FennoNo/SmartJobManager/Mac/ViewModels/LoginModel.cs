@@ -131,6 +131,23 @@ namespace FennoNo.SmartJobManager.Mac.ViewModels
 			}
 		}
 
+		string _pin {
+			get;
+			set;
+		}
+
+		[Export ("Pin")]
+		public string Pin {
+			get {
+				return _pin;
+			}
+			set {
+				WillChangeValue ("Pin");
+				_pin = value;
+				DidChangeValue ("Pin");
+			}
+		}
+
 		public readonly Dictionary<int, TimeSpan> RememberTimersDictionary = new Dictionary<int, TimeSpan> {
 			{ 0, TimeSpan.Zero }, { 1, TimeSpan.FromMinutes (5) }, { 2, TimeSpan.FromMinutes (10) },
 			{ 3, TimeSpan.FromMinutes (15) }, { 4, TimeSpan.FromMinutes (30) }, { 5, TimeSpan.FromHours (1) },
