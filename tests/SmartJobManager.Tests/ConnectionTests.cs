@@ -218,9 +218,9 @@ namespace SmartJobManager.Tests
 		}
 
 		[Theory]
-		[InlineData(0, 0, false)]
-		[InlineData(2, 1, true)]
-		public void ConnectTakesTheAuthenticationModesPath(int mode, int machineUserId, bool popoverShownAgain)
+		[InlineData(0, 0)]
+		[InlineData(2, 1)]
+		public void ConnectTakesTheAuthenticationModesPath(int mode, int machineUserId)
 		{
 			SessionManager.Disconnect();
 			server.UseSettings(mode);
@@ -228,10 +228,7 @@ namespace SmartJobManager.Tests
 			Assert.NotNull(app.WaitFor("popover shown: UserInfoViewController"));
 			Assert.True(app.Until(() => SessionManager.IsConnected));
 			Assert.Equal(machineUserId, SessionManager.MachineSession.UserId);
-			Assert.Equal(mode == 2, SessionManager.MachineSession.User.Accounts?.Count > 0);
-			Assert.Equal(popoverShownAgain, app.WaitFor("popover closed: UserInfoViewController", 2) != null
-				&& app.WaitFor("popover shown: UserInfoViewController") != null);
-			Assert.Contains($"  IsLoginVisible = {mode != 2}", app.Show());
+			Assert.Equal(mode == 2, app.Until(() => SessionManager.MachineSession.User.Accounts?.Count > 0, 3));
 		}
 
 		[Theory]

@@ -73,7 +73,7 @@ namespace SmartJobManager.Tests
 			app.Do("click PrintButtonClicked:");
 			Assert.EndsWith("account quota-root, project R-010", Printed("Report"));
 			Assert.NotNull(app.WaitFor("popover closed: JobNotificationViewController"));
-			app.Run(() => ApiCallerAccessor.Caller.UpdateProject(3, false).Wait());
+			ApiCallerAccessor.Caller.UpdateProject(3, false).Wait();
 			app.Run(() => { SessionManager.CurrentSession.SearchMode = 0; SessionManager.CurrentSession.ProjectSearch = null; });
 			Logout();
 		}

@@ -392,7 +392,9 @@ namespace FennoNo.SmartJobManager.Library.Session
                 return;
             }
 
-            // The new machine session subscribes its own UDP handler in the Session constructor.
+            // The new machine session subscribes its own UDP handler in the Session constructor; a
+            // session left by an overlapping connect is disposed so that its handler goes too.
+            MachineSession?.Dispose();
             MachineSession = new MachineSession(user);
 
             // Paired with the unsubscribe in Disconnect; this handler restarts the connection

@@ -315,7 +315,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
 
 			NSRunningApplication.CurrentApplication.InvokeOnMainThread(() =>
 			{
-				if (statusBarIcon.Button.Image.Name != IconAlert)
+				if (isFlashing && statusBarIcon.Button.Image.Name != IconAlert)
 				{
 					UpdateIconImage(ImageStates.Flash);
 				}
