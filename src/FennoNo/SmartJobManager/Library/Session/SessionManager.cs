@@ -449,7 +449,8 @@ namespace FennoNo.SmartJobManager.Library.Session
         {
             ResetIdleChecker();
             // UserSession ends itself when the timeout elapses; a zero timeout means no automatic
-            // end.
+            // end. A session still there is disposed so that its UDP handling and timers go too.
+            UserSession?.Dispose();
             UserSession = new UserSession(user, timeout);
             UserSession.SessionEnded += UserSession_SessionEnded;
             // Switches the culture to the user's language; UserSession_SessionEnded switches it
