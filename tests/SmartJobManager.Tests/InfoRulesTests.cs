@@ -14,18 +14,6 @@ namespace SmartJobManager.Tests
 		static TestServer server => TestServer.Instance;
 		static TestApp app => TestApp.Instance;
 
-		void LogInRoot()
-		{
-			if (!app.Get(() => SessionManager.IsConnected))
-			{
-				app.Do("icon"); // a popover shown while disconnected connects
-				app.Do("icon");
-			}
-			Assert.True(app.Until(() => SessionManager.IsConnected, 40));
-			var user = ApiCallerAccessor.Caller.ValidateUser(new AuthInfo { User = "root", Pwd = "root" }).GetAwaiter().GetResult();
-			app.Run(() => SessionManager.CreateUserSession(user, TimeSpan.FromMinutes(5)));
-		}
-
 		[Theory]
 		[InlineData("credit", 20.0, null, 0, "C EUR 20.00", false)]
 		[InlineData("credit", 0.0, null, 0, "C (CreditSpent)", true)]
@@ -37,7 +25,7 @@ namespace SmartJobManager.Tests
 		[InlineData("costCenter", null, null, 1, "Q ", false)]
 		public void AccountConvertorFormatsEachAccountTypeAndLimit(string type, double? price, int? total, int deny, string text, bool limitReached)
 		{
-			LogInRoot();
+			InfoTests.LogInRoot();
 			try
 			{
 				var account = new Account { Name = type == "credit" ? "C" : "Q", Reference = "r", Type = type, Limits = new Limits { Price = price, Total = total, DenyAccess = deny } };
@@ -95,7 +83,7 @@ namespace SmartJobManager.Tests
 		{
 			server.UseSettings(mode);
 			if (session)
-				LogInRoot();
+				InfoTests.LogInRoot();
 			try
 			{
 				var flags = app.Get(() => { var c = new UserInfoViewController(new User()); return (c.IsLoggedIn, c.IsLoginVisible, c.IsLogoutVisible); });

@@ -17,8 +17,9 @@ namespace SmartJobManager.Tests
 		readonly TestApp app = TestApp.Instance;
 
 		/// <summary>Logs root in as the login popover does (validated on the server, a session of five minutes).</summary>
-		void LogInRoot()
+		internal static void LogInRoot()
 		{
+			var app = TestApp.Instance;
 			if (!app.Get(() => SessionManager.IsConnected))
 			{
 				app.Do("icon"); // a popover shown while disconnected connects
