@@ -17,7 +17,6 @@ namespace SmartJobManager.Tests
 {
 	public class JobsTests
 	{
-		// The program-level tests could not be run to the end yet: other test runs held the print server's UDP port.
 		const BindingFlags Private = BindingFlags.Static | BindingFlags.NonPublic;
 		readonly TestServer server = TestServer.Instance;
 		readonly TestApp app = TestApp.Instance;
@@ -33,10 +32,11 @@ namespace SmartJobManager.Tests
 			server.Drain();
 		}
 
-		/// <summary>Logging out ends the user session, which deletes the jobs still held.</summary>
+		/// <summary>Logging out ends the user session, which deletes the jobs still held. It runs off the main thread: a
+		/// print or delete still raising its list change holds the jobs' lock while it waits for the main thread.</summary>
 		void Logout()
 		{
-			app.Run(() => SessionManager.UserSession?.Logout());
+			SessionManager.UserSession?.Logout();
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
 			Assert.Equal("no held jobs", server.Command("jobs"));
 		}
@@ -117,8 +117,8 @@ namespace SmartJobManager.Tests
 		[Fact]
 		public void NoChoicePrintsWithoutThePopover()
 		{
-			var info = SessionManager.CurrentServerInfo;
 			Login();
+			var info = SessionManager.CurrentServerInfo;
 			info.Quota.Enabled = info.Credit.Enabled = info.Projects.Enabled = false;
 			try
 			{
@@ -203,6 +203,28 @@ namespace SmartJobManager.Tests
 			Assert.EndsWith("answers {\"1\":{\"1\":\"\",\"2\":\"research\",\"3\":null,\"4\":true}}", Printed("Asked"));
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
 			Logout();
+		}
+
+		/// <summary>Questions put away by a click on the icon leave the job held and come back on the next click; the
+		/// session's end closes them unanswered, so no answer is sent and the job goes with the session.</summary>
+		[Fact]
+		public void ClosedQuestionsLeaveTheJobHeldUntilTheSessionEnds()
+		{
+			Login();
+			server.Command("job root 3 Closed 1");
+			JobPopover();
+			app.Do("click NextButtonClicked:");
+			app.Do("click PrintButtonClicked:");
+			Assert.NotNull(app.WaitFor("popover shown: UserInteractionViewController"));
+			app.Do("icon");
+			Assert.NotNull(app.WaitFor("popover closed: UserInteractionViewController"));
+			Assert.EndsWith("'Closed' submitter root owner 1 queue 3 1 pages price 0.1", server.Command("jobs"));
+			app.Do("icon");
+			Assert.NotNull(app.WaitFor("popover shown: UserInteractionViewController"));
+			server.Drain();
+			Logout();
+			Assert.True(app.Until(() => !QuestionManager.IsQuestionDisplayed));
+			Assert.Null(server.WaitFor(l => l.Contains("/script"), 1));
 		}
 
 		/// <summary>A job gone from the server while its question is shown: the answer is refused with 205 and the job reset.</summary>

@@ -5,6 +5,7 @@ using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Session;
 using FennoNo.SmartJobManager.Mac;
+using FennoNo.SmartJobManager.Mac.Control;
 using Foundation;
 using Newtonsoft.Json;
 using ObjCRuntime;
@@ -21,6 +22,7 @@ namespace SmartJobManager.Tests
 		static LoginViewController OpenLogin(TestApp app)
 		{
 			Connect(app);
+			app.Run(() => MenuBarIcon.CurrentMenuBarIcon.HidePopover()); // a click on the icon hides a popover still shown
 			app.Drain();
 			app.Do("icon");
 			Expect(app, "popover shown: UserInfoViewController");

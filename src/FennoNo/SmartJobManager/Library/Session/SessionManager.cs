@@ -123,6 +123,7 @@ namespace FennoNo.SmartJobManager.Library.Session
         #region Methods
 
         private static object idleLock = new object();
+        private static object sessionLock = new object();
 
         public static void ResetIdleChecker()
         {
@@ -393,9 +394,13 @@ namespace FennoNo.SmartJobManager.Library.Session
             }
 
             // The new machine session subscribes its own UDP handler in the Session constructor; a
-            // session left by an overlapping connect is disposed so that its handler goes too.
-            MachineSession?.Dispose();
-            MachineSession = new MachineSession(user);
+            // session left by an overlapping connect is disposed so that its handler goes too. The
+            // lock keeps two connects finishing at once from both replacing the same session.
+            lock (sessionLock)
+            {
+                MachineSession?.Dispose();
+                MachineSession = new MachineSession(user);
+            }
 
             // Paired with the unsubscribe in Disconnect; this handler restarts the connection
             // checker on each PingLogin.
