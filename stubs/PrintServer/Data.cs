@@ -205,7 +205,7 @@ static class Store
 		return Jobs.RemoveAll(j => set.Contains(j.Id));
 	}
 
-	// Prints the jobs, or leaves held and returns the questions of those whose queue has an unanswered script.
+	// Prints the jobs, or leaves held and returns the next question of those whose queue has a script.
 	public static object Process(IEnumerable<int> ids, string owner, int? projectId, string account)
 	{
 		var scripts = new List<object>();
@@ -213,7 +213,7 @@ static class Store
 		{
 			(j.PrintOwner, j.PrintProject, j.PrintAccount) = (owner, projectId, account);
 			Resolve(j);
-			if (QueueOf(j).Script != null && j.Answers == null) scripts.Add(new { jobId = j.Id, fieldSets = QueueOf(j).Script });
+			if (NextQuestion(j) is JsonNode next) scripts.Add(new { jobId = j.Id, fieldSets = new JsonArray(next.DeepClone()) });
 			else PrintOne(j);
 		}
 		return new { scripts, count = scripts.Count };
@@ -222,7 +222,7 @@ static class Store
 	public static object Answer(int id, JsonObject answers)
 	{
 		var j = Jobs.FirstOrDefault(x => x.Id == id) ?? throw new ApiError(404, $"Job {id} not found");
-		foreach (var question in QueueOf(j).Script ?? new JsonArray())
+		foreach (var question in (QueueOf(j).Script ?? new JsonArray()).Where(q => Get(answers, q["id"]) != null))
 			foreach (var f in question["fields"].AsArray())
 			{
 				var v = Get(Get(answers, question["id"]) as JsonObject, f["id"]);
@@ -231,11 +231,18 @@ static class Store
 				if (empty && (type == 500 || type == 501) && (int?)f["emptyAllowed"] != 1) throw new ApiError(400, $"'{f["name"]}' must be filled in");
 				if (!empty && type == 501 && !f["items"].AsArray().Any(i => i["value"]?.ToString() == v.ToString())) throw new ApiError(400, $"'{v}' is not a choice of '{f["name"]}'");
 			}
-		j.Answers = answers;
+		j.Answers ??= new JsonObject();
+		foreach (var kv in answers)
+			j.Answers[kv.Key] = kv.Value?.DeepClone();
 		Resolve(j);
+		if (NextQuestion(j) is JsonNode next)
+			return new { scripts = new[] { new { jobId = j.Id, fieldSets = new JsonArray(next.DeepClone()) } }, count = 1 };
 		PrintOne(j);
 		return new { scripts = Array.Empty<object>(), count = 0 };
 	}
+
+	// A queue's questions are asked one at a time, in order: the first one the job holds no answer to.
+	static JsonNode NextQuestion(Job j) => QueueOf(j).Script?.FirstOrDefault(q => Get(j.Answers, q["id"]) == null);
 
 	static JsonNode Get(JsonObject o, JsonNode key) => o?.FirstOrDefault(kv => Same(kv.Key, key?.ToString())).Value;
 

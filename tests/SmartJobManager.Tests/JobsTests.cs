@@ -200,7 +200,12 @@ namespace SmartJobManager.Tests
 				NSApplication.SharedApplication.SendAction(new ObjCRuntime.Selector("RadioButtonChanged:"), radio, button);
 			});
 			app.Do("click QuestionButtonClicked: 1");
-			Assert.EndsWith("answers {\"1\":{\"1\":\"\",\"2\":\"research\",\"3\":null,\"4\":true}}", Printed("Asked"));
+			// The server's answer asks the next question the same way.
+			Assert.NotNull(app.WaitFor("popover shown: UserInteractionViewController"));
+			Assert.Contains(app.Show(), l => l.Contains("QuestionFieldsCollection: 1 items"));
+			Assert.Equal(1, JobManager.JobCount);
+			app.Do("click QuestionButtonClicked:");
+			Assert.EndsWith("answers {\"1\":{\"1\":\"\",\"2\":\"research\",\"3\":null,\"4\":true},\"6\":{\"1\":true}}", Printed("Asked"));
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
 			Logout();
 		}
