@@ -116,7 +116,7 @@ namespace SmartJobManager.Tests
 			Assert.True(app.Until(() => JobManager.JobCount > 0));
 			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert", 5));
 			Assert.True(app.Get(() => new UserInfoViewController(SessionManager.CurrentSession.User).IsJobsVisible));
-			app.Run(() => SessionManager.UserSession.Logout());
+			SessionManager.UserSession.Logout(); // off the main thread, as JobsTests logs out with jobs held
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
 			Assert.Equal("no held jobs", server.Command("jobs"));
 			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor.png", 5));
