@@ -51,10 +51,13 @@ namespace SmartJobManager.Tests
 		}
 
 		/// <summary>The next printed line that matches, or null after the timeout.</summary>
-		public string WaitFor(Func<string, bool> match, int seconds = 15)
+		public string WaitFor(Func<string, bool> match, int seconds = 15) => Next(printed, match, seconds);
+
+		/// <summary>Takes lines until one matches; null when the time runs out first. The test server's output is read the same way.</summary>
+		internal static string Next(BlockingCollection<string> lines, Func<string, bool> match, int seconds)
 		{
 			var until = DateTime.UtcNow.AddSeconds(seconds);
-			while (printed.TryTake(out var line, until - DateTime.UtcNow > TimeSpan.Zero ? until - DateTime.UtcNow : TimeSpan.Zero))
+			while (lines.TryTake(out var line, until - DateTime.UtcNow > TimeSpan.Zero ? until - DateTime.UtcNow : TimeSpan.Zero))
 			{
 				if (match(line))
 					return line;

@@ -78,16 +78,7 @@ namespace SmartJobManager.Tests
 		}
 
 		/// <summary>The next line the server prints that matches, or null after the timeout.</summary>
-		public string WaitFor(Func<string, bool> match, int seconds = 15)
-		{
-			var until = DateTime.UtcNow.AddSeconds(seconds);
-			while (output.TryTake(out var line, until - DateTime.UtcNow > TimeSpan.Zero ? until - DateTime.UtcNow : TimeSpan.Zero))
-			{
-				if (match(line))
-					return line;
-			}
-			return null;
-		}
+		public string WaitFor(Func<string, bool> match, int seconds = 15) => TestApp.Next(output, match, seconds);
 
 		public void Drain()
 		{
