@@ -213,7 +213,7 @@ static class Store
 		{
 			(j.PrintOwner, j.PrintProject, j.PrintAccount) = (owner, projectId, account);
 			Resolve(j);
-			if (NextQuestion(j) is JsonNode next) scripts.Add(new { jobId = j.Id, fieldSets = new JsonArray(next.DeepClone()) });
+			if (NextScript(j) is object next) scripts.Add(next);
 			else PrintOne(j);
 		}
 		return new { scripts, count = scripts.Count };
@@ -235,14 +235,15 @@ static class Store
 		foreach (var kv in answers)
 			j.Answers[kv.Key] = kv.Value?.DeepClone();
 		Resolve(j);
-		if (NextQuestion(j) is JsonNode next)
-			return new { scripts = new[] { new { jobId = j.Id, fieldSets = new JsonArray(next.DeepClone()) } }, count = 1 };
+		if (NextScript(j) is object next)
+			return new { scripts = new[] { next }, count = 1 };
 		PrintOne(j);
 		return new { scripts = Array.Empty<object>(), count = 0 };
 	}
 
-	// A queue's questions are asked one at a time, in order: the first one the job holds no answer to.
-	static JsonNode NextQuestion(Job j) => QueueOf(j).Script?.FirstOrDefault(q => Get(j.Answers, q["id"]) == null);
+	// A queue's questions are asked one at a time, in order: a script of the first one the job holds no answer to.
+	static object NextScript(Job j) => QueueOf(j).Script?.FirstOrDefault(q => Get(j.Answers, q["id"]) == null) is JsonNode q
+		? new { jobId = j.Id, fieldSets = new JsonArray(q.DeepClone()) } : null;
 
 	static JsonNode Get(JsonObject o, JsonNode key) => o?.FirstOrDefault(kv => Same(kv.Key, key?.ToString())).Value;
 
