@@ -14,7 +14,7 @@ class User { public int Id; public string Username, Fullname, Email, Lang, Passw
 class Queue { public int Id; public string Name, Type; public bool Project, PaymentAccount; public JsonArray Script; }
 class Project { public int Id; public bool Active = true; public string Code, Name, Description; }
 class Seed { public JsonObject Config; public double MonoPrice, ColorPrice, NewUserCredit; public List<User> Users; public List<Queue> Queues; public List<Project> Projects; }
-class Token { public User User; public DateTime Expires; }
+class Token { public User User; }
 class Job
 {
 	public int Id, QueueId, Pages, ColorPages, Copies = 1, Paper = 5, OwnerId;
@@ -34,10 +34,18 @@ static class Store
 	public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { IncludeFields = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 	public static Seed Data;
 	public static readonly List<Job> Jobs = new();
-	public static readonly Dictionary<string, Token> Tokens = new();
+	// tokens carry their user and expiry, signed with a key drawn from the seed, so they stay good across a restart
+	static byte[] tokenKey;
 	static int nextJob = 1, nextSession = 1;
 
-	public static void Load(string path) => Data = JsonSerializer.Deserialize<Seed>(File.ReadAllText(path), Json);
+	public static void Load(string path)
+	{
+		var text = File.ReadAllText(path);
+		Data = JsonSerializer.Deserialize<Seed>(text, Json);
+		tokenKey = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text));
+	}
+
+	static string Sign(string body) => Convert.ToHexString(HMACSHA256.HashData(tokenKey, System.Text.Encoding.UTF8.GetBytes(body))).ToLowerInvariant();
 
 	static bool On(string key) => Data.Config[key]?["enabled"]?.GetValue<bool>() == true;
 	public static bool CreditOn => On("credit");
@@ -46,6 +54,16 @@ static class Store
 	public static User FindUser(string name) => Data.Users.FirstOrDefault(u => Same(u.Username, name));
 	public static User UserById(int id) => Data.Users.FirstOrDefault(u => u.Id == id) ?? throw new ApiError(404, $"User {id} not found");
 	static Queue QueueOf(Job j) => Data.Queues.First(q => q.Id == j.QueueId);
+
+	/// <summary>The token's user, or null when it is not one this server signed or it has expired.</summary>
+	public static Token CheckToken(string token)
+	{
+		var parts = token.Split('.');
+		if (parts.Length != 3 || Sign(parts[0] + "." + parts[1]) != parts[2] || DateTimeOffset.FromUnixTimeSeconds(long.Parse(parts[1])) <= DateTimeOffset.UtcNow)
+			return null;
+		var user = Data.Users.FirstOrDefault(u => u.Id.ToString() == parts[0]);
+		return user == null && parts[0] != "-" ? null : new Token { User = user };
+	}
 
 	public static object IssueToken(JsonNode b)
 	{
@@ -57,8 +75,8 @@ static class Store
 			"login_info" => CheckLogin(b["login_info"] ?? throw new ApiError(400, "login_info is missing")),
 			_ => throw new ApiError(400, $"Unsupported grant_type '{grant}'")
 		};
-		var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
-		Tokens[token] = new Token { User = user, Expires = DateTime.UtcNow.AddSeconds(3600) };
+		var body = (user?.Id.ToString() ?? "-") + "." + DateTimeOffset.UtcNow.AddSeconds(3600).ToUnixTimeSeconds();
+		var token = body + "." + Sign(body);
 		return new { access_token = token, token_type = "Bearer", expires_in = 3600, scope = (string)b["scope"] ?? "" };
 	}
 

@@ -36,8 +36,7 @@ app.Use(async (ctx, next) =>
 			var key = auth.StartsWith("Bearer ") ? auth[7..] : "";
 			lock (Store.Gate)
 			{
-				if (Store.Tokens.TryGetValue(key, out var t) && t.Expires > DateTime.UtcNow) ctx.Items["token"] = t;
-				else Store.Tokens.Remove(key);
+				if (Store.CheckToken(key) is Token t) ctx.Items["token"] = t;
 			}
 			if (!ctx.Items.ContainsKey("token")) throw new ApiError(401, "Missing, unknown or expired access token");
 		}

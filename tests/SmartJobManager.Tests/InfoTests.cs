@@ -180,6 +180,36 @@ namespace SmartJobManager.Tests
 			}
 		}
 
+		/// <summary>Switching servers on in the settings and saving connects to the server of the CSV entry for this
+		/// machine's address, as a start with those settings does.</summary>
+		[Fact]
+		public void SavingWithSwitchServersOnConnectsToTheServerOfTheCsvEntry()
+		{
+			var csv = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "servers.csv");
+			File.WriteAllText(csv, $"subnet,server,port\n{NetworkManager.IpAddresses.First()}/32,{server.Address},{server.Port}\n");
+			ShowUserInfo();
+			app.Do("click SettingsClicked:");
+			Assert.NotNull(app.WaitFor("popover shown: SettingsViewController"));
+			try
+			{
+				app.Do("type ServerAddressText localhost");
+				app.Do("type ServerPortText 1");
+				app.Do($"type AlterServerFileText {csv}");
+				app.Do("check SwitchServersCheck");
+				server.Drain();
+				app.Do("click SaveClicked:");
+				Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/server/config")));
+				Assert.True(app.Until(() => SessionManager.IsConnected));
+			}
+			finally
+			{
+				server.UseSettings();
+				app.Run(() => FennoNo.SmartJobManager.Mac.Control.MenuBarIcon.CurrentMenuBarIcon.HidePopover());
+				// the settings popover keeps what was typed: a new one shows the settings restored above
+				app.Run(() => SettingsViewController.Instance.Dispose());
+			}
+		}
+
 		/// <summary>Starts the built program with the alternate-server switch on: the CSV entry for this machine's
 		/// address names the server it connects to. Then Quit ends it.</summary>
 		[Fact]

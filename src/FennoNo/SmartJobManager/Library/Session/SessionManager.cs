@@ -34,7 +34,7 @@ namespace FennoNo.SmartJobManager.Library.Session
 
         private const string ServiceName = "SmartPrintServices";
 
-        private static readonly ServerSelection.IServerSelectionService _serverSelectionService;
+        private static ServerSelection.IServerSelectionService _serverSelectionService;
 
         private static readonly CancellationTokenSource _checkServiceCancellationTokenSource =
             new CancellationTokenSource();
@@ -48,31 +48,39 @@ namespace FennoNo.SmartJobManager.Library.Session
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(SessionManager));
 
         /// <summary>
-        /// Runs once before first use. When alternate server info is enabled it loads the CSV,
-        /// picks the server for the current IP addresses and follows later address changes; any
-        /// failure is only logged, leaving the selection service unset.
+        /// Runs once before first use. When alternate server info is enabled it sets up the server
+        /// selection.
         /// </summary>
         static SessionManager()
         {
             if (UniversalSettings.AlterServerInfo)
             {
-                // retrieving server configuration data
-                try
-                {
-                    _serverSelectionService = new ServerSelectionService();
-                    _serverSelectionService.Initialize(UniversalSettings.AlterServerInfoCsvFile);
-                    UniversalSettings.SelectedServerInfo = _serverSelectionService.SelectServer(NetworkManager.IpAddresses);
-                    NetworkManager.IpAddressChanged += NetworkManagerOnIpAddressChanged;
-                }
-                catch (Exception ex)
-                {
-                    log.Error("Error on load server info from csv file.", ex);
-                }
+                SetUpServerSelection();
             }
 
             // The service connection starts as up, so IsConnected follows the server flag alone
             // until something sets IsConnectedToService.
             _isConnectedToService = true;
+        }
+
+        /// <summary>
+        /// Loads the CSV, picks the server for the current IP addresses and follows later address
+        /// changes; any failure is only logged, leaving the selection service unset.
+        /// </summary>
+        private static void SetUpServerSelection()
+        {
+            // retrieving server configuration data
+            try
+            {
+                _serverSelectionService = new ServerSelectionService();
+                _serverSelectionService.Initialize(UniversalSettings.AlterServerInfoCsvFile);
+                UniversalSettings.SelectedServerInfo = _serverSelectionService.SelectServer(NetworkManager.IpAddresses);
+                NetworkManager.IpAddressChanged += NetworkManagerOnIpAddressChanged;
+            }
+            catch (Exception ex)
+            {
+                log.Error("Error on load server info from csv file.", ex);
+            }
         }
 
         private static System.Timers.Timer connectionCheckerTimer
@@ -305,6 +313,13 @@ namespace FennoNo.SmartJobManager.Library.Session
             // dropped and the API caller is rebuilt for the new server before connecting below.
             if (UniversalSettings.AlterServerInfo)
             {
+                // switched on in the settings after the start: the selected server is new
+                if (_serverSelectionService == null)
+                {
+                    SetUpServerSelection();
+                    ApiCallerAccessor.RefreshCaller();
+                }
+
                 ServerInfo serverInfo = _serverSelectionService.SelectServer(NetworkManager.IpAddresses);
                 if (!ReferenceEquals(UniversalSettings.SelectedServerInfo, serverInfo))
                 {
