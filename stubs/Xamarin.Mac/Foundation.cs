@@ -1,6 +1,6 @@
 // Stand-in for the macOS Foundation binding: only the types and members the program calls, each doing the plain
 // thing it does on the Mac (key-value coding and observing by reflection, the main thread as a queue, the bundle
-// read from Info.plist beside the executable). Nothing is drawn.
+// read from Info.plist and en.lproj/Localizable.strings beside the executable). Nothing is drawn.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Foundation
@@ -406,9 +407,21 @@ namespace Foundation
 
 		public NSDictionary InfoDictionary => new NSDictionary();
 
-		/// <summary>There is no strings table: the key comes back.</summary>
-		public string LocalizedString(string key, string comment) => key;
-		public string LocalizedString(string key, string value, string table) => key;
+		readonly Lazy<Dictionary<string, string>> strings = new Lazy<Dictionary<string, string>>(() =>
+		{
+			var table = new Dictionary<string, string>();
+			var path = Path.Combine(AppContext.BaseDirectory, "en.lproj", "Localizable.strings");
+			if (File.Exists(path))
+				foreach (Match m in Regex.Matches(File.ReadAllText(path), @"""((?:[^""\\]|\\.)*)""\s*=\s*""((?:[^""\\]|\\.)*)""\s*;"))
+					table[Regex.Unescape(m.Groups[1].Value)] = Regex.Unescape(m.Groups[2].Value);
+			return table;
+		});
+
+		/// <summary>Looks the key up in en.lproj/Localizable.strings beside the executable, read once; a key that is
+		/// not there comes back itself (or the value given).</summary>
+		public string LocalizedString(string key, string comment) => LocalizedString(key, null, null);
+		public string LocalizedString(string key, string value, string table) =>
+			key != null && strings.Value.TryGetValue(key, out var text) ? text : string.IsNullOrEmpty(value) ? key : value;
 
 		public string PathForResource(string name, string ofType) => Path.Combine(AppContext.BaseDirectory, ofType == null ? name : name + "." + ofType);
 	}

@@ -128,7 +128,7 @@ namespace SmartJobManager.Tests
 			Assert.NotNull(app.WaitFor("popover shown: UserInfoViewController"));
 			Assert.True(app.Until(() => SessionManager.ServerCompatibility == ServerCompatibility.Version90LowerThanMinimum));
 			var shown = app.Show();
-			Assert.Contains("  LoginInfoDetails = Version90LowerThanMinimum", shown);
+			Assert.Contains("  LoginInfoDetails = This version of the program needs print server 11.0 or newer.", shown);
 			Assert.Contains("  IsConnected = False", shown);
 			Assert.False(SessionManager.IsConnected);
 		}

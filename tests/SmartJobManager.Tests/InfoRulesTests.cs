@@ -16,12 +16,12 @@ namespace SmartJobManager.Tests
 
 		[Theory]
 		[InlineData("credit", 20.0, null, 0, "C EUR 20.00", false)]
-		[InlineData("credit", 0.0, null, 0, "C (CreditSpent)", true)]
+		[InlineData("credit", 0.0, null, 0, "C (Credit spent)", true)]
 		[InlineData("quota", null, 90, 1, "Q (90 Total)", false)]
-		[InlineData("quota", null, 0, 1, "Q (QuotaSpent)", true)]
+		[InlineData("quota", null, 0, 1, "Q (Quota spent)", true)]
 		[InlineData("quota", null, 0, 0, "Q ", false)]
 		[InlineData("costCenter", 500.0, null, 1, "Q (500.00 EUR)", false)]
-		[InlineData("costCenter", 0.0, null, 1, "Q (QuotaSpent)", true)]
+		[InlineData("costCenter", 0.0, null, 1, "Q (Quota spent)", true)]
 		[InlineData("costCenter", null, null, 1, "Q ", false)]
 		public void AccountConvertorFormatsEachAccountTypeAndLimit(string type, double? price, int? total, int deny, string text, bool limitReached)
 		{

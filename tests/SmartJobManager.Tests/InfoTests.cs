@@ -57,7 +57,7 @@ namespace SmartJobManager.Tests
 		{
 			ShowUserInfo();
 			var lines = app.Show();
-			Assert.Equal("Username = PleaseLogin", Line(lines, "Username").Trim());
+			Assert.Equal("Username = Please log in", Line(lines, "Username").Trim());
 			app.Do("icon");
 			LogInRoot();
 			try
@@ -71,7 +71,7 @@ namespace SmartJobManager.Tests
 				Assert.Equal("IsConnected = True", Line(lines, "IsConnected").Trim());
 				Assert.Equal("IsLogoutVisible = True", Line(lines, "IsLogoutVisible").Trim());
 				Assert.Equal("CustomLink: Print help", Line(lines, "CustomLink").Trim());
-				Assert.Matches(@"^AccountTable: CreditBalance \.+ EUR \d+\.\d\d; Monthly pages TotalPages \.+ \d+$", Line(lines, "AccountTable").Trim());
+				Assert.Matches(@"^AccountTable: Credit balance \.+ EUR \d+\.\d\d; Monthly pages Total pages \.+ \d+$", Line(lines, "AccountTable").Trim());
 				app.Drain();
 				app.Do("click CustomLink");
 				Assert.NotNull(app.WaitFor("workspace opens: https://help.example/print"));
@@ -161,7 +161,7 @@ namespace SmartJobManager.Tests
 				Assert.Contains("ServerPortText: 1", app.Show().Select(l => l.Trim()));
 				app.Do("type ServerPortText");
 				app.Do("click SaveClicked:");
-				Assert.StartsWith("alert: ErrorWhileSavingSettingsTitle: ErrorWhileSavingSettings:", app.WaitFor(l => l.StartsWith("alert: ")));
+				Assert.StartsWith("alert: Error while saving the settings: The settings could not be saved:", app.WaitFor(l => l.StartsWith("alert: ")));
 				app.Do($"type ServerPortText {server.Port}");
 				app.Do("check PinCheck");
 				app.Do("check RememberMeCheck");
