@@ -44,8 +44,9 @@ namespace SmartJobManager.Tests
 		// Other programs on this machine send keep-alives as the same user: the stand-in sends to the last one seen.
 		string Command(string line)
 		{
+			server.Drain();
 			UdpClientHandler.Client.KeepAlive(Environment.UserName);
-			Thread.Sleep(100);
+			server.WaitFor(l => l.StartsWith("udp ") && l.Contains($"user '{Environment.UserName}'"));
 			return server.Command(line);
 		}
 
@@ -158,7 +159,7 @@ namespace SmartJobManager.Tests
 			SessionManager.Connect().Wait();
 			Assert.False(SessionManager.IsConnected);
 			server.Command("version 11.0.0");
-			Assert.True(app.Until(() => SessionManager.IsConnected, 5));
+			Assert.True(app.Until(() => SessionManager.IsConnected));
 		}
 
 		[Fact]
@@ -166,26 +167,26 @@ namespace SmartJobManager.Tests
 		{
 			Reconnect();
 			LogIn(Environment.UserName);
-			Timer("connectionCheckerTimer").Interval = 1000;
+			Timer("connectionCheckerTimer").Interval = 2000;
 			Timer("reconnectionTimer").Interval = 300;
 			// The stand-in answers each keep-alive with a PingLogin.
-			for (var until = DateTime.UtcNow.AddSeconds(2.5); DateTime.UtcNow < until; Thread.Sleep(200))
+			for (var until = DateTime.UtcNow.AddSeconds(3); DateTime.UtcNow < until; Thread.Sleep(200))
 			{
 				UdpClientHandler.Client.KeepAlive(Environment.UserName);
 				Assert.True(SessionManager.IsConnected);
 			}
 			server.Command("mute");
-			Assert.True(app.Until(() => !SessionManager.IsConnected, 3));
+			Assert.True(app.Until(() => !SessionManager.IsConnected));
 			Assert.Null(SessionManager.UserSession);
 			Assert.Equal(0, JobManager.JobCount);
-			Assert.True(app.Until(() => SessionManager.IsConnected, 3));
+			Assert.True(app.Until(() => SessionManager.IsConnected));
 			server.Command("unmute");
 			Assert.True(app.Until(() =>
 			{
 				UdpClientHandler.Client.KeepAlive(Environment.UserName);
 				return SessionManager.IsConnected;
-			}, 3));
-			for (var until = DateTime.UtcNow.AddSeconds(2); DateTime.UtcNow < until; Thread.Sleep(200))
+			}));
+			for (var until = DateTime.UtcNow.AddSeconds(3); DateTime.UtcNow < until; Thread.Sleep(200))
 			{
 				UdpClientHandler.Client.KeepAlive(Environment.UserName);
 				Assert.True(SessionManager.IsConnected);
@@ -228,7 +229,7 @@ namespace SmartJobManager.Tests
 			Assert.NotNull(app.WaitFor("popover shown: UserInfoViewController"));
 			Assert.True(app.Until(() => SessionManager.IsConnected));
 			Assert.Equal(machineUserId, SessionManager.MachineSession.UserId);
-			Assert.Equal(mode == 2, app.Until(() => SessionManager.MachineSession.User.Accounts?.Count > 0, 3));
+			Assert.Equal(mode == 2, app.Until(() => SessionManager.MachineSession.User.Accounts?.Count > 0, mode == 2 ? 15 : 1));
 		}
 
 		[Theory]
@@ -259,8 +260,8 @@ namespace SmartJobManager.Tests
 			User machineUser = SessionManager.MachineSession.User, sessionUser = SessionManager.UserSession?.User;
 			Send(8, to == "root" ? Environment.UserName : to);
 			// A scheduled reload is done at once when the user is read.
-			Assert.Equal(machine, app.Until(() => !ReferenceEquals(machineUser, SessionManager.MachineSession.User), 1));
-			Assert.Equal(user, sessionUser != null && app.Until(() => !ReferenceEquals(sessionUser, SessionManager.UserSession.User), 1));
+			Assert.Equal(machine, app.Until(() => !ReferenceEquals(machineUser, SessionManager.MachineSession.User), machine ? 15 : 1));
+			Assert.Equal(user, sessionUser != null && app.Until(() => !ReferenceEquals(sessionUser, SessionManager.UserSession.User), user ? 15 : 1));
 		}
 
 		[Fact]

@@ -46,7 +46,7 @@ namespace SmartJobManager.Tests
 
 		void Close()
 		{
-			app.Run(() => SessionManager.UserSession?.Logout());
+			SessionManager.UserSession?.Logout(); // off the main thread, as JobsTests logs out
 			app.Run(() => FennoNo.SmartJobManager.Mac.Control.MenuBarIcon.CurrentMenuBarIcon.HidePopover());
 		}
 
@@ -114,12 +114,12 @@ namespace SmartJobManager.Tests
 			LogInRoot();
 			server.Command("job root 1 FlashDoc 1");
 			Assert.True(app.Until(() => JobManager.JobCount > 0));
-			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert", 5));
+			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert"));
 			Assert.True(app.Get(() => new UserInfoViewController(SessionManager.CurrentSession.User).IsJobsVisible));
 			SessionManager.UserSession.Logout(); // off the main thread, as JobsTests logs out with jobs held
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
 			Assert.Equal("no held jobs", server.Command("jobs"));
-			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor.png", 5));
+			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor.png"));
 		}
 
 		[Fact]

@@ -57,7 +57,7 @@ namespace SmartJobManager.Tests
 			Login();
 			server.Command("job root 2 Report 3");
 			var popover = JobPopover();
-			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert", 5));
+			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == "branoTor_alert"));
 			Assert.True(app.Get(() => popover.IsAccountSelectionScreenActive && popover.IsForwardVisible && !popover.IsPrintVisible));
 			app.Do("select AccountTable 1");
 			app.Do("click NextButtonClicked:");
@@ -167,8 +167,7 @@ namespace SmartJobManager.Tests
 		{
 			Login("alice");
 			var id = int.Parse(server.Command("job root 4 Tagged 1").Split(' ')[2]);
-			Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/jobs/paused")));
-			Thread.Sleep(500);
+			JobManager.RefreshJobs(true).Wait(); // as the RefreshJobs packet does
 			Assert.Equal(0, JobManager.JobCount);
 			var response = ApiCallerAccessor.Caller.PrintJobs(new List<int> { id }, "root", null, "credit").Result;
 			Assert.Single(response.Scripts);

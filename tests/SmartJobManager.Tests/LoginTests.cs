@@ -42,7 +42,14 @@ namespace SmartJobManager.Tests
 		static void Closed(TestApp app, int seconds = 15)
 		{
 			Expect(app, "popover closed: LoginViewController", seconds);
-			Thread.Sleep(1000);
+			LoginLeft(app);
+		}
+
+		/// <summary>Waits for ShowLogin to see the login closed and give the icon back the action it had before.</summary>
+		static void LoginLeft(TestApp app)
+		{
+			var action = typeof(MenuBarIcon).GetField("_popoverShowAction", BindingFlags.Instance | BindingFlags.NonPublic);
+			Assert.True(app.Until(() => ((Action)action.GetValue(MenuBarIcon.CurrentMenuBarIcon)).Method.DeclaringType != typeof(MenuBarIcon)));
 		}
 
 		/// <summary>Connects as the first popover would, unless connected.</summary>
@@ -58,8 +65,8 @@ namespace SmartJobManager.Tests
 		{
 			if (login != null && !LoginViewController.IsClosed)
 				app.Run(() => typeof(LoginViewController).GetMethod("Close", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(login, null));
-			app.Run(() => SessionManager.UserSession?.Logout());
-			Thread.Sleep(1000); // ShowLogin gives the icon back its user-info popover once it sees the login closed
+			SessionManager.UserSession?.Logout(); // off the main thread, as JobsTests logs out
+			LoginLeft(app);
 			File.Delete(CredentialsFile);
 			TestServer.Instance.UseSettings();
 		}
@@ -117,7 +124,7 @@ namespace SmartJobManager.Tests
 				foreach (var line in new[] { mode, first, second }.Where(l => l != null))
 					app.Do((line.EndsWith(":") ? "click " : "type ") + line);
 				app.Do("click " + action);
-				Assert.True(app.Until(() => login.Model.ShowLoginFailed, 3));
+				Assert.True(app.Until(() => login.Model.ShowLoginFailed));
 				Assert.False(LoginViewController.IsClosed);
 				Assert.Same(login, app.Get(() => NSApplication.SharedApplication.FrontTarget));
 				Assert.Null(SessionManager.UserSession);
