@@ -107,8 +107,10 @@ namespace SmartJobManager.Tests
 			server.Command("job root 1 Fourth 1");
 			Assert.True(app.Until(() => JobManager.JobCount == 2));
 			app.Do("check ApplyToAll");
+			server.Drain();
 			app.Do("click DeleteButtonClicked:");
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
+			Assert.NotNull(server.WaitFor(l => l.Contains("/jobs/delete"))); // the jobs leave the list before the server deletes them
 			Assert.Equal("no held jobs", server.Command("jobs"));
 			Logout();
 		}
