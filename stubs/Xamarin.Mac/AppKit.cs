@@ -1,10 +1,13 @@
 // Stand-in for the macOS AppKit binding: the application, its delegate and main thread, controllers with the nib
-// loader, popovers, windows, the status bar, alerts and the workspace. Only the members the program calls. Nothing
+// loader (reading a nib's .xib beside the program), popovers, windows, the status bar, alerts and the workspace. Only the members the program calls. Nothing
 // is drawn: what a user would see is printed as one line (see Foundation.Screen), and standard input plays the
 // user's hand (see Hand.cs).
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml.Linq;
 using System.Runtime.InteropServices;
 using CoreGraphics;
 using Foundation;
@@ -128,10 +131,178 @@ namespace AppKit
 		public bool Activate(NSApplicationActivationOptions options) => true;
 	}
 
-	/// <summary>Plays Interface Builder's loader: outlets still null get a new instance of their declared type.</summary>
+	/// <summary>
+	/// Plays Interface Builder's loader. A nib with a .xib beside the program (Interface Builder's XML) gets the xib's
+	/// objects, outlets, actions, bindings, tags, items and titles; without one, outlets still null get a new instance
+	/// of their declared type.
+	/// </summary>
 	public static class Nib
 	{
 		const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+		/// <summary>The classes of the xib's object elements; a customClass registered under its name comes first.</summary>
+		static readonly Dictionary<string, Type> Elements = new Dictionary<string, Type>
+		{
+			["customObject"] = typeof(NSObject), ["view"] = typeof(NSView), ["customView"] = typeof(NSView), ["textField"] = typeof(NSTextField),
+			["secureTextField"] = typeof(NSSecureTextField), ["searchField"] = typeof(NSSearchField), ["button"] = typeof(NSButton),
+			["popUpButton"] = typeof(NSPopUpButton), ["comboBox"] = typeof(NSComboBox), ["menu"] = typeof(NSMenu), ["menuItem"] = typeof(NSMenuItem),
+			["tableView"] = typeof(NSTableView), ["collectionView"] = typeof(NSCollectionView), ["scrollView"] = typeof(NSScrollView),
+			["stackView"] = typeof(NSStackView), ["imageView"] = typeof(NSImageView), ["progressIndicator"] = typeof(NSProgressIndicator), ["box"] = typeof(NSBox),
+		};
+
+		/// <summary>
+		/// Loads the nib's .xib for its owner (File's Owner, id -2), when the program ships one: creates the objects,
+		/// connects outlets, actions and bindings, then wakes each object. Answers the view on the owner's "view" outlet
+		/// (else the first view made) and the objects made, or null when there is no such file.
+		/// </summary>
+		internal static (NSView View, NSObject[] Objects)? Load(NSObject owner, string nibName)
+		{
+			var path = nibName == null ? null : NSBundle.MainBundle.PathForResource(nibName, "xib");
+			if (path == null || !File.Exists(path))
+				return null;
+			var objects = new Dictionary<string, NSObject> { ["-2"] = owner };
+			var made = new List<NSObject>();
+			var document = XDocument.Load(path);
+			foreach (var element in document.Root.Element("objects").Elements())
+				Make(element, null, objects, made);
+			NSView view = null;
+			foreach (var connection in document.Descendants("connections").SelectMany(c => c.Elements()))
+			{
+				var source = objects[(string)connection.Parent.Parent.Attribute("id")];
+				var destination = objects[(string)connection.Attribute("destination") ?? (string)connection.Attribute("target")];
+				switch (connection.Name.LocalName)
+				{
+					case "outlet" when (string)connection.Attribute("property") == "view" && source == owner:
+						view = (NSView)destination;
+						break;
+					case "outlet":
+						SetOutlet(source, (string)connection.Attribute("property"), destination);
+						break;
+					case "action" when source is NSMenuItem item:
+						item.Target = destination;
+						item.Action = new Selector((string)connection.Attribute("selector"));
+						break;
+					case "action":
+						((NSControl)source).Target = destination;
+						((NSControl)source).Action = new Selector((string)connection.Attribute("selector"));
+						break;
+					case "binding":
+						source.Bind((string)connection.Attribute("name"), destination, (string)connection.Attribute("keyPath"), null);
+						new Binding(source, (string)connection.Attribute("name"), destination, (string)connection.Attribute("keyPath")).Update();
+						break;
+				}
+			}
+			foreach (var o in made)
+				o.AwakeFromNib();
+			return (view ?? made.OfType<NSView>().First(), made.ToArray());
+		}
+
+		/// <summary>Makes the element's object (an element of no class, such as a cell, gives its parent its title,
+		/// button type and items), puts it in its parent, then makes the elements inside it.</summary>
+		static void Make(XElement element, NSObject parent, Dictionary<string, NSObject> objects, List<NSObject> made)
+		{
+			var obj = parent;
+			var id = (string)element.Attribute("id");
+			var name = element.Name.LocalName;
+			if (id != null && objects.TryGetValue(id, out var known))
+				obj = known;
+			else if (Elements.TryGetValue(name, out var type))
+			{
+				var customClass = (string)element.Attribute("customClass");
+				obj = (NSObject)Create((customClass == null ? null : Registered(type, customClass)) ?? type);
+				objects[id] = obj;
+				made.Add(obj);
+				switch (parent)
+				{
+					case NSMenu menu when obj is NSMenuItem item: menu.Items.Add(item); break;
+					case NSPopUpButton popUp when obj is NSMenu menu: popUp.Menu = menu; break;
+					case NSScrollView scroll when obj is NSView view && scroll.DocumentView == null: scroll.DocumentView = view; scroll.AddSubview(view); break;
+					case NSStackView stack when obj is NSView view: stack.AddArrangedSubview(view); break;
+					case NSView superview when obj is NSView view: superview.AddSubview(view); break;
+				}
+				var tag = (int?)element.Attribute("tag") ?? 0;
+				if (obj is NSControl control)
+					control.Tag = tag;
+				if (obj is NSMenuItem menuItem)
+				{
+					menuItem.Tag = tag;
+					menuItem.Title = (string)element.Attribute("title");
+				}
+			}
+			else if (parent is NSControl cell)
+			{
+				if (element.Attribute("title") is XAttribute title)
+					cell.StringValue = title.Value;
+				if (cell is NSButton button && (string)element.Attribute("type") is string buttonType)
+					button.SetButtonType(buttonType == "check" ? NSButtonType.Switch : buttonType == "radio" ? NSButtonType.Radio : NSButtonType.MomentaryPushIn);
+				if (cell is NSComboBox combo && name == "objectValues")
+					combo.Add(element.Elements("string").Select(s => (NSObject)new NSString(s.Value)).ToArray());
+			}
+			foreach (var child in element.Elements().Where(e => e.Name.LocalName != "connections"))
+				Make(child, obj, objects, made);
+		}
+
+		static void SetOutlet(NSObject source, string name, NSObject value)
+		{
+			for (var t = source.GetType(); t != null; t = t.BaseType)
+			{
+				var property = t.GetProperty(name, All);
+				if (property?.GetCustomAttribute<OutletAttribute>() != null)
+				{
+					property.SetValue(source, value);
+					return;
+				}
+			}
+			throw new InvalidOperationException($"{source.GetType().Name} has no outlet {name}");
+		}
+
+		/// <summary>A control bound to a key path: it shows the path's value again whenever an object along the path
+		/// announces a change (the control carries the user's edits back through NSObject.Bind).</summary>
+		sealed class Binding : NSObject
+		{
+			readonly NSObject control, root;
+			readonly string name, keyPath;
+			readonly List<(NSObject Object, string Key)> observed = new List<(NSObject, string)>();
+
+			public Binding(NSObject control, string name, NSObject root, string keyPath)
+			{
+				this.control = control;
+				this.name = name;
+				this.root = root;
+				this.keyPath = keyPath;
+			}
+
+			public void Update()
+			{
+				var path = new List<(NSObject Object, string Key)>();
+				var value = root;
+				foreach (var key in keyPath.Split('.'))
+				{
+					if (value == null)
+						break;
+					path.Add((value, key));
+					value = value.ValueForKey(key);
+				}
+				if (!path.SequenceEqual(observed))
+				{
+					// another object along the path: observe the new ones
+					foreach (var (o, key) in observed)
+						o.RemoveObserver(this, key);
+					observed.Clear();
+					foreach (var (o, key) in path)
+						o.AddObserver(this, key, NSKeyValueObservingOptions.New, IntPtr.Zero);
+					observed.AddRange(path);
+				}
+				switch (control)
+				{
+					case NSPopUpButton popUp when name == "selectedIndex": popUp.SelectItem(value is NSNumber n ? n.Int32Value : -1); break;
+					case NSButton button when name == "title": button.Title = value?.ToString(); break;
+					case NSTextField field when name == "value": field.StringValue = value?.ToString(); break;
+				}
+			}
+
+			public override void ObserveValue(NSString keyPath, NSObject ofObject, NSDictionary change, IntPtr context) => Update();
+		}
 
 		public static void FillOutlets(NSObject owner)
 		{
@@ -187,8 +358,10 @@ namespace AppKit
 		public string Title { get; set; }
 		public CGSize PreferredContentSize { get; set; }
 		public bool IsViewLoaded => view != null;
+		/// <summary>The objects the controller's xib made, which the user's hand reaches.</summary>
+		internal NSObject[] NibObjects { get; private set; } = new NSObject[0];
 
-		/// <summary>Read for the first time, it loads the nib: outlets, then AwakeFromNib and ViewDidLoad.</summary>
+		/// <summary>Read for the first time, it loads the nib: its objects and outlets, then AwakeFromNib and ViewDidLoad.</summary>
 		public NSView View
 		{
 			get
@@ -196,13 +369,23 @@ namespace AppKit
 				if (view == null && !loading)
 				{
 					loading = true;
-					view = Nib.CreateTop<NSView>(NibName);
-					Nib.FillOutlets(this);
-					if (view.GetType() != typeof(NSView))
+					var nib = Nib.Load(this, NibName);
+					if (nib != null)
 					{
-						// the nib's own view class: its outlets and AwakeFromNib too
-						Nib.FillOutlets(view);
-						view.AwakeFromNib();
+						// the xib's objects, each awake
+						view = nib.Value.View;
+						NibObjects = nib.Value.Objects;
+					}
+					else
+					{
+						view = Nib.CreateTop<NSView>(NibName);
+						Nib.FillOutlets(this);
+						if (view.GetType() != typeof(NSView))
+						{
+							// the nib's own view class: its outlets and AwakeFromNib too
+							Nib.FillOutlets(view);
+							view.AwakeFromNib();
+						}
 					}
 					AwakeFromNib();
 					ViewDidLoad();

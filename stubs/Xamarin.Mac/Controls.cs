@@ -189,6 +189,7 @@ namespace AppKit
 			? $"[{(State == NSCellStateValue.On ? "x" : " ")}] {Title}" : Title;
 
 		public void SetButtonType(NSButtonType aType) => buttonType = aType;
+		internal NSButtonType ButtonType => buttonType;
 
 		public static NSButton CreateButton(string title, Action action) => new NSButton { Title = title, action = action };
 		public static NSButton CreateCheckbox(string title, Action action) => new NSButton { Title = title, action = action, buttonType = NSButtonType.Switch };
@@ -202,7 +203,12 @@ namespace AppKit
 			if (buttonType == NSButtonType.Switch || buttonType == NSButtonType.PushOnPushOff || buttonType == NSButtonType.OnOff || buttonType == NSButtonType.Toggle)
 				State = State == NSCellStateValue.On ? NSCellStateValue.Off : NSCellStateValue.On;
 			else if (buttonType == NSButtonType.Radio)
+			{
 				State = NSCellStateValue.On;
+				// the radios of one superview that send the same action are one group
+				foreach (var other in Superview?.Subviews.OfType<NSButton>().Where(b => b != this && b.buttonType == NSButtonType.Radio && Action != null && b.Action?.Name == Action.Name) ?? new NSButton[0])
+					other.State = NSCellStateValue.Off;
+			}
 			base.PerformClick(sender);
 			action?.Invoke();
 		}
@@ -232,7 +238,8 @@ namespace AppKit
 
 		public static NSTextField CreateLabel(string stringValue) => new NSTextField { StringValue = stringValue, Editable = false, Bordered = false };
 
-		/// <summary>What typing does: the text changes, the "value" binding and Changed hear of it.</summary>
+		/// <summary>What typing and Enter do: the text changes, the "value" binding and Changed hear of it, then the
+		/// field sends its action.</summary>
 		public virtual void Type(string text)
 		{
 			// the field's formatter judges what is typed, and may change it
@@ -242,6 +249,7 @@ namespace AppKit
 			UpdateBinding("value", new NSString(text));
 			Changed?.Invoke(this, EventArgs.Empty);
 			EditingEnded?.Invoke(this, EventArgs.Empty);
+			PerformClick(this);
 		}
 	}
 
@@ -261,13 +269,6 @@ namespace AppKit
 
 		public event EventHandler SearchingStarted;
 		public event EventHandler SearchingEnded;
-
-		/// <summary>A search field sends its action as the text changes.</summary>
-		public override void Type(string text)
-		{
-			base.Type(text);
-			base.PerformClick(this);
-		}
 	}
 
 	public class NSComboBox : NSTextField
@@ -317,6 +318,8 @@ namespace AppKit
 		public nint Tag { get; set; }
 		public NSCellStateValue State { get; set; }
 		public NSMenu Submenu { get; set; }
+		public NSObject Target { get; set; }
+		public ObjCRuntime.Selector Action { get; set; }
 		public override string ToString() => Title;
 	}
 
@@ -344,6 +347,15 @@ namespace AppKit
 		}
 
 		public void SelectItem(NSMenuItem item) => SelectItem(Menu.Items.IndexOf(item));
+
+		/// <summary>Choosing an item: the "selectedIndex" binding hears of it, then the action is sent.</summary>
+		public override void PerformClick(NSObject sender)
+		{
+			if (!Enabled)
+				return;
+			UpdateBinding("selectedIndex", new NSNumber((int)IndexOfSelectedItem));
+			base.PerformClick(sender);
+		}
 
 		public bool SelectItemWithTag(nint tag)
 		{

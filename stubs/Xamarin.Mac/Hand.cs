@@ -1,11 +1,12 @@
 // Stand-in for the user's hand on the macOS screen: standard input, one command a line, run on the main thread and
 // aimed at the popover or window in front. It is not a GUI toolkit: it clicks, types, selects and reads out.
+// A control is named by its outlet or, without one, by the action it sends (Selector:); n picks the n-th control of
+// that name, counting the front controller's, then those inside its collection view items, one item after another.
 //   icon                   clicks the menu-bar icon
-//   click Selector: [n]    sends that action to the front controller (or to the n-th of its items that has it)
-//   click Outlet           clicks that control
-//   type Outlet text       types into a text field (or sets that bound key path when no such outlet exists)
-//   select Outlet row      selects a table, pop-up, combo box or tab row
-//   check Outlet           toggles a button's state
+//   click Control [n]      clicks that control (a Selector: that no control sends goes to the n-th responder to it)
+//   type Control text      types into a text field, then Enter (or sets that bound key path when no such control exists)
+//   select Control row     selects a table, pop-up, combo box or tab row
+//   check Control [n]      toggles a button's state
 //   show                   prints what is on screen
 using System;
 using System.Collections.Generic;
@@ -58,35 +59,43 @@ namespace AppKit
 				}
 				switch (parts[0])
 				{
-					case "click" when parts[1].EndsWith(":"):
-						var index = parts.Length > 2 ? int.Parse(parts[2]) : 0;
-						var target = Responders(front).Where(r => NSApplication.FindAction(r.GetType(), parts[1]) != null).ElementAtOrDefault(index);
-						if (target == null || !NSApplication.SharedApplication.SendAction(new Selector(parts[1]), target, null))
-							Screen.Print($"no action {parts[1]}");
-						return;
 					case "click":
-						((NSControl)Outlet(front, parts[1])).PerformClick(null);
+						var index = parts.Length > 2 ? int.Parse(parts[2]) : 0;
+						switch (Control(front, parts[1], index))
+						{
+							case NSControl control:
+								control.PerformClick(null);
+								return;
+							case NSMenuItem item:
+								NSApplication.SharedApplication.SendAction(item.Action, item.Target, item);
+								return;
+						}
+						// an action that no control of a nib sends (a view without a xib)
+						var target = parts[1].EndsWith(":") ? Responders(front).Where(r => NSApplication.FindAction(r.GetType(), parts[1]) != null).ElementAtOrDefault(index) : null;
+						if (target == null || !NSApplication.SharedApplication.SendAction(new Selector(parts[1]), target, null))
+							Screen.Print($"no control or action {parts[1]}");
 						return;
 					case "type":
 						var text = parts.Length > 2 ? parts[2] : "";
-						if (Outlet(front, parts[1]) is NSTextField field)
+						if (Control(front, parts[1], 0) is NSTextField field)
 							field.Type(text);
 						else
 							front.SetValueForKeyPath(new NSString(text), new NSString(parts[1]));
 						return;
 					case "select":
 						var row = int.Parse(parts[2]);
-						switch (Outlet(front, parts[1]))
+						switch (Control(front, parts[1], 0))
 						{
 							case NSTableView table: table.SelectRow(row, false); break;
 							case NSPopUpButton popUp: popUp.SelectItem(row); popUp.PerformClick(null); break;
-							case NSComboBox combo: combo.SelectItem(row); break;
+							case NSComboBox combo: combo.SelectItem(row); combo.PerformClick(null); break;
 							case NSTabView tabs: tabs.SelectAt(row); break;
 						}
 						return;
 					case "check":
-						var button = (NSButton)Outlet(front, parts[1]);
-						button.SetButtonType(NSButtonType.Switch);
+						var button = (NSButton)Control(front, parts[1], parts.Length > 2 ? int.Parse(parts[2]) : 0);
+						if (button.ButtonType == NSButtonType.MomentaryPushIn)
+							button.SetButtonType(NSButtonType.Switch); // a button of no xib: the check box the command names
 						button.PerformClick(null);
 						return;
 					default:
@@ -100,12 +109,16 @@ namespace AppKit
 			}
 		}
 
-		static object Outlet(NSObject owner, string name)
+		/// <summary>The n-th control of that name: the front controller's first, then those of its collection view items.</summary>
+		static object Control(NSObject front, string name, int index) => Responders(front).SelectMany(r => Named(r, name)).ElementAtOrDefault(index);
+
+		/// <summary>The owner's outlet of that name, or else the controls of its xib that send that action.</summary>
+		static IEnumerable<object> Named(NSObject owner, string name)
 		{
 			var property = owner.GetType().GetProperty(name, All);
 			if (property?.GetCustomAttribute<OutletAttribute>() != null)
-				return property.GetValue(owner);
-			return owner is NSViewController c && NibView(c) is NSView view ? Outlet(view, name) : null;
+				return new[] { property.GetValue(owner) };
+			return owner is NSViewController c ? c.NibObjects.Where(o => (o as NSControl)?.Action?.Name == name || (o as NSMenuItem)?.Action?.Name == name) : Enumerable.Empty<object>();
 		}
 
 		/// <summary>The controller's view when it is the nib's own view class (with outlets and actions of its own).</summary>
@@ -130,7 +143,8 @@ namespace AppKit
 			}
 		}
 
-		/// <summary>Prints the front controller: each outlet's text or state, each table's rows, its bound properties.</summary>
+		/// <summary>Prints the front controller: each outlet's text or state, each other control by its action, each
+		/// table's rows, its bound properties.</summary>
 		public static void Show(NSObject front)
 		{
 			var icon = NSStatusBar.SystemStatusBar.Icon;
@@ -166,6 +180,18 @@ namespace AppKit
 					case NSMenuItem menuItem:
 						Screen.Print($"{indent}{name}{(menuItem.Hidden ? " (hidden)" : "")}: {menuItem.Title}");
 						break;
+				}
+			}
+			if (owner is NSViewController controller)
+			{
+				// the controls of its xib that have no outlet, named by the action they send
+				var outlets = Outlets(owner).Concat(NibView(controller) is NSView view ? Outlets(view) : new (string, object)[0]).Select(o => o.Value).ToList();
+				foreach (var o in controller.NibObjects.Where(o => !outlets.Contains(o)))
+				{
+					if (o is NSControl control && control.Action != null)
+						Screen.Print($"{indent}{control.Action.Name}{(control.Hidden ? " (hidden)" : "")}{(!control.Enabled ? " (disabled)" : "")} {control.Text}");
+					else if (o is NSMenuItem item && item.Action != null)
+						Screen.Print($"{indent}{item.Action.Name}{(item.Hidden ? " (hidden)" : "")} {item.Title}");
 				}
 			}
 			foreach (var property in owner.GetType().GetProperties(All).Where(p => p.GetCustomAttribute<ExportAttribute>() is ExportAttribute e && !(e is OutletAttribute) && p.GetIndexParameters().Length == 0).OrderBy(p => p.Name))

@@ -134,7 +134,7 @@ namespace SmartJobManager.Tests
 			Assert.NotNull(app.WaitFor("popover shown: AboutViewController"));
 			var lines = app.Show().Select(l => l.Trim()).ToList();
 			Assert.Contains("AppTitleText: SmartJobManager", lines);
-			Assert.Contains("AppVersionText:  9.0.1", lines);
+			Assert.Contains("AppVersionText: Version 9.0.1", lines);
 			Assert.Contains("AppCopyrightText: Copyright © FennoNo", lines);
 			app.Do("icon");
 			ShowUserInfo();
@@ -154,9 +154,13 @@ namespace SmartJobManager.Tests
 			{
 				var lines = app.Show().Select(l => l.Trim()).ToList();
 				Assert.Contains($"ServerPortText: {server.Port}", lines);
-				Assert.Contains("PinCheck: [x]", lines);
-				Assert.Contains("AuthMethod: #1 []", lines);
-				Assert.Contains("SwitchServersCheck: [ ]", lines);
+				Assert.Contains("PinCheck: [x] PIN", lines);
+				Assert.Contains("AuthMethod: Authentication [User list|Authentication|Machine session]", lines);
+				Assert.Contains("SwitchServersCheck: [ ] Switch servers", lines);
+				app.Do("select AuthMethod 0");
+				Assert.Equal(3, app.Show().Count(l => l.Contains("Check (disabled): [x]")));
+				app.Do("select AuthMethod 1");
+				Assert.DoesNotContain(app.Show(), l => l.Contains("(disabled)"));
 				app.Do("type ServerPortText 1a");
 				Assert.Contains("ServerPortText: 1", app.Show().Select(l => l.Trim()));
 				app.Do("type ServerPortText");

@@ -62,10 +62,14 @@ namespace SmartJobManager.Tests
 			app.Do("select AccountTable 1");
 			app.Do("click NextButtonClicked:");
 			Assert.True(app.Get(() => !popover.IsAccountSelectionScreenActive && popover.IsBackVisible && popover.IsPrintEnabled));
-			app.Run(() => NSApplication.SharedApplication.SendAction(new ObjCRuntime.Selector("AdvancedSearchModeSelected:"), popover, new NSButton { Tag = 1 }));
-			app.Do("type Model.ProjectSearch R-");
-			app.Do("click ProjectSearchChanged:");
+			// "re": contained in all three, the start of one name, of no code
 			var projects = Table(popover, "ProjectTable");
+			app.Do("type ProjectSearchChanged: re");
+			app.Do("click StartsWithRadio");
+			Assert.True(app.Until(() => projects.RowCount == 1));
+			app.Do("click CodeRadio");
+			Assert.True(app.Until(() => projects.RowCount == 0));
+			app.Do("click CodeOrNameRadio");
 			Assert.True(app.Until(() => projects.RowCount == 1));
 			app.Run(() => ((NSButton)projects.Rows[0][0].Subviews[0]).PerformClick(null));
 			Assert.NotNull(server.WaitFor(l => l.Contains("PATCH /api/v2/projects/3 -> 200")));
@@ -88,6 +92,7 @@ namespace SmartJobManager.Tests
 			Assert.True(app.Until(() => JobManager.JobCount == 2 && popover.Model.IsApplyToAllVisible));
 			app.Do("select AccountTable 0");
 			app.Do("check ApplyToAll");
+			Assert.True(app.Get(() => popover.Model.ApplyToAllJobsSelected));
 			app.Do("click NextButtonClicked:");
 			app.Do("select ProjectTable 0");
 			server.Drain();
@@ -191,14 +196,8 @@ namespace SmartJobManager.Tests
 			var lines = app.Show();
 			Assert.Contains(lines, l => l.Contains("InputFieldsCollection: 1 items"));
 			Assert.Contains(lines, l => l.Contains("QuestionFieldsCollection: 2 items"));
-			app.Run(() =>
-			{
-				var list = (NSCollectionView)NSApplication.SharedApplication.FrontTarget.ValueForKey(new NSString("InputFieldsCollection"));
-				var radio = ((NSCollectionView)list.VisibleItems[0].ValueForKey(new NSString("ListFieldItemCollection"))).VisibleItems[1];
-				var button = (NSButton)radio.ValueForKey(new NSString("RadioButton"));
-				button.State = NSCellStateValue.On;
-				NSApplication.SharedApplication.SendAction(new ObjCRuntime.Selector("RadioButtonChanged:"), radio, button);
-			});
+			app.Do("click RadioButton 1");
+			Assert.Contains(app.Show(), l => l.Trim() == "RadioButton: [x] Research");
 			app.Do("click QuestionButtonClicked: 1");
 			// The server's answer asks the next question the same way.
 			Assert.NotNull(app.WaitFor("popover shown: UserInteractionViewController"));

@@ -8,7 +8,6 @@ using FennoNo.SmartJobManager.Mac;
 using FennoNo.SmartJobManager.Mac.Control;
 using Foundation;
 using Newtonsoft.Json;
-using ObjCRuntime;
 using Xunit;
 
 namespace SmartJobManager.Tests
@@ -64,11 +63,12 @@ namespace SmartJobManager.Tests
 			TestServer.Instance.UseSettings();
 		}
 
+		/// <summary>The card field sends its action when typed into; the other modes log in by the Login button.</summary>
 		[Theory]
-		[InlineData("LoginByPasswordClick:", "Model.Username alice", "Model.Password alice1", "LoginClick:")]
-		[InlineData("LoginByPinClick:", "Model.Password 1234", null, "LoginClick:")]
-		[InlineData("LoginByCardClick:", "Model.Card CA000002", null, "CardTextChanged:")]
-		public void GoodCredentialMakesAUserSession(string mode, string first, string second, string action)
+		[InlineData("LoginByPasswordClick:", "UserNameTextBox alice", "PasswordTextBox alice1", "LoginButton")]
+		[InlineData("LoginByPinClick:", "PasswordTextBox 1234", null, "LoginButton")]
+		[InlineData("LoginByCardClick:", null, null, "CardTextBox CA000002")]
+		public void GoodCredentialMakesAUserSession(string mode, string first, string second, string last)
 		{
 			var server = TestServer.Instance;
 			var app = TestApp.Instance;
@@ -79,12 +79,11 @@ namespace SmartJobManager.Tests
 			{
 				SessionManager.SessionChanged += changed;
 				app.Do("click " + mode);
-				app.Do("type " + first);
-				if (second != null)
-					app.Do("type " + second);
-				app.Do("type Model.LoginTime 1");
+				foreach (var line in new[] { first, second }.Where(l => l != null))
+					app.Do("type " + line);
+				app.Do("select LoginTimeDropdown 1");
 				server.Drain();
-				app.Do("click " + action);
+				app.Do((last.StartsWith("CardTextBox") ? "type " : "click ") + last);
 				Expect(app, "popover closed: LoginViewController");
 				Assert.True(LoginViewController.IsClosed);
 				Assert.Equal("alice", app.Get(() => SessionManager.UserSession?.User.Username));
@@ -102,12 +101,12 @@ namespace SmartJobManager.Tests
 		}
 
 		[Theory]
-		[InlineData(1, "LoginByPasswordClick:", "Model.Username alice", "Model.Password wrong", "LoginClick:")]
-		[InlineData(1, "LoginByPasswordClick:", null, null, "LoginClick:")]
-		[InlineData(1, "LoginByPinClick:", "Model.Password 9999", null, "LoginClick:")]
-		[InlineData(1, "LoginByCardClick:", "Model.Card CA999999", null, "CardTextChanged:")]
-		[InlineData(0, null, null, null, "LoginClick:")]
-		public void BadCredentialOrNoUserPickedShowsLoginFailed(int authenticationType, string mode, string first, string second, string action)
+		[InlineData(1, "LoginByPasswordClick:", "UserNameTextBox alice", "PasswordTextBox wrong", "LoginButton")]
+		[InlineData(1, "LoginByPasswordClick:", null, null, "LoginButton")]
+		[InlineData(1, "LoginByPinClick:", "PasswordTextBox 9999", null, "LoginButton")]
+		[InlineData(1, "LoginByCardClick:", "CardTextBox CA999999", null, null)]
+		[InlineData(0, null, null, null, "LoginButton")]
+		public void BadCredentialOrNoUserPickedShowsLoginFailed(int authenticationType, string mode, string first, string second, string button)
 		{
 			var app = TestApp.Instance;
 			TestServer.Instance.UseSettings(authenticationType);
@@ -116,7 +115,8 @@ namespace SmartJobManager.Tests
 			{
 				foreach (var line in new[] { mode, first, second }.Where(l => l != null))
 					app.Do((line.EndsWith(":") ? "click " : "type ") + line);
-				app.Do("click " + action);
+				if (button != null)
+					app.Do("click " + button);
 				Assert.True(app.Until(() => login.Model.ShowLoginFailed, 3));
 				Assert.False(LoginViewController.IsClosed);
 				Assert.Same(login, app.Get(() => NSApplication.SharedApplication.FrontTarget));
@@ -140,18 +140,12 @@ namespace SmartJobManager.Tests
 				var table = app.Get(() => (NSTableView)login.ValueForKey(new NSString("UserTable")));
 				Assert.True(app.Until(() => table.Text.Contains("alice") && table.Text.Contains("carol")));
 				Thread.Sleep(1000); // AwakeFromNib and ViewWillAppear both load the list
-				app.Run(() =>
-				{
-					var search = (NSSearchField)login.ValueForKey(new NSString("UsersSearchField"));
-					search.Target = login;
-					search.Action = new Selector("UsersSearchChanged:");
-				});
 				app.Do("type UsersSearchField car");
 				Assert.True(app.Until(() => !table.Text.Contains("alice")));
 				Assert.Contains("carol", app.Get(() => table.Text));
 				app.Do("select UserTable 0");
-				app.Do("type Model.LoginTime 1");
-				app.Do("click LoginClick:");
+				app.Do("select LoginTimeDropdown 1");
+				app.Do("click LoginButton");
 				Expect(app, "popover closed: LoginViewController");
 				Assert.Equal("carol", app.Get(() => SessionManager.UserSession?.User.Username));
 			}
@@ -169,9 +163,9 @@ namespace SmartJobManager.Tests
 			var login = OpenLogin(app);
 			try
 			{
-				app.Do("type Model.Username alice");
-				app.Do("type Model.Password alice1");
-				app.Do("click LoginClick:");
+				app.Do("type UserNameTextBox alice");
+				app.Do("type PasswordTextBox alice1");
+				app.Do("click LoginButton");
 				Closed(app);
 				Assert.True(File.Exists(CredentialsFile));
 				Assert.DoesNotContain("alice1", File.ReadAllText(CredentialsFile));
