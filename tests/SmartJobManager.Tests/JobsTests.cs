@@ -82,6 +82,38 @@ namespace SmartJobManager.Tests
 			Logout();
 		}
 
+		/// <summary>A project search whose request fails (nothing listens where the caller sends it) empties the list and
+		/// leaves the program running; the next search that the server answers fills it again.</summary>
+		[Fact]
+		public void AFailedProjectSearchShowsAnEmptyList()
+		{
+			Login();
+			server.Command("job root 2 Plan 2");
+			var popover = JobPopover();
+			app.Do("click NextButtonClicked:");
+			var projects = Table(popover, "ProjectTable");
+			var field = typeof(ApiCallerAccessor).GetField("_caller", Private);
+			var caller = ApiCallerAccessor.Caller;
+			var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Parse(server.Address), 0);
+			listener.Start();
+			var closedPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			field.SetValue(null, new FennoNoApiCaller($"https://{server.Address}:{closedPort}", "/api/v2/"));
+			try
+			{
+				app.Do("type ProjectSearchChanged: R-");
+				Assert.True(app.Until(() => projects.RowCount == 0));
+			}
+			finally
+			{
+				field.SetValue(null, caller);
+			}
+			app.Do("type ProjectSearchChanged: re");
+			Assert.True(app.Until(() => projects.RowCount == 3));
+			app.Do("click DeleteButtonClicked:");
+			Logout();
+		}
+
 		[Fact]
 		public void PrintAllDeleteAndDeleteAll()
 		{

@@ -76,7 +76,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
 		//Used to load data when requested
 		protected virtual void DataSource_OnRequestReload(object sender, List<T> e)
 		{
-			DataSource.Data = e;
+			DataSource.Data = e ?? new List<T>();
 			//Reload table on main thread
 			InvokeOnMainThread(() =>
 			{
