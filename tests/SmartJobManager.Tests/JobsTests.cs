@@ -110,7 +110,6 @@ namespace SmartJobManager.Tests
 			}
 			app.Do("type ProjectSearchChanged: re");
 			Assert.True(app.Until(() => projects.RowCount == 3));
-			app.Do("click DeleteButtonClicked:");
 			Logout();
 		}
 
