@@ -279,6 +279,7 @@ namespace SmartJobManager.Tests
 			app.Do("click QuestionButtonClicked: 1");
 			Assert.True(app.Until(() => reset));
 			Assert.Equal(1, JobManager.JobCount);
+			JobPopover(); // the reset job is shown again; a logout while its popover is being built meets a half-built controller
 			Logout();
 		}
 
