@@ -1,5 +1,5 @@
 // Stands in for the print server's operator side: a person drives it from standard input, one
-// command a line (put a held job in, send the client packets, list jobs and balances, mute heartbeats, set the reported version).
+// command a line (put a held job in, send the client packets, list jobs and balances, mute heartbeats, set the reported version and options).
 using System.Text.Json;
 
 namespace PrintServer;
@@ -7,7 +7,7 @@ namespace PrintServer;
 static class Commands
 {
 	const string Help = "commands: job <user> <queueId> [name] [pages] [colorPages] | settings | resources <user> | "
-		+ "popup <user> <type 1-4> <title> <text...> | jobs | balances [user] | mute | unmute | version <v> | quit";
+		+ "popup <user> <type 1-4> <title> <text...> | jobs | balances [user] | mute | unmute | version <v> | option <quota|credit|projects> <on|off> | quit";
 
 	public static void Run(Action quit)
 	{
@@ -54,6 +54,9 @@ static class Commands
 			case "version" when a.Length >= 2:
 				lock (Store.Gate) Store.Data.Config["version"] = a[1];
 				return "server/config now reports version " + a[1];
+			case "option" when a.Length >= 3:
+				lock (Store.Gate) Store.Data.Config[a[1]]["enabled"] = a[2] == "on";
+				return $"server/config now reports {a[1]} " + (a[2] == "on" ? "enabled" : "disabled");
 			case "quit":
 				quit();
 				return "stopping";

@@ -11,7 +11,7 @@ using Xunit;
 namespace SmartJobManager.Tests
 {
 	/// <summary>The user-info popover, run from the menu-bar icon against the stand-in server.</summary>
-	public class InfoTests
+	public class InfoTests : IDisposable
 	{
 		readonly TestServer server = TestServer.Instance;
 		readonly TestApp app = TestApp.Instance;
@@ -44,9 +44,12 @@ namespace SmartJobManager.Tests
 			Assert.Fail("no user-info popover");
 		}
 
-		void Close()
+		/// <summary>Leaves the program as the test found it also when the test fails: nobody logged in, no login stored,
+		/// no popover shown.</summary>
+		public void Dispose()
 		{
 			SessionManager.UserSession?.Logout(); // off the main thread, as JobsTests logs out
+			File.Delete(LoginTests.CredentialsFile);
 			app.Run(() => FennoNo.SmartJobManager.Mac.Control.MenuBarIcon.CurrentMenuBarIcon.HidePopover());
 		}
 
@@ -60,26 +63,22 @@ namespace SmartJobManager.Tests
 			Assert.Equal("Username = Please log in", Line(lines, "Username").Trim());
 			app.Do("icon");
 			LogInRoot();
-			try
-			{
-				server.Drain();
-				ShowUserInfo();
-				Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/users/1/accounts/quota/balance")));
-				Assert.True(app.Until(() => Hand(l => l.Contains("AccountTable: ") && l.Contains("Monthly pages"))));
-				lines = app.Show();
-				Assert.Equal("Username = Local Administrator (root)", Line(lines, "Username").Trim());
-				Assert.Equal("IsConnected = True", Line(lines, "IsConnected").Trim());
-				Assert.Equal("IsLogoutVisible = True", Line(lines, "IsLogoutVisible").Trim());
-				Assert.Equal("CustomLink: Print help", Line(lines, "CustomLink").Trim());
-				Assert.Matches(@"^AccountTable: Credit balance \.+ EUR \d+\.\d\d; Monthly pages Total pages \.+ \d+$", Line(lines, "AccountTable").Trim());
-				app.Drain();
-				app.Do("click CustomLink");
-				Assert.NotNull(app.WaitFor("workspace opens: https://help.example/print"));
-				server.Drain();
-				app.Do("click RefreshClicked:");
-				Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/users/1/accounts/quota/balance")));
-			}
-			finally { Close(); }
+			server.Drain();
+			ShowUserInfo();
+			Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/users/1/accounts/quota/balance")));
+			Assert.True(app.Until(() => Hand(l => l.Contains("AccountTable: ") && l.Contains("Monthly pages"))));
+			lines = app.Show();
+			Assert.Equal("Username = Local Administrator (root)", Line(lines, "Username").Trim());
+			Assert.Equal("IsConnected = True", Line(lines, "IsConnected").Trim());
+			Assert.Equal("IsLogoutVisible = True", Line(lines, "IsLogoutVisible").Trim());
+			Assert.Equal("CustomLink: Print help", Line(lines, "CustomLink").Trim());
+			Assert.Matches(@"^AccountTable: Credit balance \.+ EUR \d+\.\d\d; Monthly pages Total pages \.+ \d+$", Line(lines, "AccountTable").Trim());
+			app.Drain();
+			app.Do("click CustomLink");
+			Assert.NotNull(app.WaitFor("workspace opens: https://help.example/print"));
+			server.Drain();
+			app.Do("click RefreshClicked:");
+			Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/users/1/accounts/quota/balance")));
 		}
 
 		bool Hand(Func<string, bool> match)
@@ -96,7 +95,7 @@ namespace SmartJobManager.Tests
 		public void LogoutClearsTheStoredLoginEndsTheSessionAndCloses()
 		{
 			LogInRoot();
-			var stored = Path.Combine(Environment.GetEnvironmentVariable("HOME"), "com.fennono.smart-job-manager.usersettings.plist");
+			var stored = LoginTests.CredentialsFile;
 			File.WriteAllText(stored, "{\"User\":\"root\"}");
 			ShowUserInfo();
 			Assert.Contains("IsLogoutVisible = True", app.Show().Select(l => l.Trim()));

@@ -15,11 +15,20 @@ using Xunit;
 
 namespace SmartJobManager.Tests
 {
-	public class JobsTests
+	public class JobsTests : IDisposable
 	{
 		const BindingFlags Private = BindingFlags.Static | BindingFlags.NonPublic;
 		readonly TestServer server = TestServer.Instance;
 		readonly TestApp app = TestApp.Instance;
+
+		/// <summary>Leaves the program as the test found it also when the test fails: nobody logged in, no job held, no
+		/// popover shown.</summary>
+		public void Dispose()
+		{
+			SessionManager.UserSession?.Logout();
+			Assert.True(app.Until(() => JobManager.JobCount == 0));
+			app.Run(() => FennoNo.SmartJobManager.Mac.Control.MenuBarIcon.CurrentMenuBarIcon.HidePopover());
+		}
 
 		void Login(string username = "root")
 		{
@@ -151,22 +160,31 @@ namespace SmartJobManager.Tests
 			Logout();
 		}
 
+		/// <summary>Turns the server's quota, credit and projects on or off and makes the program read the server's info
+		/// again, after a reload already under way.</summary>
+		void Options(string state)
+		{
+			foreach (var option in new[] { "quota", "credit", "projects" })
+				server.Command($"option {option} {state}");
+			lock (typeof(ServerInfoModel).GetField("lockobject", Private).GetValue(null))
+				ServerInfoModel.CallUpdateServerInfo();
+		}
+
 		/// <summary>Without accounts and projects nothing is to be chosen: the job is printed without the popover.</summary>
 		[Fact]
 		public void NoChoicePrintsWithoutThePopover()
 		{
 			Login();
-			var info = SessionManager.CurrentServerInfo;
-			info.Quota.Enabled = info.Credit.Enabled = info.Projects.Enabled = false;
+			Options("off");
 			try
 			{
 				server.Command("job root 1 Quiet 1");
-				Assert.EndsWith("account credit", Printed("Quiet"));
+				Assert.EndsWith("account -", Printed("Quiet"));
 				Assert.Null(app.WaitFor(l => l.StartsWith("popover shown: JobNotification"), 1));
 			}
 			finally
 			{
-				info.Quota.Enabled = info.Credit.Enabled = info.Projects.Enabled = true;
+				Options("on");
 			}
 			Logout();
 		}

@@ -15,7 +15,7 @@ namespace SmartJobManager.Tests
 	/// <summary>The login popover: credentials, user list, remember me, session timeout.</summary>
 	public class LoginTests
 	{
-		static string CredentialsFile => Path.Combine(Environment.GetEnvironmentVariable("HOME"), "com.fennono.smart-job-manager.usersettings.plist");
+		internal static string CredentialsFile => Path.Combine(Environment.GetEnvironmentVariable("HOME"), "com.fennono.smart-job-manager.usersettings.plist");
 
 		/// <summary>Opens the login popover from the user-info popover's Login link.</summary>
 		static LoginViewController OpenLogin(TestApp app)
