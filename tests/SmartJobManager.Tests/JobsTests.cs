@@ -197,6 +197,8 @@ namespace SmartJobManager.Tests
 			Login();
 			server.Command("job root 1 Idle 1");
 			JobPopover();
+			// one tick: ticks every half second would each hold a pool thread waiting for the server's delete and starve it
+			timer.AutoReset = false;
 			timer.Interval = 500;
 			try
 			{
@@ -206,6 +208,7 @@ namespace SmartJobManager.Tests
 			finally
 			{
 				timer.Interval = 300000;
+				timer.AutoReset = true;
 			}
 			Assert.Equal("no held jobs", server.Command("jobs"));
 
