@@ -1,4 +1,6 @@
+using AppKit;
 using FennoNo.SmartJobManager.Library.Session;
+using VELRENIA.Common.Mac.Controls;
 using Xunit;
 
 namespace SmartJobManager.Tests
@@ -28,6 +30,20 @@ namespace SmartJobManager.Tests
 				if (wasConnected)
 					await SessionManager.Connect();
 			}
+		}
+
+		/// <summary>The question window's button row, nested in a view of its window or taken out of the window, moves without failing.</summary>
+		[Fact]
+		public void ButtonRowMovesInsideAViewOrOutOfItsWindow()
+		{
+			var row = new CustomActionsButtonLayout(IntPtr.Zero);
+			row.ViewDidMoveToWindow();
+			var window = new NSWindow();
+			var box = new NSView();
+			window.ContentView.AddSubview(box);
+			box.AddSubview(row);
+			row.Window = window;
+			row.ViewDidMoveToWindow();
 		}
 	}
 }

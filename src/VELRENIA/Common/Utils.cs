@@ -26,7 +26,7 @@ namespace VELRENIA.Common
 			return File.ReadAllLines(Path.Combine(Directory.GetCurrentDirectory(), "config.ini"))
 				.Select(x => x.Split(new[] { '=' }, 2))
 				.Where(x => x.Length == 2)
-				.ToDictionary(x => x[0].Trim(), x => x[1].Trim(new[] { '"' }));
+				.ToDictionary(x => x[0].Trim(), x => x[1].Trim().Trim(new[] { '"' }));
 		}
 
 		public static string GetBrandedDirectory(string baseDirectory, string brand)

@@ -47,7 +47,7 @@ namespace VELRENIA.Common.Fallback
                 {
                     try
                     {
-                        var pingSender = new System.Net.NetworkInformation.Ping();
+                        using var pingSender = new System.Net.NetworkInformation.Ping();
                         var reply = pingSender.Send(printer.IpAddress, 1000);
 
                         printer.IsActive = reply.Status == System.Net.NetworkInformation.IPStatus.Success;

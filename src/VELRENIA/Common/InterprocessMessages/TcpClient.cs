@@ -52,6 +52,8 @@ namespace VELRENIA.Common.InterprocessMessages
             if(_port != port)
             {
                 _port = port;
+                if (Connected)
+                    Disconnect();
                 CreateClient();
             }
            

@@ -17,7 +17,10 @@ namespace VELRENIA.Common.Mac.Controls
 		{
 			base.ViewDidMoveToWindow();
 
-			foreach (var constraint in ((NSWindow)this.AccessibilityParent).ContentView.Constraints)
+			if (this.Window == null)
+				return;
+
+			foreach (var constraint in this.Window.ContentView.Constraints)
 			{
 				if (constraint.FirstItem == this | constraint.SecondItem == this)
 				{
