@@ -259,6 +259,28 @@ namespace SmartJobManager.Tests
 			}
 		}
 
+		/// <summary>An empty settings file leaves no settings: no remembered login, whether its file is there or not.</summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void NoSettingsMeansNoRememberedLogin(bool credentialsFile)
+		{
+			if (credentialsFile)
+				File.WriteAllText(CredentialsFile, "{\"User\":\"alice\"}");
+			TestServer.Instance.UseSettings();
+			File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Library", "Preferences", "cz.fennono.velrenia.settings.plist"), "");
+			typeof(UniversalSettings).GetField("_loadedSettings", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+			try
+			{
+				Assert.False(UniversalSettings.HasUserAuthenticationInfo);
+			}
+			finally
+			{
+				File.Delete(CredentialsFile);
+				TestServer.Instance.UseSettings();
+			}
+		}
+
 		[Theory]
 		[InlineData(1, 1, true, false)]
 		[InlineData(1, 0, true, true)]

@@ -276,7 +276,7 @@ namespace FennoNo.SmartJobManager.Library
             if (File.Exists(filePath))
             {
 
-                if (_loadedSettings?.SetupAuthenticationType != (int)AuthenticationModes.MachineSession)
+                if (_loadedSettings != null && _loadedSettings.SetupAuthenticationType != (int)AuthenticationModes.MachineSession)
                 {
                     AuthInfo authInfo = JsonConvert.DeserializeObject<AuthInfo>(File.ReadAllText(filePath));
                     authInfo.Pwd = authInfo.Pwd == null ? null : AesCryptoExtensions.DecryptAes(authInfo.Pwd, Entropy);
@@ -301,7 +301,7 @@ namespace FennoNo.SmartJobManager.Library
                         LoadUserAuthInfoForMac();
                     }
                 }
-                return loadedSettings.UserAuthInfo != null;
+                return loadedSettings?.UserAuthInfo != null;
             }
         }
 
@@ -354,13 +354,20 @@ namespace FennoNo.SmartJobManager.Library
             ApiKey = apiKey;
             ApiSecret = apiSecret;
 
-            SaveApiKeyAndSecretForMac();
+            if (Constants.CurrentPlatform == Constants.Platforms.Windows)
+            {
+                SaveApiKeyAndSecretForWindows();
+            }
+            else
+            {
+                SaveApiKeyAndSecretForMac();
+            }
         }
 
         private static void SaveApiKeyAndSecretForWindows()
         {
             var appDataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var dir = Path.Combine(appDataDir, "SmartJobManager", "data");
+            var dir = Path.Combine(appDataDir, "SmartJobManager");
             if (!Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
@@ -438,7 +445,7 @@ namespace FennoNo.SmartJobManager.Library
             log.Debug("Deleting user settings on the registry");
             try
             {
-                RegistryKey settReg = GetSettings(Registry.CurrentUser);
+                using RegistryKey settReg = GetSettings(Registry.CurrentUser);
                 using (RegistryKey profileReg = settReg?.OpenSubKey("", true)) 
                 {
                     profileReg?.DeleteSubKeyTree("Login", false);
@@ -458,7 +465,7 @@ namespace FennoNo.SmartJobManager.Library
             log.Debug($"operation system version: {bitVersion}");
             try
             {
-                var settReg = GetSettings(Registry.CurrentUser);
+                using var settReg = GetSettings(Registry.CurrentUser);
                 using (RegistryKey profileReg = Registry.CurrentUser?.CreateSubKey(@"Software\" + Constants.Branding + @"\Smart Print Services\Settings\Login",  RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
                     profileReg.SetValue("username", info.User ?? string.Empty);
@@ -550,6 +557,10 @@ namespace FennoNo.SmartJobManager.Library
             {
                 settReg = settRegNoReq;
             }
+            else
+            {
+                settRegNoReq?.Dispose();
+            }
 
             return settReg;
         }
@@ -560,7 +571,7 @@ namespace FennoNo.SmartJobManager.Library
             {
                 return null;
             }
-            var otherReg = settReg.OpenSubKey("Other");
+            using var otherReg = settReg.OpenSubKey("Other");
 
             if (otherReg == null)
             {
@@ -576,6 +587,7 @@ namespace FennoNo.SmartJobManager.Library
             {
                 SetupFennoNoAddress = (string)settReg.GetValue(ServerAddress),
                 SetupPort = int.Parse((string)settReg.GetValue(ServerPort)),  
+                SetupSsl = int.Parse((string)settReg.GetValue(ServerSSL, "0")),
                 SetupAuthenticationType = int.Parse((string)settReg.GetValue(AuthenticationType)),
                 SetupLoginType = (string)settReg.GetValue(LoginType, string.Empty),
                 RememberMe = int.Parse((string)settReg.GetValue(RememberMe)),

@@ -121,10 +121,10 @@ namespace FennoNo.SmartJobManager.Library.Settings
 
             for (var timeout = 60000; !responseReceived && timeout > 0; timeout -= 50)
             {
-                Thread.Sleep(50); // waiting for setting response from server
+                Monitor.Wait(_lock, 50); // waiting for setting response from server
             }
 
-            _serverInfo = serverInfo;
+            _serverInfo ??= serverInfo;
 
             _messageManager.Unsubcribe(guid);
         }

@@ -237,6 +237,8 @@ namespace FennoNo.SmartJobManager.Library.Settings
 				_loadedSettings.FallbackMode = (FallbackMode)nsDictionary["FallbackMode"].ToObject();
 				_loadedSettings.LpmAccountingMode = (AccountingMode)nsDictionary["LpmAccountingMode"].ToObject();
 				_loadedSettings.SecurePrinting = (bool)nsDictionary["SecurePrinting"].ToObject();
+				if (nsDictionary.TryGetValue("HeartBeatTimeout", out NSObject heartbeatTimeout))
+					_loadedSettings.HeartbeatTimeout = (int)heartbeatTimeout.ToObject();
 			}
 
 			LoadApiKeyAndSecretForMac();
@@ -311,7 +313,10 @@ namespace FennoNo.SmartJobManager.Library.Settings
 			SessionManager.Disconnect(disconnectFromService: true);
 			Task.Run(async () =>
 			{
-				LoadSettings();
+				lock (_lock)
+				{
+					LoadSettings();
+				}
 				SessionManager.ResetIdleChecker();
 				IpcMessageManagerClient.SendMessageToServer(new SettingsChanged());
 				ApiCallerAccessor.RefreshCaller();
@@ -414,7 +419,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
 
 			if (File.Exists(filePath))
 			{
-				if (_loadedSettings?.SetupAuthenticationType != (int)AuthenticationModes.MachineSession)
+				if (_loadedSettings != null && _loadedSettings.SetupAuthenticationType != (int)AuthenticationModes.MachineSession)
 				{
 					var fileContent = File.ReadAllText(filePath);
 					var authInfo = JsonConvert.DeserializeObject<AuthInfo>(fileContent);
@@ -438,7 +443,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
 						LoadUserAuthInfoForMac();
 				}
 
-				return loadedSettings.UserAuthInfo != null;
+				return loadedSettings?.UserAuthInfo != null;
 			}
 		}
 
@@ -537,9 +542,9 @@ namespace FennoNo.SmartJobManager.Library.Settings
 		{
 			var registryPath = @"Software\" + Constants.Branding + @"\Smart Print Services";
 
-			var settingsKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath + @"\Settings", true) ??
+			using var settingsKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath + @"\Settings", true) ??
 							  Microsoft.Win32.Registry.LocalMachine.CreateSubKey(registryPath + @"\Settings");
-			var settingsOtherKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath + @"\Settings\Other", true) ??
+			using var settingsOtherKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath + @"\Settings\Other", true) ??
 								   Microsoft.Win32.Registry.LocalMachine.CreateSubKey(registryPath + @"\Settings\Other");
 
 			settingsKey.SetValue("AuthenticationType", SetupAuthenticationType, Microsoft.Win32.RegistryValueKind.String);
@@ -552,7 +557,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
 			settingsKey.SetValue("EnabledDeletePendingJobs", EnabledDeletePendingJobs, Microsoft.Win32.RegistryValueKind.String);
 			settingsKey.SetValue("InactivityTimeout", IdleClientTimeChecker, Microsoft.Win32.RegistryValueKind.String);
 
-			Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath ?? "", true);
+			using Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(registryPath ?? "", true);
 			key.SetValue("Path", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 			key.SetValue("Version", Assembly.GetEntryAssembly().GetName().Version);
 		}

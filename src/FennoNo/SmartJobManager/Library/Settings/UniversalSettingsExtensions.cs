@@ -74,7 +74,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
 
             try
             {
-                var settingsRegister = GetSettings(Registry.CurrentUser);
+                using var settingsRegister = GetSettings(Registry.CurrentUser);
                 if (settingsRegister != null)
                 {
                     using (var loginSettings = settingsRegister.OpenSubKey("", true))
@@ -103,7 +103,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
             log.Info($"operation system version: {operationSystemVersion}");
             try
             {
-                var settingsRegister = GetSettings(Registry.CurrentUser);
+                using var settingsRegister = GetSettings(Registry.CurrentUser);
                 using (var loginSettings = Registry.CurrentUser?.CreateSubKey("Software\\" + Constants.Branding + "\\Smart Print Services\\Settings\\Login", RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
                     loginSettings.SetValue("username", info.User ?? string.Empty);
@@ -204,6 +204,8 @@ namespace FennoNo.SmartJobManager.Library.Settings
 
             if (oSettingsRegister == null)
                 oSettingsRegister = loginSettingsRegs;
+            else
+                loginSettingsRegs?.Dispose();
 
             return oSettingsRegister;
         }
@@ -220,7 +222,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
                 return null;
             }
 
-            var otherSetReg = settReg.OpenSubKey("Other");
+            using var otherSetReg = settReg.OpenSubKey("Other");
             if (otherSetReg == null)
             {
                 return null;
@@ -232,11 +234,11 @@ namespace FennoNo.SmartJobManager.Library.Settings
                 SetupPort = int.Parse((string)settReg.GetValue(ServerPort)),
                 SetupAuthenticationType = int.Parse((string)settReg.GetValue(AuthenticationType)),
                 SetupLoginType = (string)settReg.GetValue(LoginType, string.Empty),
-                RememberMe = Convert.ToBoolean(int.Parse((string)settReg.GetValue(RememberMe))),
+                RememberMe = Convert.ToBoolean(int.Parse((string)settReg.GetValue(RememberMe, "0"))),
                 AlterServerCsvFile = (string)otherSetReg.GetValue(AlterServerCsvFile),
-                EnabledDeletePendingJobs = Convert.ToBoolean(int.Parse((string)settReg.GetValue(EnabledDeletePendingJobs))),
+                EnabledDeletePendingJobs = Convert.ToBoolean(int.Parse((string)settReg.GetValue(EnabledDeletePendingJobs, "0"))),
                 IdleClientTimeChecker = int.Parse((string)settReg.GetValue(IdleClientTime)),
-                ConnectAfterStart = Convert.ToBoolean(int.Parse((string)settReg.GetValue(ConnectAfterStart))),
+                ConnectAfterStart = Convert.ToBoolean(int.Parse((string)settReg.GetValue(ConnectAfterStart, "0"))),
             };
         }
 
@@ -353,7 +355,8 @@ namespace FennoNo.SmartJobManager.Library.Settings
             {
                 var key = $"Software\\{Constants.Branding}\\Smart Print Services\\Settings\\FallbackPrinter";
 
-                var mode = Registry.LocalMachine.OpenSubKey(key, false)?.GetValue("FbOfflineMode") as string;
+                using var modeKey = Registry.LocalMachine.OpenSubKey(key, false);
+                var mode = modeKey?.GetValue("FbOfflineMode") as string;
                 if (mode != null && int.TryParse(mode, out var modeInt))
                 {
                     return (VELRENIA.Common.Settings.AccountingMode)modeInt;
@@ -377,7 +380,8 @@ namespace FennoNo.SmartJobManager.Library.Settings
             {
                 var key = $"Software\\{Constants.Branding}\\Smart Print Services\\Settings\\LPM";
 
-                var mode = Registry.LocalMachine.OpenSubKey(key, false)?.GetValue("AccountingMode") as string;
+                using var modeKey = Registry.LocalMachine.OpenSubKey(key, false);
+                var mode = modeKey?.GetValue("AccountingMode") as string;
                 if (mode != null && int.TryParse(mode, out var modeInt))
                 {
                     return (VELRENIA.Common.Settings.AccountingMode)modeInt;
