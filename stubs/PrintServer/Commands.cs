@@ -1,5 +1,5 @@
 // Stands in for the print server's operator side: a person drives it from standard input, one
-// command a line (put a held job in, send the client packets, list jobs and balances, mute heartbeats, set the reported version and options).
+// command a line (put a held job in, send the client packets, list jobs and balances, mute heartbeats, set the reported version and options, answer as a busy server).
 using System.Text.Json;
 
 namespace PrintServer;
@@ -7,7 +7,7 @@ namespace PrintServer;
 static class Commands
 {
 	const string Help = "commands: job <user> <queueId> [name] [pages] [colorPages] | settings | resources <user> | "
-		+ "popup <user> <type 1-4> <title> <text...> | jobs | balances [user] | mute | unmute | version <v> | option <quota|credit|projects> <on|off> | quit";
+		+ "popup <user> <type 1-4> <title> <text...> | jobs | balances [user] | mute | unmute | version <v> | option <quota|credit|projects> <on|off> | busy <on|off> | quit";
 
 	public static void Run(Action quit)
 	{
@@ -57,6 +57,9 @@ static class Commands
 			case "option" when a.Length >= 3:
 				lock (Store.Gate) Store.Data.Config[a[1]]["enabled"] = a[2] == "on";
 				return $"server/config now reports {a[1]} " + (a[2] == "on" ? "enabled" : "disabled");
+			case "busy" when a.Length >= 2:
+				Store.Busy = a[1] == "on";
+				return Store.Busy ? "every request is now answered 503 Service Unavailable" : "requests are served again";
 			case "quit":
 				quit();
 				return "stopping";

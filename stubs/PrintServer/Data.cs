@@ -34,6 +34,8 @@ static class Store
 	public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { IncludeFields = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 	public static Seed Data;
 	public static readonly List<Job> Jobs = new();
+	// while set, every request is answered 503 Service Unavailable, as a busy server does
+	public static volatile bool Busy;
 	// tokens carry their user and expiry, signed with a key drawn from the seed, so they stay good across a restart
 	static byte[] tokenKey;
 	static int nextJob = 1, nextSession = 1;

@@ -30,6 +30,7 @@ app.Use(async (ctx, next) =>
 	var path = ctx.Request.Path.Value ?? "";
 	try
 	{
+		if (Store.Busy) throw new ApiError(503, "The server is busy");
 		if (!path.EndsWith("/auth/token"))
 		{
 			var auth = ctx.Request.Headers.Authorization.ToString();

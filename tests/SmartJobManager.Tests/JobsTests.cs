@@ -92,7 +92,7 @@ namespace SmartJobManager.Tests
 		}
 
 		/// <summary>A project search whose request fails (nothing listens where the caller sends it) empties the list and
-		/// leaves the program running; the next search that the server answers fills it again.</summary>
+		/// leaves the program running; once that caller is disposed, the next search that the server answers fills it again.</summary>
 		[Fact]
 		public void AFailedProjectSearchShowsAnEmptyList()
 		{
@@ -107,7 +107,8 @@ namespace SmartJobManager.Tests
 			listener.Start();
 			var closedPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
 			listener.Stop();
-			field.SetValue(null, new FennoNoApiCaller($"https://{server.Address}:{closedPort}", "/api/v2/"));
+			var refused = new FennoNoApiCaller($"https://{server.Address}:{closedPort}", "/api/v2/");
+			field.SetValue(null, refused);
 			try
 			{
 				app.Do("type ProjectSearchChanged: R-");
@@ -116,6 +117,7 @@ namespace SmartJobManager.Tests
 			finally
 			{
 				field.SetValue(null, caller);
+				refused.Dispose();
 			}
 			app.Do("type ProjectSearchChanged: re");
 			Assert.True(app.Until(() => projects.RowCount == 3));
@@ -302,6 +304,54 @@ namespace SmartJobManager.Tests
 			Assert.Equal(1, JobManager.JobCount);
 			JobPopover(); // the reset job is shown again; a logout while its popover is being built meets a half-built controller
 			Logout();
+		}
+
+		/// <summary>A server busy while the answer is sent gets a few more tries; then PrintAll passes its refusal on to
+		/// the caller, as Print does, and the job stays held.</summary>
+		[Fact]
+		public void PrintAllPassesOnAnAnswerRefusedByABusyServer()
+		{
+			Login();
+			server.Command("job root 3 Busy 1");
+			var popover = JobPopover();
+			var print = JobManager.PrintAll(app.Get(() => popover.Model.ShowedJob.Job), "root", null, "credit");
+			Assert.NotNull(app.WaitFor("popover shown: UserInteractionViewController"));
+			server.Command("busy on");
+			try
+			{
+				app.Do("click QuestionButtonClicked: 1");
+				var refused = Assert.Throws<AggregateException>(() => print.Wait(TimeSpan.FromSeconds(40)));
+				Assert.Equal(System.Net.HttpStatusCode.ServiceUnavailable, ((FennoNo.SmartJobManager.Library.SmartJobManagerApiException)refused.InnerException).StatusCode);
+			}
+			finally
+			{
+				server.Command("busy off");
+			}
+			Assert.Equal(1, JobManager.JobCount);
+			Logout();
+		}
+
+		/// <summary>A refresh whose session ends while the server is busy keeps only the jobs of owner 4, with no session
+		/// to compare the others with.</summary>
+		[Fact]
+		public void ARefreshOutlivingItsSessionKeepsNoJobOfAnOwner()
+		{
+			Login("alice");
+			var id = int.Parse(server.Command("job root 1 Late 1").Split(' ')[2]);
+			server.Command("busy on");
+			var refresh = JobManager.RefreshJobs(false);
+			try
+			{
+				Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/jobs/paused") && l.EndsWith("-> 503")));
+				SessionManager.Disconnect();
+			}
+			finally
+			{
+				server.Command("busy off");
+			}
+			refresh.Wait();
+			Assert.Equal(0, JobManager.JobCount);
+			ApiCallerAccessor.Caller.DeleteJobs(new List<int> { id }).Wait();
 		}
 
 		static Job NewJob(int id, string etag, int minutes, int owner = 1, string account = null, bool project = false, int pages = 1,

@@ -229,6 +229,7 @@ namespace SmartJobManager.Tests
 				Assert.True(app.Until(() => SessionManager.UserSession == null, 10));
 				Assert.Equal(1, ended);
 				Assert.Equal(0, JobManager.JobCount);
+				new UserSession(root).Dispose(); // a session made by the one-argument constructor has no timers to stop
 			}
 			finally
 			{

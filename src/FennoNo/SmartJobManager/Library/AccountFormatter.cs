@@ -211,7 +211,7 @@ namespace FennoNo.SmartJobManager.Library
         if (account.Limits.Total.HasValue)
         {
           if (job == null)
-            limitReached = account.Limits.Total.Value == 0;
+            limitReached = account.Limits.Total.Value <= 0;
           else
             limitReached = account.Limits.Total.Value - job.PageCount < 0;
         }
@@ -219,7 +219,7 @@ namespace FennoNo.SmartJobManager.Library
         if (account.Limits.Price.HasValue)
         {
           if (job == null)
-            costLimitReached = account.Limits.Price.Value == 0;
+            costLimitReached = account.Limits.Price.Value <= 0;
           else
           {
             double maxPrice;

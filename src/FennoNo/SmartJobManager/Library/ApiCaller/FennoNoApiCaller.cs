@@ -79,7 +79,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             await _tokenManager.RefreshTokenAsync(TokenType.ClientCredentials);
 
             UserCollection users = await _ccHttpClientV3
-                .GetAsync<UserCollection>($"users/find?username={username}&include=policies", ignoreCodes: HttpStatusCode.NotFound);
+                .GetAsync<UserCollection>($"users/find?username={Uri.EscapeDataString(username)}&include=policies", ignoreCodes: HttpStatusCode.NotFound);
 
             user = users?.Users.FirstOrDefault();
 
@@ -196,7 +196,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             var query = $"queues/udt:sjm/users?start=0&limit={limit}";
             if (!string.IsNullOrEmpty(searchString))
             {
-                query += "&query=" + searchString;
+                query += "&query=" + Uri.EscapeDataString(searchString);
             }
 
             var users = await _ccHttpClientV3.GetAsync<UserCollection>(query, ignoreCodes: HttpStatusCode.NotFound);
@@ -329,7 +329,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
 
                 if (credit == null)
                 {
-                    return;
+                    continue;
                 }
 
                 user.Balances.Add(new AccountBalanceInfo("credit", new List<Account> { creditAccount }, credit));

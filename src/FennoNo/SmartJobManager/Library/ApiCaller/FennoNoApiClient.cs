@@ -19,6 +19,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
 {
     public class FennoNoApiClient : HttpClient
     {
+        private const int ServiceUnavailableRetries = 5;
         private static HttpClientHandler _httpClientHandler;
         protected static HttpClientHandler HttpClientHandler
         {
@@ -40,7 +41,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             }
             set => _httpClientHandler = value;
         }
-        public FennoNoApiClient(string baseUrl) : base(HttpClientHandler)
+        public FennoNoApiClient(string baseUrl) : base(HttpClientHandler, false)
         {
             BaseAddress = new Uri(baseUrl);
             this.Timeout = TimeSpan.FromSeconds(15);
@@ -85,7 +86,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             return JsonConvert.DeserializeObject<T>(responseString);
         }
 
-        private async Task<T> CallMethod<T>(HttpMethod method, string url, object data, bool throwExceptionOnIgnoreCodes, params HttpStatusCode[] ignoreCodes)
+        private async Task<T> CallMethod<T>(HttpMethod method, string url, object data, bool throwExceptionOnIgnoreCodes, int retries, params HttpStatusCode[] ignoreCodes)
         {
             HttpStatusCode[] localIgnoreCodes = ignoreCodes;
             try
@@ -113,12 +114,12 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             }
             catch (SmartJobManagerApiException fennonoApiException)
             {
-                if (fennonoApiException.StatusCode == HttpStatusCode.ServiceUnavailable)
+                if (fennonoApiException.StatusCode == HttpStatusCode.ServiceUnavailable && retries > 0)
                 {
                     int waitTime = new Random().Next(1000, 3000);
                     log.Debug($"The server is busy, and the request will be send in {waitTime / 1000} seconds");
                     await Task.Delay(waitTime);
-                    return await CallMethod<T>(method, url, data, throwExceptionOnIgnoreCodes, ignoreCodes);
+                    return await CallMethod<T>(method, url, data, throwExceptionOnIgnoreCodes, retries - 1, ignoreCodes);
                 }
 
                 if (throwExceptionOnIgnoreCodes)
@@ -180,32 +181,32 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
         
         public async Task<T> GetAsync<T>(string url, bool throwExceptionOnIgnoreCodes = false, params HttpStatusCode[] ignoreCodes)
         {
-            return await CallMethod<T>(HttpMethod.Get, url, null, throwExceptionOnIgnoreCodes, ignoreCodes);
+            return await CallMethod<T>(HttpMethod.Get, url, null, throwExceptionOnIgnoreCodes, ServiceUnavailableRetries, ignoreCodes);
         }
 
         public async Task<T> PostAsync<T>(string url, object data, params HttpStatusCode[] ignoreCodes)
         {
-            return await CallMethod<T>(HttpMethod.Post, url, data, false, ignoreCodes);
+            return await CallMethod<T>(HttpMethod.Post, url, data, false, ServiceUnavailableRetries, ignoreCodes);
         }
 
         public async Task<T> PostAsync<T>(string url, object data, bool throwExceptionOnIgnoreCodes, params HttpStatusCode[] ignoreCodes)
         {
-            return await CallMethod<T>(HttpMethod.Post, url, data, throwExceptionOnIgnoreCodes, ignoreCodes);
+            return await CallMethod<T>(HttpMethod.Post, url, data, throwExceptionOnIgnoreCodes, ServiceUnavailableRetries, ignoreCodes);
         }
 
         public async Task<T> PutAsync<T>(string url, object data, params HttpStatusCode[] ignoreCodes)
         {
-            return await CallMethod<T>(HttpMethod.Put, url, data, false, ignoreCodes);
+            return await CallMethod<T>(HttpMethod.Put, url, data, false, ServiceUnavailableRetries, ignoreCodes);
         }
 
         public async Task DeleteAsync(string url, object data, params HttpStatusCode[] ignoreCodes)
         {
-            await CallMethod<object>(HttpMethod.Delete, url, data, false, ignoreCodes);
+            await CallMethod<object>(HttpMethod.Delete, url, data, false, ServiceUnavailableRetries, ignoreCodes);
         }
 
         public async Task<T> PatchAsync<T>(string url, object data, params HttpStatusCode[] ignoreCodes)
         {
-            return await CallMethod<T>(new HttpMethod("PATCH"), url, data, false, ignoreCodes);
+            return await CallMethod<T>(new HttpMethod("PATCH"), url, data, false, ServiceUnavailableRetries, ignoreCodes);
         }
 
         private static readonly ILog log = LogManager.GetLogger(typeof(FennoNoApiClient));
@@ -241,8 +242,6 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             {
                 return;
             }
-            HttpClientHandler.Dispose();
-            HttpClientHandler = null;
             base.Dispose(disposing);
         }
     }

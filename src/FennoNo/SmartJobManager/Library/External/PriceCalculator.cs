@@ -22,7 +22,7 @@ namespace FennoNo.SmartJobManager.Library.External
 
             if (job.Duplex.HasValue)
             {
-                pageCount = job.Duplex.Value == true ? pageCount / 2 : pageCount;
+                pageCount = job.Duplex.Value == true ? (pageCount + 1) / 2 : pageCount;
             }
             var priceProcessing = counterPrice[paperTypeIndex] * pageCount;
 

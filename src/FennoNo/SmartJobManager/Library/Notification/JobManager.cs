@@ -304,10 +304,11 @@ namespace FennoNo.SmartJobManager.Library.Notification
             if (UniversalSettings.AuthenticationType != UniversalSettings.AuthenticationModes.MachineSession)
             {
                 // Outside machine sessions, and when the session user id is not 0, only jobs owned
-                // by id 4 or by the current session user are kept.
-                if (SessionManager.CurrentSession?.UserId != 0)
+                // by id 4 or by the current session user are kept; with no session, only those of id 4.
+                var userId = SessionManager.CurrentSession?.UserId;
+                if (userId != 0)
                 {
-                    jobs = jobs.Where(j => j.Owner.Id == 4 || j.Owner.Id == SessionManager.CurrentSession.UserId).ToList();
+                    jobs = jobs.Where(j => j.Owner.Id == 4 || j.Owner.Id == userId).ToList();
                 }
             }
 
@@ -455,13 +456,19 @@ namespace FennoNo.SmartJobManager.Library.Notification
                 // The anchor is cleared and unloaded even when ManageQuestionsAsync returns false;
                 // only the other jobs depend on its result.
                 CurrentJobId = null;
-                UnloadJob(job);
+                lock (jobsLock)
+                {
+                    UnloadJob(job);
+                }
             }
             catch (SmartJobManagerApiException ex)
             {
-                // Only a 205 response has an effect; any other API error raised here is dropped.
+                // A 205 response only resets the job; every other API error is rethrown to the
+                // caller, as in Print.
                 if (ex.StatusCode == HttpStatusCode.ResetContent)
                     ResetJob(job);
+                else
+                    throw;
             }
             finally
             {

@@ -58,7 +58,14 @@ namespace FennoNo.SmartJobManager.Library.Session
 
         private void RefreshUserTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            GetUser();
+            try
+            {
+                GetUser();
+            }
+            catch (Exception ex)
+            {
+                log.Error("Reloading the user failed.", ex);
+            }
         }
 
         /// <summary>

@@ -91,8 +91,8 @@ namespace FennoNo.SmartJobManager.Library.Session
                 _sessionTimer.Stop();
                 _sessionTimer.Dispose();
             }
-            _sessionKeepAliveTimer.Stop();
-            _sessionKeepAliveTimer.Dispose();
+            _sessionKeepAliveTimer?.Stop();
+            _sessionKeepAliveTimer?.Dispose();
             base.Dispose();
         }
 

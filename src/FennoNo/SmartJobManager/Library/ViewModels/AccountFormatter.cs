@@ -260,7 +260,7 @@ namespace FennoNo.SmartJobManager.Library.ViewModels
 				{
 					if (job == null)
 					{
-						pagesLimitReached = account.Limits.Total.Value == 0;
+						pagesLimitReached = account.Limits.Total.Value <= 0;
 					}
 					else
 					{
@@ -272,7 +272,7 @@ namespace FennoNo.SmartJobManager.Library.ViewModels
 				{
 					if (job == null)
 					{
-						costLimitReached = account.Limits.Price.Value == 0;
+						costLimitReached = account.Limits.Price.Value <= 0;
 					}
 					else
 					{
@@ -418,7 +418,7 @@ namespace FennoNo.SmartJobManager.Library.ViewModels
 
 			if (monthDifference >= 1)
 			{
-				var tempDate = new DateTime(dateTime.Year, dateTime.Month, now.Day, now.Hour, now.Minute, now.Second);
+				var tempDate = new DateTime(dateTime.Year, dateTime.Month, Math.Min(now.Day, DateTime.DaysInMonth(dateTime.Year, dateTime.Month)), now.Hour, now.Minute, now.Second);
 				if (tempDate > dateTime)
 				{
 					tempDate = tempDate.AddMonths(-1);
