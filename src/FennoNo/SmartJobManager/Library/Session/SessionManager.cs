@@ -402,8 +402,9 @@ namespace FennoNo.SmartJobManager.Library.Session
             {
                 // Every failure above, including an unparsable server version and the user errors
                 // thrown above, is logged here, and the method returns without connecting after
-                // arming the reconnection timer.
+                // clearing the connecting flags and arming the reconnection timer.
                 log.Info($"Failed connecting to server {UniversalSettings.FennoNoAddress}:{UniversalSettings.Port}, reconnecting in 1,5 minutes", ex, false);
+                IsReconnecting = IsConnecting = false;
                 reconnectionTimer.Start();
                 return;
             }
