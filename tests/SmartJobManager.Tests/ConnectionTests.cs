@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using AppKit;
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
@@ -148,6 +149,9 @@ namespace SmartJobManager.Tests
 			SessionManager.Connect().Wait();
 			Assert.Equal(expected, SessionManager.ServerCompatibility);
 			Assert.Equal(expected == ServerCompatibility.Compatible, SessionManager.IsConnected);
+			// the icon shows the connection: grey while disconnected
+			var icon = expected == ServerCompatibility.Compatible ? "branoTor.png" : "branoTor_grey";
+			Assert.True(app.Until(() => NSStatusBar.SystemStatusBar.Icon.Button.Image.Name == icon, 5));
 		}
 
 		[Fact]

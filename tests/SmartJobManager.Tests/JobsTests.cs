@@ -60,6 +60,9 @@ namespace SmartJobManager.Tests
 
 		string Printed(string name) => server.WaitFor(l => l.StartsWith("printed job") && l.Contains($"'{name}'"));
 
+		/// <summary>The handlers on a static event of a class.</summary>
+		static Delegate[] Handlers(Type type, string name) => ((Delegate)type.GetField(name, Private).GetValue(null))?.GetInvocationList() ?? new Delegate[0];
+
 		[Fact]
 		public void AccountThenProjectSelectionPrintsWithBoth()
 		{
@@ -239,6 +242,7 @@ namespace SmartJobManager.Tests
 		[Fact]
 		public void QuestionsAreAskedAnsweredAndTheJobPrinted()
 		{
+			var listeners = Handlers(typeof(QuestionRadioItemController), "QuestionAnswered").Length;
 			Login();
 			server.Command("job root 3 Asked 1");
 			JobPopover();
@@ -259,6 +263,7 @@ namespace SmartJobManager.Tests
 			app.Do("click QuestionButtonClicked:");
 			Assert.EndsWith("answers {\"1\":{\"1\":\"\",\"2\":\"research\",\"3\":null,\"4\":true},\"6\":{\"1\":true}}", Printed("Asked"));
 			Assert.True(app.Until(() => JobManager.JobCount == 0));
+			Assert.Equal(listeners, Handlers(typeof(QuestionRadioItemController), "QuestionAnswered").Length); // the answered list let go
 			Logout();
 		}
 
@@ -299,9 +304,31 @@ namespace SmartJobManager.Tests
 			ApiCallerAccessor.Caller.DeleteJobs(new List<int> { popover.Model.ShowedJob.Id }).Wait();
 			app.Do("click QuestionButtonClicked: 1");
 			Assert.True(app.Until(() => reset));
+			Assert.DoesNotContain(popover, Handlers(typeof(JobManager), "CurrentJobUpdated").Select(d => d.Target)); // the reset closed it
 			Assert.Equal(1, JobManager.JobCount);
 			JobPopover(); // the reset job is shown again; a logout while its popover is being built meets a half-built controller
 			Logout();
+		}
+
+		/// <summary>A multi-select answer holds every checked item, also those scrolled out of view.</summary>
+		[Fact]
+		public void MultiSelectAnswerKeepsItemsScrolledOutOfView()
+		{
+			var field = new MultiSelectField { Type = FieldTypes.MultiSelect, Items = new[] { "a", "b", "c" }.Select(v => new MultiSelectFieldItem { Name = v, Value = v }).ToList() };
+			app.Run(() =>
+			{
+				var list = new QuestionListItemController();
+				_ = list.View;
+				list.AssignQuestionFieldModel(new FennoNo.SmartJobManager.Mac.ViewModels.FieldViewModel(field));
+				var collection = (NSCollectionView)list.ValueForKey(new NSString("ListFieldItemCollection"));
+				var items = collection.VisibleItems;
+				((NSButton)items[0].ValueForKey(new NSString("CheckBox"))).PerformClick(null);
+				// the first item scrolls out of view
+				((List<NSCollectionViewItem>)typeof(NSCollectionView).GetField("items", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(collection)).RemoveAt(0);
+				((NSButton)items[2].ValueForKey(new NSString("CheckBox"))).PerformClick(null);
+				list.Dispose();
+			});
+			Assert.Equal(new object[] { "a", "c" }, (object[])field.Value);
 		}
 
 		static Job NewJob(int id, string etag, int minutes, int owner = 1, string account = null, bool project = false, int pages = 1,

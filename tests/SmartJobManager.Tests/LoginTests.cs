@@ -1,6 +1,7 @@
 using System.Reflection;
 using AppKit;
 using FennoNo.SmartJobManager.Library;
+using FennoNo.SmartJobManager.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Session;
@@ -209,6 +210,40 @@ namespace SmartJobManager.Tests
 			}
 			finally
 			{
+				CleanUp(app, login);
+			}
+		}
+
+		/// <summary>A remembered login that fails because the server is out of reach keeps the credentials; one the server
+		/// refuses clears them.</summary>
+		[Theory]
+		[InlineData("alice1", true, true)]
+		[InlineData("wrong", false, false)]
+		public void AFailedRememberedLoginClearsTheCredentialsOnlyWhenRefused(string password, bool unreachable, bool kept)
+		{
+			var app = TestApp.Instance;
+			Connect(app);
+			File.WriteAllText(CredentialsFile, JsonConvert.SerializeObject(new AuthInfo { User = "alice", Pwd = password.EncryptAes(UniversalSettings.Entropy) }));
+			TestServer.Instance.UseSettings();
+			var field = typeof(ApiCallerAccessor).GetField("_caller", BindingFlags.Static | BindingFlags.NonPublic);
+			var caller = ApiCallerAccessor.Caller;
+			LoginViewController login = null;
+			try
+			{
+				if (unreachable)
+					field.SetValue(null, new FennoNoApiCaller($"https://{TestServer.Instance.Address}:1", "/api/v2/"));
+				app.Run(() => MenuBarIcon.CurrentMenuBarIcon.HidePopover());
+				app.Drain();
+				app.Do("icon");
+				Expect(app, "popover shown: LoginViewController");
+				login = app.Get(() => (LoginViewController)NSApplication.SharedApplication.FrontTarget);
+				Assert.True(app.Until(() => login.Model.ShowLoginFailed));
+				Assert.Equal(kept, File.Exists(CredentialsFile));
+				Assert.True(app.Until(() => !login.Model.ShowLoginFailed && !login.Model.IsLoading, 10));
+			}
+			finally
+			{
+				field.SetValue(null, caller);
 				CleanUp(app, login);
 			}
 		}

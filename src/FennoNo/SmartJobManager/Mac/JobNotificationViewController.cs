@@ -530,7 +530,7 @@ namespace FennoNo.SmartJobManager.Mac
 
         private void Job_JobReseted(object sender, EventArgs e)
         {
-            base.Close();
+            Close();
         }
 
         private void Job_JobCompleted(object sender, EventArgs e)

@@ -12,6 +12,7 @@ using FennoNo.SmartJobManager.Mac.ViewModels;
 using Newtonsoft.Json;
 using System;
 using System.IO;
+using System.Net;
 using System.Threading.Tasks;
 
 namespace FennoNo.SmartJobManager.Mac {
@@ -179,12 +180,12 @@ namespace FennoNo.SmartJobManager.Mac {
 						}
 						throw new SmartJobManagerException ("Login Failed");
 					}
-				} catch {
+				} catch (Exception e) {
 					Model.IsLoading = false;
-					if (UniversalSettings.RememberMeOption && UniversalSettings.HasUserAuthenticationInfo) {
+					if (e is SmartJobManagerApiException { StatusCode: HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized } && UniversalSettings.RememberMeOption && UniversalSettings.HasUserAuthenticationInfo) {
 						UniversalSettings.ResetUserAuthInfoSettings ();
 					}
-					throw new System.ApplicationException ();
+					throw new System.ApplicationException (e.Message, e);
 				}
 			}
 

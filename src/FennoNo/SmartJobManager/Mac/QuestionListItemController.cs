@@ -78,6 +78,13 @@ namespace FennoNo.SmartJobManager.Mac
             ListScrollView.Layer.BorderWidth = 0;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            QuestionRadioItemController.QuestionAnswered -= QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionCheckItemController.QuestionAnswered -= QuestionCheckItemController_QuestionAnswered;
+            base.Dispose(disposing);
+        }
+
      
 
         #endregion
@@ -86,6 +93,8 @@ namespace FennoNo.SmartJobManager.Mac
         public void AssignQuestionFieldModel(FieldViewModel questionFieldModel)
         {
             QuestionField = questionFieldModel;
+            QuestionRadioItemController.QuestionAnswered -= QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionCheckItemController.QuestionAnswered -= QuestionCheckItemController_QuestionAnswered;
             QuestionRadioItemController.QuestionAnswered += QuestionFieldItem3Controller_QuestionAnswered;
             QuestionCheckItemController.QuestionAnswered += QuestionCheckItemController_QuestionAnswered;
             ConfigureCollectionView();
@@ -183,7 +192,7 @@ namespace FennoNo.SmartJobManager.Mac
                 return;
 
 
-            var selectedValues = ListFieldItemCollection.VisibleItems.Cast<QuestionCheckItemController>().Select(x => x.QuestionField.BackingField).Where(x => x.Seleted == true).Select(x => x.Value).ToArray();
+            var selectedValues = Datasource.Data.Select(x => x.BackingField).Where(x => x.Seleted == true).Select(x => x.Value).ToArray();
           
             QuestionField.BackingField.Value = selectedValues;
 

@@ -81,6 +81,7 @@ namespace FennoNo.SmartJobManager.Mac
         protected override void Dispose(bool disposing)
         {
             Instance = null;
+            IsClosed = true;
             base.Dispose(disposing);
         }
         #endregion

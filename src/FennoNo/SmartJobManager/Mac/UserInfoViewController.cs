@@ -344,6 +344,7 @@ namespace FennoNo.SmartJobManager.Mac
 				WillChangeValue(IsLoggedInString);
 				WillChangeValue(IsLoginVisibleString);
 				WillChangeValue(IsLogoutVisibleString);
+				WillChangeValue(IsLogoutEnabledString);
 				WillChangeValue(IsJobsVisibleString);
 				WillChangeValue(UsernameString);
 				WillChangeValue(LoginInfoDetailsString);
@@ -354,6 +355,7 @@ namespace FennoNo.SmartJobManager.Mac
 				DidChangeValue(IsLoggedInString);
 				DidChangeValue(IsLoginVisibleString);
 				DidChangeValue(IsLogoutVisibleString);
+				DidChangeValue(IsLogoutEnabledString);
 				DidChangeValue(IsJobsVisibleString);
 				DidChangeValue(UsernameString);
 				DidChangeValue(LoginInfoDetailsString);

@@ -101,6 +101,11 @@ namespace FennoNo.SmartJobManager.Mac
 		protected override void Close()
 		{
 			QuestionButtonItemController.QuestionAnswered -= QuestionFieldItemController_QuestionAnswered;
+			InvokeOnMainThread (() => {
+				foreach (var item in InputFieldsCollection.VisibleItems) {
+					item.Dispose ();
+				}
+			});
 			if (SessionManager.CurrentSession != null) {
 				SessionManager.CurrentSession.SessionEnded -= CurrentSession_SessionEnded;
 			}

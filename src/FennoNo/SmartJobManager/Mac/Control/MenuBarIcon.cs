@@ -96,7 +96,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
 		{
 			NSRunningApplication.CurrentApplication.InvokeOnMainThread(() =>
 			{
-				UpdateIconImage(ImageStates.Connected);
+				UpdateIconImage(SessionManager.IsConnected ? ImageStates.Connected : ImageStates.Disconnected);
 			});
 		}
 

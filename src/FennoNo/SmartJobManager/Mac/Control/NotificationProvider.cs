@@ -74,10 +74,18 @@ namespace FennoNo.SmartJobManager.Mac.Control
 			// If no account or project selection is needed, the job is printed without showing the notification
 			if (printWithoutUserInteraction)
 			{
-				Task.Run(async () =>
+				try
 				{
-					await notificationWindow.PrintWithoutUserInteractionAsync(); // If this fails an exception will throw
-				}).GetAwaiter().GetResult();
+					Task.Run(async () =>
+					{
+						await notificationWindow.PrintWithoutUserInteractionAsync(); // If this fails an exception will throw
+					}).GetAwaiter().GetResult();
+				}
+				catch
+				{
+					MenuBarIcon.CurrentMenuBarIcon.ChangePopoverShowAction(_defaultPopoverShowAction);
+					throw;
+				}
 
 				notificationWindow.CloseWithoutUserInteraction();
 				MenuBarIcon.CurrentMenuBarIcon.ChangePopoverShowAction(_defaultPopoverShowAction);
