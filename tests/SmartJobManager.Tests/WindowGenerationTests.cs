@@ -1,4 +1,11 @@
+using System.Reflection;
+using AppKit;
 using FennoNo.SmartJobManager.Library.Session;
+using FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters;
+using FennoNoSmartJobManager.FennoNo.SmartJobManager.Mac;
+using VELRENIA.Common;
+using VELRENIA.Common.Fallback;
+using VELRENIA.Common.InterprocessMessages;
 using Xunit;
 
 namespace SmartJobManager.Tests
@@ -28,6 +35,34 @@ namespace SmartJobManager.Tests
 				if (wasConnected)
 					await SessionManager.Connect();
 			}
+		}
+
+		/// <summary>The last-used printers window closed by its title bar answers Canceled and stops checking the printers.</summary>
+		[Fact]
+		public void PrinterWindowClosedByTheTitleBarCancels()
+		{
+			var app = TestApp.Instance;
+			FallbackNotificationResult result = null;
+			var controller = app.Get(() => new WindowController(new List<Printer> { new Printer { Name = "Near", IpAddress = "127.0.0.1" } }, "Report"));
+			controller.FallBackWindowClosed += (s, r) => result = r;
+			app.Run(() => controller.Window.StandardWindowButton(NSWindowButton.CloseButton).PerformClick(null));
+			Assert.Equal(FallbackWindowMessageResultCode.Canceled, result?.Result);
+			var checker = typeof(WindowController).GetField("_printerChecker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(controller);
+			Assert.False(((System.Timers.Timer)checker.GetType().GetField("_timer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(checker)).Enabled);
+		}
+
+		/// <summary>Secure printing with a non-numeric LPR port: the settings save warns instead of failing.</summary>
+		[Fact]
+		public void SaveWarnsOfANonNumericLprPort()
+		{
+			var app = TestApp.Instance;
+			app.Drain();
+			app.Run(() =>
+			{
+				var controller = new SettingsWindowController { ServerAddress = "print", ServerPort = "443", SecurePrinting = true, PrintServerLprPort = "515x" };
+				NSApplication.SharedApplication.SendAction(new ObjCRuntime.Selector("SaveClicked:"), controller.Window, new NSButton());
+			});
+			Assert.NotNull(app.WaitFor("alert: LPR Port can not be empty or set to zero.", 1));
 		}
 	}
 }

@@ -747,7 +747,7 @@ namespace FennoNo.SmartJobManager.Mac
                 {
                     CacheManager.Instance.DecreaseAccountLimitsOffline(_job, account.Reference);
                 }
-                _job.PaymentAccount = account?.Reference;
+                _job.PaymentAccount = account?.Reference ?? _job.PaymentAccount;
                 _job.Project = GetProject();
 
                 _job.RejectReason = RejectReason.DontReject;

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using FennoNo.SmartJobManager.Library.Settings;
 using UniversalSettings = FennoNo.SmartJobManager.Library.Settings.UniversalSettings;
 using System.IO;
+using System.Net;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using Newtonsoft.Json;
 using FennoNo.SmartJobManager.Library.ApiCaller;
@@ -135,6 +136,7 @@ namespace FennoNo.SmartJobManager.Mac
 
             RememberMeHidden = !UniversalSettings.RememberMeOption;
 
+            SessionManager.idleCheckerTimer.Elapsed -= IdleCheckerTimer_Elapsed;
             SessionManager.idleCheckerTimer.Elapsed += IdleCheckerTimer_Elapsed;
         }
 
@@ -181,6 +183,7 @@ namespace FennoNo.SmartJobManager.Mac
             Window.MakeKeyAndOrderFront(sender);
             NSApplication.SharedApplication.ActivateIgnoringOtherApps(true);
 
+            TabView.DidSelect -= TabView_DidSelect;
             TabView.DidSelect += TabView_DidSelect;
         }
 
@@ -288,15 +291,15 @@ namespace FennoNo.SmartJobManager.Mac
                         throw new SmartJobManagerException("Login Failed");
                     }
                 }
-                catch
+                catch (Exception e)
                 {
                     Model.IsLoading = false;
-                    if (UniversalSettings.RememberMeOption && UniversalSettings.HasUserAuthenticationInfo)
+                    if (e is SmartJobManagerApiException { StatusCode: HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized } && UniversalSettings.RememberMeOption && UniversalSettings.HasUserAuthenticationInfo)
                     {
                         UniversalSettings.ResetUserAuthInfoSettings();
                     }
 
-                    throw new ApplicationException();
+                    throw new ApplicationException(e.Message, e);
                 }
             }
 

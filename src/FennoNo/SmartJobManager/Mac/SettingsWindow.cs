@@ -144,7 +144,7 @@ namespace FennoNo.SmartJobManager.Mac
 
             if (_settingsWindowController.SecurePrinting)
             {
-                if (string.IsNullOrEmpty(_settingsWindowController.PrintServerLprPort) || int.Parse(_settingsWindowController.PrintServerLprPort) == 0)
+                if (!int.TryParse(_settingsWindowController.PrintServerLprPort, out int lprPort) || lprPort == 0)
                 {
                     new NSAlert()
                     {
@@ -246,7 +246,7 @@ namespace FennoNo.SmartJobManager.Mac
                 chosenSettings.FallbackPrintingProtocol = _settingsWindowController.FallbackPrintingProtocol;
                 chosenSettings.FallbackLastPrinterUsed = UniversalSettings.Settings.FallbackLastPrinterUsed;
                 chosenSettings.FallbackAccountingMode = _settingsWindowController.FbAccountingMode;
-                if (!String.IsNullOrEmpty(_settingsWindowController.FallbackPrintingProtocol))
+                if (!String.IsNullOrEmpty(_settingsWindowController.FallbackPrintingPort))
                 {
                     chosenSettings.FallbackPrintingPort = int.Parse(_settingsWindowController.FallbackPrintingPort);
                 }
@@ -306,9 +306,9 @@ namespace FennoNo.SmartJobManager.Mac
             var test = ((SettingsWindowController)this.WindowController).ServerConnectionTester.Test(
                 _settingsWindowController.ServerSourceType,
                 _settingsWindowController.ServerAddress, 
-                !String.IsNullOrEmpty(_settingsWindowController.ServerPort) ? int.Parse(_settingsWindowController.ServerPort) : 0,
+                int.TryParse(_settingsWindowController.ServerPort, out int serverPort) ? serverPort : 0,
                 _settingsWindowController.CentralServerAddress, 
-                !String.IsNullOrEmpty(_settingsWindowController.CentralServerPort) ? int.Parse(_settingsWindowController.CentralServerPort) : 0, 
+                int.TryParse(_settingsWindowController.CentralServerPort, out int centralServerPort) ? centralServerPort : 0, 
                 _settingsWindowController.CsvFile, 
                 _settingsWindowController.ValidateCertificate);
 

@@ -86,6 +86,11 @@ namespace FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters
             PrinterIsSelected = false;
             Printers = _printers;
             InitTask();
+
+            // The title bar's close button cancels, as the Cancel button does
+            var closeButton = Window.StandardWindowButton(NSWindowButton.CloseButton);
+            closeButton.Target = this;
+            closeButton.Action = new ObjCRuntime.Selector("OnCancelButtonClicked:");
         }
 
         /// <summary>
