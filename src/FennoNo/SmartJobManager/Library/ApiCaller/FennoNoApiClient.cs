@@ -242,6 +242,8 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             {
                 return;
             }
+            // the next client gets a new handler; the clients still using this one keep it
+            HttpClientHandler = null;
             base.Dispose(disposing);
         }
     }
