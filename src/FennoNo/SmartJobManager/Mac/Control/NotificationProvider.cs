@@ -80,15 +80,13 @@ namespace FennoNo.SmartJobManager.Mac.Control
 					{
 						await notificationWindow.PrintWithoutUserInteractionAsync(); // If this fails an exception will throw
 					}).GetAwaiter().GetResult();
+
+					notificationWindow.CloseWithoutUserInteraction();
 				}
-				catch
+				finally
 				{
 					MenuBarIcon.CurrentMenuBarIcon.ChangePopoverShowAction(_defaultPopoverShowAction);
-					throw;
 				}
-
-				notificationWindow.CloseWithoutUserInteraction();
-				MenuBarIcon.CurrentMenuBarIcon.ChangePopoverShowAction(_defaultPopoverShowAction);
 				return;
 			}
 
