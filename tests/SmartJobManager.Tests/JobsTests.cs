@@ -344,6 +344,8 @@ namespace SmartJobManager.Tests
 		{
 			Login("alice");
 			var id = int.Parse(server.Command("job root 1 Late 1").Split(' ')[2]);
+			// the refresh the job's packet starts is past its requests, so no retry of it outlives the test
+			Assert.NotNull(server.WaitFor(l => l.Contains("GET /api/v3/users/2/accounts")));
 			server.Command("busy on");
 			var refresh = JobManager.RefreshJobs(false);
 			try

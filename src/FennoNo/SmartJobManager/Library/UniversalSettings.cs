@@ -590,10 +590,10 @@ namespace FennoNo.SmartJobManager.Library
                 SetupSsl = int.Parse((string)settReg.GetValue(ServerSSL, "0")),
                 SetupAuthenticationType = int.Parse((string)settReg.GetValue(AuthenticationType)),
                 SetupLoginType = (string)settReg.GetValue(LoginType, string.Empty),
-                RememberMe = int.Parse((string)settReg.GetValue(RememberMe)),
+                RememberMe = int.Parse((string)settReg.GetValue(RememberMe, "0")),
                 AlterServer = int.Parse((string)otherReg.GetValue(AlterServer)),
                 AlterServerCsvFile = (string)otherReg.GetValue(AlterServerCsvFile),
-                EnabledDeletePendingJobs = int.Parse((string)settReg.GetValue(EnabledDeletePendingJobs)),
+                EnabledDeletePendingJobs = int.Parse((string)settReg.GetValue(EnabledDeletePendingJobs, "0")),
                 IdleClientTimeChecker = int.Parse((string)settReg.GetValue(IdleClientTime))
             };
 
