@@ -85,7 +85,7 @@ namespace VELRENIA.Common.InterprocessMessages
             return _localMessageHub.Subscribe(action);
         }
 
-        public void Unsubcribe(Guid guid)
+        public void Unsubscribe(Guid guid)
         {
             _localMessageHub.Unsubscribe(guid);
         }

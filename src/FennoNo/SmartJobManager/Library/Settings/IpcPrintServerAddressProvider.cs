@@ -126,7 +126,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
 
             _serverInfo ??= serverInfo;
 
-            _messageManager.Unsubcribe(guid);
+            _messageManager.Unsubscribe(guid);
         }
     }
 }

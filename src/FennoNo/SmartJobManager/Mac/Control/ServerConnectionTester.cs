@@ -32,7 +32,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
                     Thread.Sleep(50);
             });
             task.Wait();
-            _messageManager.Unsubcribe(subskriptionId);
+            _messageManager.Unsubscribe(subskriptionId);
             if (null == status)
                 status = Status.ConnectionTimeout;
             return (Status)status;
