@@ -10,17 +10,17 @@ namespace VELRENIA.Common.Fallback
 
         public EventHandler<List<Printer>> PrintersChecked;
         private Timer _timer;
-        private string _unvailableTranslation;
+        private string _unavailableTranslation;
         private string _availableTranslation;
         private object _lock = new object();
 
-        public PrinterCheckerAvailability(List<Printer> printers, int intervalMs, string unvailableTranslation, string availableTranslation)
+        public PrinterCheckerAvailability(List<Printer> printers, int intervalMs, string unavailableTranslation, string availableTranslation)
         {
             _printers = printers;
             _timer = new Timer();
             _timer.Elapsed += OnTimerElapsed;
             _timer.Interval = intervalMs;
-            _unvailableTranslation = unvailableTranslation;
+            _unavailableTranslation = unavailableTranslation;
             _availableTranslation = availableTranslation;
         }
 
@@ -59,14 +59,14 @@ namespace VELRENIA.Common.Fallback
                         }
                         else
                         {
-                            printer.Status = _unvailableTranslation;
+                            printer.Status = _unavailableTranslation;
                             printer.IsActive = false;
                         }
 
                     }
                     catch(Exception)
                     {
-                        printer.Status = _unvailableTranslation;
+                        printer.Status = _unavailableTranslation;
                         printer.IsActive = false;
                     }
 
