@@ -102,7 +102,7 @@ namespace SmartJobManager.Tests
 		[InlineData("1a2", false, "12")]
 		public void PortFieldTakesOnlyDigits(string typed, bool valid, string kept)
 		{
-			Assert.Equal(valid, new NumberOnlyFormattter().IsPartialStringValid(typed, out var result, out _));
+			Assert.Equal(valid, new NumberOnlyFormatter().IsPartialStringValid(typed, out var result, out _));
 			Assert.Equal(kept, result);
 		}
 

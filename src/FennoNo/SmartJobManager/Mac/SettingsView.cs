@@ -9,7 +9,7 @@ namespace FennoNo.SmartJobManager.Mac
 {
     #region Inner Classes
 
-    public class NumberOnlyFormattter : NSNumberFormatter
+    public class NumberOnlyFormatter : NSNumberFormatter
     {
         public override bool IsPartialStringValid(string partialString, out string newString, out NSString error)
         {
@@ -111,7 +111,7 @@ namespace FennoNo.SmartJobManager.Mac
 
             AuthMethod.PerformClick(AuthMethod);
 
-            ServerPortText.Formatter = new NumberOnlyFormattter();
+            ServerPortText.Formatter = new NumberOnlyFormatter();
 
             if (Constants.Branding != Enum.GetName(typeof(Constants.Brands), Constants.Brands.FennoNo))
                 HelpButton.Hidden = true;
