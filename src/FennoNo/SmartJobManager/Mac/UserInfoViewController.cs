@@ -2,7 +2,7 @@
  * Drives a popover that shows the current user and their balances, and exposes
  * key-value-observable flags that the bound view uses to show or hide the login, logout, jobs and
  * server-version messages. Each flag is computed on every read from SessionManager,
- * UniversalSettings and JobManager, so nothing is cached. NotifiyPropertiesChanged only raises
+ * UniversalSettings and JobManager, so nothing is cached. NotifyPropertiesChanged only raises
  * will/did change notifications so that bindings read the flags again. ViewWillAppear subscribes
  * to session, server-info and job-list events and ViewWillDisappear unsubscribes, so the handlers
  * run only while the popover is shown. ViewDidLoad and the refresh action reload the account table
@@ -297,12 +297,12 @@ namespace FennoNo.SmartJobManager.Mac
 
 		private void SessionManager_ServerInfoChanged(object sender, EventArgs e)
 		{
-			NotifiyPropertiesChanged();
+			NotifyPropertiesChanged();
 		}
 
 		private void SessionManager_SessionChanged(object sender, EventArgs e)
 		{
-			NotifiyPropertiesChanged();
+			NotifyPropertiesChanged();
 		}
 
 		private void SessionManager_ConnectionStateChanged(object sender, bool e)
@@ -319,7 +319,7 @@ namespace FennoNo.SmartJobManager.Mac
 				});
 			}
 
-			NotifiyPropertiesChanged();
+			NotifyPropertiesChanged();
 
 			// e is the new connection state, so a fresh connection with remembered credentials
 			// triggers a login.
@@ -330,14 +330,14 @@ namespace FennoNo.SmartJobManager.Mac
 
 		private void JobManager_JobsListChanged(object sender, EventArgs e)
 		{
-			NotifiyPropertiesChanged();
+			NotifyPropertiesChanged();
 		}
 
 		/// <summary>
 		/// Sends every will-notification before any did-notification, because all these derived
 		/// properties depend on shared session state that has already changed.
 		/// </summary>
-		private void NotifiyPropertiesChanged()
+		private void NotifyPropertiesChanged()
 		{
 			try {
 				WillChangeValue(IsConnectedString);
