@@ -47,7 +47,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
 			var textView = CreateTextField (ManyDots);
 			textView.SetContentCompressionResistancePriority (1, NSLayoutConstraintOrientation.Horizontal);
 			stackView.AddArrangedSubview (textView);
-			var balanceTextField = CreateBalaceTextField (balanceViewModel.Balance, !balanceViewModel.IsBalancePositive);
+			var balanceTextField = CreateBalanceTextField (balanceViewModel.Balance, !balanceViewModel.IsBalancePositive);
 			if (!isCredit) {
 				balanceTextField.ToolTip = balanceViewModel.Tooltip;
 			}
@@ -90,7 +90,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
 			return CreateTextField (stringValue, isBold);
 		}
 
-		NSTextField CreateBalaceTextField (string stringValue, bool isRed = false)
+		NSTextField CreateBalanceTextField (string stringValue, bool isRed = false)
 		{
 			return CreateTextField (stringValue, true, true, isRed);
 		}
