@@ -65,7 +65,7 @@ namespace FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters
     {
         #region CAShapeLayer
 
-        internal static CAShapeLayer CirleCAShapeLayer(CGRect cgRect, int red, int green, int blue, int alpha)
+        internal static CAShapeLayer CircleCAShapeLayer(CGRect cgRect, int red, int green, int blue, int alpha)
         {
             var bezierPath = NSBezierPath.FromRoundedRect(cgRect, 5, 5);
 

@@ -44,13 +44,13 @@ namespace FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters
 
             if (tableColumn.Identifier == "ActiveColumn")
             {
-                return UpadteActiveColumn(tableView, row);
+                return UpdateActiveColumn(tableView, row);
             }
 
             return UpdatePrinterDescriptionCell(tableView, row);
         }
 
-        private NSView UpadteActiveColumn(NSTableView tableView, nint row)
+        private NSView UpdateActiveColumn(NSTableView tableView, nint row)
         {
             var active = tableView.MakeView("PrinterStatusView", this);
             if (active == null)
@@ -60,11 +60,11 @@ namespace FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters
 
             if (_dataSource.Data[(int) row].IsActive)
             {
-                active.Layer = GraphicUtils.CirleCAShapeLayer(new CGRect(15, 15, 10, 10), 102, 230, 0, 100);
+                active.Layer = GraphicUtils.CircleCAShapeLayer(new CGRect(15, 15, 10, 10), 102, 230, 0, 100);
             }
             else
             {
-                active.Layer = GraphicUtils.CirleCAShapeLayer(new CGRect(15, 15, 10, 10), 180, 180, 180, 100);
+                active.Layer = GraphicUtils.CircleCAShapeLayer(new CGRect(15, 15, 10, 10), 180, 180, 180, 100);
             }
 
             return active;
