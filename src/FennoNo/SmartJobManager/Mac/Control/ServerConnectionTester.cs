@@ -19,7 +19,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
             int centralServerPort, string csvFile, bool verifyCertificate)
         {
             Status? status = null;
-            var subskriptionId = _messageManager.Subscribe<TestConnectionResponse>((response) =>
+            var subscriptionId = _messageManager.Subscribe<TestConnectionResponse>((response) =>
             {
                 status = response.Result;
             });
@@ -32,7 +32,7 @@ namespace FennoNo.SmartJobManager.Mac.Control
                     Thread.Sleep(50);
             });
             task.Wait();
-            _messageManager.Unsubcribe(subskriptionId);
+            _messageManager.Unsubcribe(subscriptionId);
             if (null == status)
                 status = Status.ConnectionTimeout;
             return (Status)status;
