@@ -54,7 +54,7 @@ namespace FennoNo.SmartJobManager.Mac
 			}
 		}
 
-		List<NSButton> _controlls = new();
+		List<NSButton> _controls = new();
 
 		public QuestionResult QuestionResult { get; set; } = QuestionResult.Ok;
 		private readonly Question _currentQuestion;
@@ -189,9 +189,9 @@ namespace FennoNo.SmartJobManager.Mac
 			}
 
 			CreateButtons(_currentQuestion.Buttons);
-			if (_controlls.Count > 0)
+			if (_controls.Count > 0)
 			{
-				Window.MakeFirstResponder(_controlls.First());
+				Window.MakeFirstResponder(_controls.First());
 			}
 
 			Window.RecalculateKeyViewLoop();
@@ -199,13 +199,13 @@ namespace FennoNo.SmartJobManager.Mac
 
 		private void CreateButtons(IEnumerable<ButtonField> buttons)
 		{
-			var pottentialPossitiveConfirmingButtons = new string[] { "print", "yes", "ok" };
+			var potentialPositiveConfirmingButtons = new string[] { "print", "yes", "ok" };
 
 			foreach (var button in _currentQuestion.Buttons)
 			{
 				var lowerId = Convert.ToString(button.Id).ToLower();
 
-				if (pottentialPossitiveConfirmingButtons.Where(id => id == lowerId).Any())
+				if (potentialPositiveConfirmingButtons.Where(id => id == lowerId).Any())
 				{
 					AddButton(button, true);
 				}
@@ -216,7 +216,7 @@ namespace FennoNo.SmartJobManager.Mac
 			}
 		}
 
-		private void AddButton(ButtonField buttonField, bool possitiveConfirmingButton)
+		private void AddButton(ButtonField buttonField, bool positiveConfirmingButton)
 		{
 			var button = CustomButton.CreateButton(buttonField.Name, () =>
 			{
@@ -224,8 +224,8 @@ namespace FennoNo.SmartJobManager.Mac
 				OnButtonClicked(this, EventArgs.Empty);
 			});
 			button.SetButtonType(NSButtonType.PushOnPushOff);
-			button.State = possitiveConfirmingButton ? NSCellStateValue.On : NSCellStateValue.Off;
-			_controlls.Add(button);
+			button.State = positiveConfirmingButton ? NSCellStateValue.On : NSCellStateValue.Off;
+			_controls.Add(button);
 			ButtonStackView.AddView(button, NSStackViewGravity.Trailing);
 		}
 
@@ -241,7 +241,7 @@ namespace FennoNo.SmartJobManager.Mac
 					checkBoxList.Value = checkBoxList.Items.Where(x => x.Seleted == true).Select(x => x.Value).ToArray();
 				});
 
-				_controlls.Add(button);
+				_controls.Add(button);
 				GridView.AddRow(label, button);
 				label = new NSView();
 			}
@@ -260,7 +260,7 @@ namespace FennoNo.SmartJobManager.Mac
 					radioList.Value = item.Value;
 				});
 				button.State = i == 0 ? NSCellStateValue.On : NSCellStateValue.Off;
-				_controlls.Add(button);
+				_controls.Add(button);
 				GridView.AddRow(label, button);
 				label = new NSView();
 			}
