@@ -80,7 +80,7 @@ namespace FennoNo.SmartJobManager.Mac
 
         protected override void Dispose(bool disposing)
         {
-            QuestionRadioItemController.QuestionAnswered -= QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionRadioItemController.QuestionAnswered -= QuestionRadioItemController_QuestionAnswered;
             QuestionCheckItemController.QuestionAnswered -= QuestionCheckItemController_QuestionAnswered;
             base.Dispose(disposing);
         }
@@ -93,9 +93,9 @@ namespace FennoNo.SmartJobManager.Mac
         public void AssignQuestionFieldModel(FieldViewModel questionFieldModel)
         {
             QuestionField = questionFieldModel;
-            QuestionRadioItemController.QuestionAnswered -= QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionRadioItemController.QuestionAnswered -= QuestionRadioItemController_QuestionAnswered;
             QuestionCheckItemController.QuestionAnswered -= QuestionCheckItemController_QuestionAnswered;
-            QuestionRadioItemController.QuestionAnswered += QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionRadioItemController.QuestionAnswered += QuestionRadioItemController_QuestionAnswered;
             QuestionCheckItemController.QuestionAnswered += QuestionCheckItemController_QuestionAnswered;
             ConfigureCollectionView();
             PopulateWithData();
@@ -163,9 +163,9 @@ namespace FennoNo.SmartJobManager.Mac
 
         #region Private Events
 
-        #region QuestionFieldItem3Controller_QuestionAnswered
+        #region QuestionRadioItemController_QuestionAnswered
 
-        void QuestionFieldItem3Controller_QuestionAnswered(object sender, EventArgs e)
+        void QuestionRadioItemController_QuestionAnswered(object sender, EventArgs e)
         {
             var selectedItem = (QuestionRadioItemController)sender;
             if (!ListFieldItemCollection.VisibleItems.Contains(selectedItem))
