@@ -59,7 +59,7 @@ namespace FennoNo.SmartJobManager.Mac
 
 		public override void ViewDidLoad () {
 			base.ViewDidLoad ();
-			QuestionButtonItemController.QuestionAnswered += QuestionFieldItemController_QuestionAnswered;
+			QuestionButtonItemController.QuestionAnswered += QuestionButtonItemController_QuestionAnswered;
 			SessionManager.CurrentSession.SessionEnded += CurrentSession_SessionEnded;
 			ConfigureCollectionView ();
 			PopulateWithData ();
@@ -100,7 +100,7 @@ namespace FennoNo.SmartJobManager.Mac
 
 		protected override void Close()
 		{
-			QuestionButtonItemController.QuestionAnswered -= QuestionFieldItemController_QuestionAnswered;
+			QuestionButtonItemController.QuestionAnswered -= QuestionButtonItemController_QuestionAnswered;
 			InvokeOnMainThread (() => {
 				foreach (var item in InputFieldsCollection.VisibleItems) {
 					item.Dispose ();
@@ -116,7 +116,7 @@ namespace FennoNo.SmartJobManager.Mac
 			Close ();
 		}
 
-		void QuestionFieldItemController_QuestionAnswered (object sender, EventArgs e) {
+		void QuestionButtonItemController_QuestionAnswered (object sender, EventArgs e) {
 			UserClosed = true;
 			Close ();
 		}
