@@ -19,22 +19,22 @@ namespace FennoNo.SmartJobManager.Mac.Fallback.LastUsedPrinters
 
             // Hide the full screen, minimize and zoom buttons
             StandardWindowButton(NSWindowButton.CloseButton);
-            var btn = StandardWindowButton(NSWindowButton.FullScreenButton);
-            var btn1 = StandardWindowButton(NSWindowButton.MiniaturizeButton);
-            var btn2 = StandardWindowButton(NSWindowButton.ZoomButton);
-            if (btn != null)
+            var fullScreenButton = StandardWindowButton(NSWindowButton.FullScreenButton);
+            var miniaturizeButton = StandardWindowButton(NSWindowButton.MiniaturizeButton);
+            var zoomButton = StandardWindowButton(NSWindowButton.ZoomButton);
+            if (fullScreenButton != null)
             {
-                btn.Hidden = true;
+                fullScreenButton.Hidden = true;
             }
 
-            if (btn1 != null)
+            if (miniaturizeButton != null)
             {
-                btn1.Hidden = true;
+                miniaturizeButton.Hidden = true;
             }
 
-            if (btn2 != null)
+            if (zoomButton != null)
             {
-                btn2.Hidden = true;
+                zoomButton.Hidden = true;
             }
 
             AnimationBehavior = NSWindowAnimationBehavior.AlertPanel;
