@@ -255,7 +255,7 @@ namespace FennoNo.SmartJobManager.Mac
             Model.IsLoading = true;
 
             User user;
-            if ((int)UniversalSettings.AuthenticationType == 0)
+            if (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserList)
             {
                 string userName = String.Empty;
                 if (UniversalSettings.RememberMeOption && UniversalSettings.HasUserAuthenticationInfo)
