@@ -92,7 +92,7 @@ namespace FennoNo.SmartJobManager.Mac
             IDCardCheck.State = UniversalSettings.HasAuthenticationByCard? NSCellStateValue.On : NSCellStateValue.Off;
             RememberMeCheck.State = UniversalSettings.RememberMeOption ? NSCellStateValue.On : NSCellStateValue.Off;
 
-            UpdateAuthMethodComboBox((UniversalSettings.AuthenticationModes)UniversalSettings.AuthenticationType);
+            UpdateAuthMethodComboBox(UniversalSettings.AuthenticationType);
 
             AlterServerFileText.StringValue = UniversalSettings.AlterServerInfoCsvFile;
             SwitchServersCheck.State = UniversalSettings.AlterServerInfo ? NSCellStateValue.On : NSCellStateValue.Off;
