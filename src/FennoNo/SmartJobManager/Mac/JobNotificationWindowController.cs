@@ -114,7 +114,7 @@ namespace FennoNo.SmartJobManager.Mac
 
                 if (_projectListDataSource.Data.Count > 1)
                 {
-                    ProjectTable.SelectRow((nint)0, false);
+                    ProjectTable.SelectRow(0, false);
                 }
 
                 AccountTable.DataSource = _accountListDataSource;
@@ -129,7 +129,7 @@ namespace FennoNo.SmartJobManager.Mac
                     if (firstNotLimitedAccount != null)
                     {
                         var indexOfFirstNotLimitedAccount = _accountListDataSource.Data.IndexOf(firstNotLimitedAccount);
-                        AccountTable.SelectRow((nint) indexOfFirstNotLimitedAccount, false);
+                        AccountTable.SelectRow(indexOfFirstNotLimitedAccount, false);
                     }
                 }
 
