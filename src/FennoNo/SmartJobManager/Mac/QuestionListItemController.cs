@@ -5,7 +5,6 @@ using Foundation;
 using CoreAnimation;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using System.Linq;
-using System.Collections;
 using FennoNo.SmartJobManager.Mac.ViewModels;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -124,7 +123,7 @@ namespace FennoNo.SmartJobManager.Mac
             }
             else if (QuestionField.BackingField.Type == FieldTypes.MultiSelect)
             {
-                items = ((IEnumerable)((MultiSelectField)QuestionField.BackingField).Items).Cast<ListFieldItem>().ToList();
+                items = ((MultiSelectField)QuestionField.BackingField).Items.Cast<ListFieldItem>().ToList();
             }
             else
             {
