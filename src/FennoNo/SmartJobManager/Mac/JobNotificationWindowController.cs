@@ -267,7 +267,7 @@ namespace FennoNo.SmartJobManager.Mac
                 AutoReset = false
             };
 
-            _projectSearchedTimer.Elapsed += (sender, action) =>
+            _projectSearchedTimer.Elapsed += (sender, e) =>
             {
                 _projectSearchedTimer.Stop();
                 if (_projectListDataSource != null)
