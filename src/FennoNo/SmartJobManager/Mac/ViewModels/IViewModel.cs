@@ -1,1 +1,7 @@
-namespace FennoNo.SmartJobManager.Mac.ViewModels { public interface IViewModel { void OnViewClose(); } }
+namespace FennoNo.SmartJobManager.Mac.ViewModels
+{
+	public interface IViewModel
+	{
+		void OnViewClose();
+	}
+}
