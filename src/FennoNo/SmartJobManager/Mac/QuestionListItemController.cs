@@ -5,7 +5,6 @@ using Foundation;
 using CoreAnimation;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using System.Linq;
-using System.Collections;
 using FennoNo.SmartJobManager.Mac.ViewModels;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -80,7 +79,7 @@ namespace FennoNo.SmartJobManager.Mac
 
         protected override void Dispose(bool disposing)
         {
-            QuestionRadioItemController.QuestionAnswered -= QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionRadioItemController.QuestionAnswered -= QuestionRadioItemController_QuestionAnswered;
             QuestionCheckItemController.QuestionAnswered -= QuestionCheckItemController_QuestionAnswered;
             base.Dispose(disposing);
         }
@@ -93,9 +92,9 @@ namespace FennoNo.SmartJobManager.Mac
         public void AssignQuestionFieldModel(FieldViewModel questionFieldModel)
         {
             QuestionField = questionFieldModel;
-            QuestionRadioItemController.QuestionAnswered -= QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionRadioItemController.QuestionAnswered -= QuestionRadioItemController_QuestionAnswered;
             QuestionCheckItemController.QuestionAnswered -= QuestionCheckItemController_QuestionAnswered;
-            QuestionRadioItemController.QuestionAnswered += QuestionFieldItem3Controller_QuestionAnswered;
+            QuestionRadioItemController.QuestionAnswered += QuestionRadioItemController_QuestionAnswered;
             QuestionCheckItemController.QuestionAnswered += QuestionCheckItemController_QuestionAnswered;
             ConfigureCollectionView();
             PopulateWithData();
@@ -124,7 +123,7 @@ namespace FennoNo.SmartJobManager.Mac
             }
             else if (QuestionField.BackingField.Type == FieldTypes.MultiSelect)
             {
-                items = ((IEnumerable)((MultiSelectField)QuestionField.BackingField).Items).Cast<ListFieldItem>().ToList();
+                items = ((MultiSelectField)QuestionField.BackingField).Items.Cast<ListFieldItem>().ToList();
             }
             else
             {
@@ -163,9 +162,9 @@ namespace FennoNo.SmartJobManager.Mac
 
         #region Private Events
 
-        #region QuestionFieldItem3Controller_QuestionAnswered
+        #region QuestionRadioItemController_QuestionAnswered
 
-        void QuestionFieldItem3Controller_QuestionAnswered(object sender, EventArgs e)
+        void QuestionRadioItemController_QuestionAnswered(object sender, EventArgs e)
         {
             var selectedItem = (QuestionRadioItemController)sender;
             if (!ListFieldItemCollection.VisibleItems.Contains(selectedItem))

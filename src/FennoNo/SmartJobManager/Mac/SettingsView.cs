@@ -9,7 +9,7 @@ namespace FennoNo.SmartJobManager.Mac
 {
     #region Inner Classes
 
-    public class NumberOnlyFormattter : NSNumberFormatter
+    public class NumberOnlyFormatter : NSNumberFormatter
     {
         public override bool IsPartialStringValid(string partialString, out string newString, out NSString error)
         {
@@ -92,7 +92,7 @@ namespace FennoNo.SmartJobManager.Mac
             IDCardCheck.State = UniversalSettings.HasAuthenticationByCard? NSCellStateValue.On : NSCellStateValue.Off;
             RememberMeCheck.State = UniversalSettings.RememberMeOption ? NSCellStateValue.On : NSCellStateValue.Off;
 
-            UpdateAuthMethodComboBox((UniversalSettings.AuthenticationModes)UniversalSettings.AuthenticationType);
+            UpdateAuthMethodComboBox(UniversalSettings.AuthenticationType);
 
             AlterServerFileText.StringValue = UniversalSettings.AlterServerInfoCsvFile;
             SwitchServersCheck.State = UniversalSettings.AlterServerInfo ? NSCellStateValue.On : NSCellStateValue.Off;
@@ -111,7 +111,7 @@ namespace FennoNo.SmartJobManager.Mac
 
             AuthMethod.PerformClick(AuthMethod);
 
-            ServerPortText.Formatter = new NumberOnlyFormattter();
+            ServerPortText.Formatter = new NumberOnlyFormatter();
 
             if (Constants.Branding != Enum.GetName(typeof(Constants.Brands), Constants.Brands.FennoNo))
                 HelpButton.Hidden = true;
