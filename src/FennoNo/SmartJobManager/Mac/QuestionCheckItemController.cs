@@ -10,9 +10,9 @@ namespace FennoNo.SmartJobManager.Mac
     [Register("QuestionCheckItemController")]
     public class QuestionCheckItemController : NSCollectionViewItem
     {
-        public new QuestionRadioItem View
+        public new QuestionCheckItem View
         {
-            get { return (QuestionRadioItem)base.View; }
+            get { return (QuestionCheckItem)base.View; }
         }
 
         public static event EventHandler QuestionAnswered;
