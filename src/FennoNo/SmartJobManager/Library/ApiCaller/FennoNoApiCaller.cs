@@ -324,7 +324,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 else
                 {
                     double balance = creditAccount.Limits.Price.Value;
-                    credit = new CreditInfo { Balance = new CreditBalance { Amount = (double)balance } };
+                    credit = new CreditInfo { Balance = new CreditBalance { Amount = balance } };
                 }
 
                 if (credit == null)

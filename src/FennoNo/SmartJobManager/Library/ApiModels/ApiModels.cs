@@ -288,7 +288,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
 
         internal EventHandler[] GetAndClearJobCompletedInvocationList()
         {
-            var delegates = ((Delegate)JobCompleted)?.GetInvocationList().OfType<EventHandler>().ToArray() ?? (new EventHandler[] { });
+            var delegates = JobCompleted?.GetInvocationList().OfType<EventHandler>().ToArray() ?? (new EventHandler[] { });
             foreach (var eventHandler in delegates)
             {
                 JobCompleted -= eventHandler;
