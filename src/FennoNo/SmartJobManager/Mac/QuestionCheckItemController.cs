@@ -68,7 +68,7 @@ namespace FennoNo.SmartJobManager.Mac
         public void AssignQuestionFieldModel(ListFieldItemViewModel questionListFieldModel)
         {      
             QuestionField = questionListFieldModel;
-            CheckBox.State = QuestionField.BackingField.Seleted == true ? NSCellStateValue.On : NSCellStateValue.Off;
+            CheckBox.State = QuestionField.BackingField.Selected == true ? NSCellStateValue.On : NSCellStateValue.Off;
         }
         #endregion
 
@@ -77,7 +77,7 @@ namespace FennoNo.SmartJobManager.Mac
         [Action("CheckBoxChanged:")]
         void CheckBoxChanged(NSButton sender)
         {
-            QuestionField.BackingField.Seleted = sender.State == NSCellStateValue.On;
+            QuestionField.BackingField.Selected = sender.State == NSCellStateValue.On;
             QuestionAnswered?.Invoke(this, null);
         }
 

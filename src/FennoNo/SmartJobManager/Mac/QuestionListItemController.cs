@@ -138,7 +138,7 @@ namespace FennoNo.SmartJobManager.Mac
 
             if (Datasource.Data.Any() && QuestionField.BackingField.Type == FieldTypes.List)
             {
-                Datasource.Data[0].BackingField.Seleted = true;
+                Datasource.Data[0].BackingField.Selected = true;
                 QuestionField.BackingField.Value = Datasource.Data[0].BackingField.Value;
             }
 
@@ -192,7 +192,7 @@ namespace FennoNo.SmartJobManager.Mac
                 return;
 
 
-            var selectedValues = Datasource.Data.Select(x => x.BackingField).Where(x => x.Seleted == true).Select(x => x.Value).ToArray();
+            var selectedValues = Datasource.Data.Select(x => x.BackingField).Where(x => x.Selected == true).Select(x => x.Value).ToArray();
           
             QuestionField.BackingField.Value = selectedValues;
 

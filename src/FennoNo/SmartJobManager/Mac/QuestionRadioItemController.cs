@@ -69,14 +69,14 @@ namespace FennoNo.SmartJobManager.Mac
         public void AssignQuestionFieldModel(ListFieldItemViewModel questionListFieldModel)
         {      
             QuestionField = questionListFieldModel;
-            RadioButton.State = QuestionField.BackingField.Seleted == true ? NSCellStateValue.On : NSCellStateValue.Off;
+            RadioButton.State = QuestionField.BackingField.Selected == true ? NSCellStateValue.On : NSCellStateValue.Off;
         }
 
         #endregion
 
         public void UncheckRadioButton()
         {
-            QuestionField.BackingField.Seleted = false;
+            QuestionField.BackingField.Selected = false;
             RadioButton.State = NSCellStateValue.Off;
         }
 
@@ -85,7 +85,7 @@ namespace FennoNo.SmartJobManager.Mac
         [Action("RadioButtonChanged:")]
         void RadioButtonChanged(NSButton sender)
         {
-            QuestionField.BackingField.Seleted = sender.State == NSCellStateValue.On;
+            QuestionField.BackingField.Selected = sender.State == NSCellStateValue.On;
             QuestionAnswered?.Invoke(this, null);
         }
 

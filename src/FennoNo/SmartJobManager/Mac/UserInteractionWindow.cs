@@ -237,8 +237,8 @@ namespace FennoNo.SmartJobManager.Mac
 			{
 				var button = NSButton.CreateCheckbox(item.Name, () =>
 				{
-					item.Seleted = !item.Seleted;
-					checkBoxList.Value = checkBoxList.Items.Where(x => x.Seleted == true).Select(x => x.Value).ToArray();
+					item.Selected = !item.Selected;
+					checkBoxList.Value = checkBoxList.Items.Where(x => x.Selected == true).Select(x => x.Value).ToArray();
 				});
 
 				_controlls.Add(button);
@@ -255,8 +255,8 @@ namespace FennoNo.SmartJobManager.Mac
 			{
 				var button = NSButton.CreateRadioButton(item.Name, () =>
 				{
-					radioList.Items.Select(x => { x.Seleted = false; return x; }).ToList(); //Set Selected to None
-					item.Seleted = true;
+					radioList.Items.Select(x => { x.Selected = false; return x; }).ToList(); //Set Selected to None
+					item.Selected = true;
 					radioList.Value = item.Value;
 				});
 				button.State = i == 0 ? NSCellStateValue.On : NSCellStateValue.Off;

@@ -25,7 +25,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
 		public object Value { get; set; }
 
 		[JsonIgnore]
-		public bool? Seleted { get; set; } = false;
+		public bool? Selected { get; set; } = false;
 	}
 
 	public class MultiSelectFieldItem : ListFieldItem
