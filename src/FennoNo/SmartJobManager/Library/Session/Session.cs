@@ -91,7 +91,7 @@ namespace FennoNo.SmartJobManager.Library.Session
                 _user = Task.Run(() => ApiCallerAccessor.Caller.GetUser(User.Username, true)).Result;
                 UserId = _user.Id;
             }
-            SessionManager.FireSessionManager();
+            SessionManager.FireSessionChanged();
         }
 
         private User _user { get; set; }
