@@ -222,7 +222,7 @@ namespace FennoNo.SmartJobManager.Library
         private static bool VerifyAuthenticationType(string typeToVerify)
         {
             return loadedSettings != null &&
-                   loadedSettings.SetupAuthenticationType == 1 && loadedSettings.SetupLoginType.Contains(typeToVerify);
+                   loadedSettings.SetupAuthenticationType == (int)AuthenticationModes.Authentication && loadedSettings.SetupLoginType.Contains(typeToVerify);
         }
 
         private static void LoadApiKeyAndSecretForWindows()
