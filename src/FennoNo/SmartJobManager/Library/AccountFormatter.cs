@@ -239,7 +239,7 @@ namespace FennoNo.SmartJobManager.Library
 
     public bool IsPrintDisabledWhenQuotaLimitReached(Account account)
     {
-      return ((account.Limits?.DenyAccess ?? 0) & 0x1) > 0;
+      return ((account.Limits?.DenyAccess ?? 0) & (int)EDenyAccess.DENY_PRINT) > 0;
     }
 
     private bool IsQuotaUnlimited(Account account)

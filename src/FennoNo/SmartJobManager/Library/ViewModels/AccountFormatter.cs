@@ -294,7 +294,7 @@ namespace FennoNo.SmartJobManager.Library.ViewModels
 				return false;
 			}
 
-			return (limits.DenyAccess & 1) > 0;
+			return (limits.DenyAccess & (int)EDenyAccess.DENY_PRINT) > 0;
 		}
 
 		private bool IsQuotaUnlimited(Account account)
