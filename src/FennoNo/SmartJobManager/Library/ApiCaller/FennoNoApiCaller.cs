@@ -185,8 +185,8 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             }
 
             string query = BuildQuery(searchString, searchMode, searchProperty);
-            ProjectsResponse response2 = await _tuHttpClientV3.GetAsync<ProjectsResponse>($"projects?limit={limit}&query={query}");
-            return response2?.Projects;
+            ProjectsResponse searchResponse = await _tuHttpClientV3.GetAsync<ProjectsResponse>($"projects?limit={limit}&query={query}");
+            return searchResponse?.Projects;
         }
 
         public async Task<List<UserBasicInfo>> GetUsers(int limit, string searchString = null, SearchMode searchMode = SearchMode.Contains, SearchProperty searchProperty = SearchProperty.Code)

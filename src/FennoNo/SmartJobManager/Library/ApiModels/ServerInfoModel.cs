@@ -99,13 +99,13 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
 						if (File.Exists(UniversalSettings.CustomLogoFilePath)) File.Delete(UniversalSettings.CustomLogoFilePath);
 						if (File.Exists(UniversalSettings.CustomLogoInfoFilePath)) File.Delete(UniversalSettings.CustomLogoInfoFilePath);
 
-						using (var clien = new WebClient())
+						using (var client = new WebClient())
 						{
 							ServicePointManager.ServerCertificateValidationCallback =
 							ApiCaller.FennoNoApiClient.GetServerCertificateCustomValidationCallback();
 
 							//Download custom logo
-							var bytes = await clien.DownloadDataTaskAsync(ApiCaller.ApiCallerAccessor.Caller.BaseAddress + SessionManager.CurrentServerInfo.Image);
+							var bytes = await client.DownloadDataTaskAsync(ApiCaller.ApiCallerAccessor.Caller.BaseAddress + SessionManager.CurrentServerInfo.Image);
 							var image = new AppKit.NSImage(Foundation.NSData.FromArray(bytes)).AsTiff();
 
 							//Save this logo local
