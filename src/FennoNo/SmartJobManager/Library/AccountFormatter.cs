@@ -261,30 +261,30 @@ namespace FennoNo.SmartJobManager.Library
         var uICulture = new CultureInfo(SessionManager.CurrentSession.User.Lang);
         var format = uICulture.NumberFormat;
 
-        string positivePattern = null;
+        string pattern = null;
 
         if (value >= 0)
         {
           switch (format.CurrencyPositivePattern)
           {
             case 0:
-              positivePattern = "{0} {1:N" + currencyPrecision.ToString() + "}";
+              pattern = "{0} {1:N" + currencyPrecision.ToString() + "}";
               break;
 
             case 1:
-              positivePattern = "{1:N" + currencyPrecision.ToString() + "} {0}";
+              pattern = "{1:N" + currencyPrecision.ToString() + "} {0}";
               break;
 
             case 2:
-              positivePattern = "{0} {1:N" + currencyPrecision.ToString() + "}";
+              pattern = "{0} {1:N" + currencyPrecision.ToString() + "}";
               break;
 
             case 3:
-              positivePattern = "{1:N" + currencyPrecision.ToString() + "} {0}";
+              pattern = "{1:N" + currencyPrecision.ToString() + "} {0}";
               break;
           }
 
-          result = string.Format(uICulture, positivePattern, currencyCode, value);
+          result = string.Format(uICulture, pattern, currencyCode, value);
         }
         else if (value < 0)
         {
@@ -292,67 +292,67 @@ namespace FennoNo.SmartJobManager.Library
           {
             case 0:
             case 1:
-              positivePattern = format.NegativeSign + "{0} {1:N" + currencyPrecision.ToString() + "}";
+              pattern = format.NegativeSign + "{0} {1:N" + currencyPrecision.ToString() + "}";
               break;
 
             case 2:
-              positivePattern = "{0} " + format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "}";
+              pattern = "{0} " + format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "}";
               break;
 
             case 3:
-              positivePattern = "{0} {1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign;
+              pattern = "{0} {1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign;
               break;
 
             case 4:
-              positivePattern = "({1:N" + currencyPrecision.ToString() + "} {0})";
+              pattern = "({1:N" + currencyPrecision.ToString() + "} {0})";
               break;
 
             case 5:
-              positivePattern = format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "} {0}";
+              pattern = format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "} {0}";
               break;
 
             case 6:
-              positivePattern = "{1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign + " {0}";
+              pattern = "{1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign + " {0}";
               break;
 
             case 7:
-              positivePattern = "{1:N" + currencyPrecision.ToString() + "} {0}" + format.NegativeSign;
+              pattern = "{1:N" + currencyPrecision.ToString() + "} {0}" + format.NegativeSign;
               break;
 
             case 8:
-              positivePattern = format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "} {0}";
+              pattern = format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "} {0}";
               break;
 
             case 9:
-              positivePattern = format.NegativeSign + "{0} {1:N" + currencyPrecision.ToString() + "}";
+              pattern = format.NegativeSign + "{0} {1:N" + currencyPrecision.ToString() + "}";
               break;
 
             case 10:
-              positivePattern = "{1:N" + currencyPrecision.ToString() + "} {0}" + format.NegativeSign;
+              pattern = "{1:N" + currencyPrecision.ToString() + "} {0}" + format.NegativeSign;
               break;
 
             case 11:
-              positivePattern = "{0} {1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign;
+              pattern = "{0} {1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign;
               break;
 
             case 12:
-              positivePattern = "{0} " + format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "}";
+              pattern = "{0} " + format.NegativeSign + "{1:N" + currencyPrecision.ToString() + "}";
               break;
 
             case 13:
-              positivePattern = "{1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign + " {0}";
+              pattern = "{1:N" + currencyPrecision.ToString() + "}" + format.NegativeSign + " {0}";
               break;
 
             case 14:
-              positivePattern = "({0} {1:N" + currencyPrecision.ToString() + "})";
+              pattern = "({0} {1:N" + currencyPrecision.ToString() + "})";
               break;
 
             case 15:
-              positivePattern = "({1:N" + currencyPrecision.ToString() + "} {0})";
+              pattern = "({1:N" + currencyPrecision.ToString() + "} {0})";
               break;
           }
 
-          result = string.Format(uICulture, positivePattern, currencyCode, (value * -1));
+          result = string.Format(uICulture, pattern, currencyCode, (value * -1));
         }
       }
 
@@ -373,8 +373,8 @@ namespace FennoNo.SmartJobManager.Library
         if (candidateDate > dateTime)
           candidateDate = candidateDate.AddMonths(-1);
 
-        var tmp = dateTime - candidateDate;
-        return $"{GetMonthsString(monthDifference)} {GetDaysString(tmp.Days)}";
+        var daysSpan = dateTime - candidateDate;
+        return $"{GetMonthsString(monthDifference)} {GetDaysString(daysSpan.Days)}";
       }
 
       if (diff.TotalDays > 1)
