@@ -215,9 +215,9 @@ namespace FennoNo.SmartJobManager.Library.ViewModels
 					return string.Format(_lastXDaysCostQuotaDescription, counterValue, counterLimit, days);
 				}
 
-				var reassignedString = FormatRemainingTime(quota.ValidTill);
+				var remainingTime = FormatRemainingTime(quota.ValidTill);
 
-				return string.Format(_costQuotaDescription, counterValue, counterLimit, reassignedString);
+				return string.Format(_costQuotaDescription, counterValue, counterLimit, remainingTime);
 			}
 
 			if (quota.Period == 5)
