@@ -244,12 +244,12 @@ namespace FennoNo.SmartJobManager.Library.Notification
                 if (jobsNeedingAction.Count > 0)
                 {
                     // After the descending sort this is the job with the greatest DateSql value.
-                    var oldestJob = jobsNeedingAction.FirstOrDefault();
+                    var newestJob = jobsNeedingAction.FirstOrDefault();
                     jobsNeedingAction.ToList().ForEach(x =>
                     {
                         x.PriceRange?.CheckActuality();
                     });
-                    CurrentJobUpdated?.Invoke(null, oldestJob);
+                    CurrentJobUpdated?.Invoke(null, newestJob);
                 }
                 else
                 {
