@@ -124,7 +124,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
         /// <returns>Settings located in Win Register.</returns>
         public static UniversalSettings LoadWindowsRegisterSettings()
         {
-            UniversalSettings RequestBody = null;
+            UniversalSettings settings = null;
             var log = Logger;
 
             var allowLog = !_logFirstApproach;
@@ -157,7 +157,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
                             return default;
                         }
 
-                        RequestBody = localMachineSettings.Overlap(oSettingsRegisterCurrentUser);
+                        settings = localMachineSettings.Overlap(oSettingsRegisterCurrentUser);
                     }
                 }
             }
@@ -166,15 +166,15 @@ namespace FennoNo.SmartJobManager.Library.Settings
                 log.Error("Error while loading the settings.", ex, false);
             }
 
-            if (RequestBody == null)
+            if (settings == null)
             {
                 return null;
             }
 
-            RequestBody.FallbackAccountingMode = FbAccountingMode();
-            RequestBody.LpmAccountingMode = LpmAccountingMode();
+            settings.FallbackAccountingMode = FbAccountingMode();
+            settings.LpmAccountingMode = LpmAccountingMode();
 
-            return RequestBody;
+            return settings;
         }
 
         private static void LogIfTrue(string message, RegistryKey key, bool allowLog)
