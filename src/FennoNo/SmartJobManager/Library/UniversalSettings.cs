@@ -243,10 +243,10 @@ namespace FennoNo.SmartJobManager.Library
             var applicationSupport = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             var oldDataFilePath = Path.Combine(applicationSupport, "com.fennono.smart-job-manager.credentials.plist");
 
-            var oldDataFileDir = Path.GetDirectoryName(destFilePath);
-            if (!Directory.Exists(oldDataFileDir))
+            var destDir = Path.GetDirectoryName(destFilePath);
+            if (!Directory.Exists(destDir))
             {
-                Directory.CreateDirectory(oldDataFileDir);
+                Directory.CreateDirectory(destDir);
             }
 
             if (File.Exists(oldDataFilePath))
