@@ -193,19 +193,19 @@ namespace FennoNo.SmartJobManager.Library.Settings
 
         private static RegistryKey GetSettings(RegistryKey baseKey)
         {
-            var secondKey = $"Software\\{Constants.Branding}\\Smart Print Services\\Settings";
-            var firstKey = $"{Constants.Branding}\\Smart Print Services\\Settings";
+            var firstKey = $"Software\\{Constants.Branding}\\Smart Print Services\\Settings";
+            var secondKey = $"{Constants.Branding}\\Smart Print Services\\Settings";
 
-            Logger.Debug(secondKey);
             Logger.Debug(firstKey);
+            Logger.Debug(secondKey);
 
-            var oSettingsRegister = baseKey.OpenSubKey(secondKey);
-            var loginSettingsRegs = baseKey.OpenSubKey(firstKey);
+            var oSettingsRegister = baseKey.OpenSubKey(firstKey);
+            var secondSettingsRegister = baseKey.OpenSubKey(secondKey);
 
             if (oSettingsRegister == null)
-                oSettingsRegister = loginSettingsRegs;
+                oSettingsRegister = secondSettingsRegister;
             else
-                loginSettingsRegs?.Dispose();
+                secondSettingsRegister?.Dispose();
 
             return oSettingsRegister;
         }
