@@ -304,8 +304,7 @@ namespace FennoNo.SmartJobManager.Library.Session
         {
             if (UniversalSettings.IsUnsecureCommunicationAllowed())
             {
-                const string info = "Unsecure communication is allowed, disabling certificate validation.";
-                log.Info(info);
+                log.Info("Unsecure communication is allowed, disabling certificate validation.");
             }
 
             // SelectServer returns one of the loaded ServerInfo instances, so a reference
