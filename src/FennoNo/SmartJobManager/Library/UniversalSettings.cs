@@ -240,8 +240,8 @@ namespace FennoNo.SmartJobManager.Library
 
         private static void MigrateApiKeyOld(string destFilePath)
         {
-            var applicationSupport = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var oldDataFilePath = Path.Combine(applicationSupport, "com.fennono.smart-job-manager.credentials.plist");
+            var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            var oldDataFilePath = Path.Combine(userProfile, "com.fennono.smart-job-manager.credentials.plist");
 
             var destDir = Path.GetDirectoryName(destFilePath);
             if (!Directory.Exists(destDir))
