@@ -222,7 +222,7 @@ namespace FennoNo.SmartJobManager.Library
         private static bool VerifyAuthenticationType(string typeToVerify)
         {
             return loadedSettings != null &&
-                   loadedSettings.SetupAuthenticationType == 1 && loadedSettings.SetupLoginType.Contains(typeToVerify);
+                   loadedSettings.SetupAuthenticationType == (int)AuthenticationModes.Authentication && loadedSettings.SetupLoginType.Contains(typeToVerify);
         }
 
         private static void LoadApiKeyAndSecretForWindows()
@@ -240,13 +240,13 @@ namespace FennoNo.SmartJobManager.Library
 
         private static void MigrateApiKeyOld(string destFilePath)
         {
-            var applicationSupport = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            var oldDataFilePath = Path.Combine(applicationSupport, "com.fennono.smart-job-manager.credentials.plist");
+            var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            var oldDataFilePath = Path.Combine(userProfile, "com.fennono.smart-job-manager.credentials.plist");
 
-            var oldDataFileDir = Path.GetDirectoryName(destFilePath);
-            if (!Directory.Exists(oldDataFileDir))
+            var destDir = Path.GetDirectoryName(destFilePath);
+            if (!Directory.Exists(destDir))
             {
-                Directory.CreateDirectory(oldDataFileDir);
+                Directory.CreateDirectory(destDir);
             }
 
             if (File.Exists(oldDataFilePath))

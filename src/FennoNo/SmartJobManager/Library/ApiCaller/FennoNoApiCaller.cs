@@ -185,8 +185,8 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             }
 
             string query = BuildQuery(searchString, searchMode, searchProperty);
-            ProjectsResponse response2 = await _tuHttpClientV3.GetAsync<ProjectsResponse>($"projects?limit={limit}&query={query}");
-            return response2?.Projects;
+            ProjectsResponse searchResponse = await _tuHttpClientV3.GetAsync<ProjectsResponse>($"projects?limit={limit}&query={query}");
+            return searchResponse?.Projects;
         }
 
         public async Task<List<UserBasicInfo>> GetUsers(int limit, string searchString = null, SearchMode searchMode = SearchMode.Contains, SearchProperty searchProperty = SearchProperty.Code)
@@ -324,7 +324,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 else
                 {
                     double balance = creditAccount.Limits.Price.Value;
-                    credit = new CreditInfo { Balance = new CreditBalance { Amount = (double)balance } };
+                    credit = new CreditInfo { Balance = new CreditBalance { Amount = balance } };
                 }
 
                 if (credit == null)
