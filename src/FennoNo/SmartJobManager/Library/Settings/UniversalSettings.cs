@@ -304,7 +304,7 @@ namespace FennoNo.SmartJobManager.Library.Settings
 				System.Threading.Thread.Sleep(150);
 				if (execResult != 0)
 				{
-					log.Error("Performing command c echo " + base64XmlPropertyList + " | base64 --decode > " + SettingsPreferencesFile + " failed with result {result}");
+					log.Error("Performing command c echo " + base64XmlPropertyList + " | base64 --decode > " + SettingsPreferencesFile + " failed with result " + execResult);
 					return false;
 				}
 			}
