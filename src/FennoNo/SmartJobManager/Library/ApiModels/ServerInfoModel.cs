@@ -88,10 +88,10 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
 					}
 					else
 					{
-						var GetInfoDir = Path.GetDirectoryName(UniversalSettings.CustomLogoInfoFilePath);
-						if (!Directory.Exists(GetInfoDir))
+						var infoDir = Path.GetDirectoryName(UniversalSettings.CustomLogoInfoFilePath);
+						if (!Directory.Exists(infoDir))
 						{
-							Directory.CreateDirectory(GetInfoDir);
+							Directory.CreateDirectory(infoDir);
 						}
 					}
 					if (newCustomLogoToken != currentLogoToken)
