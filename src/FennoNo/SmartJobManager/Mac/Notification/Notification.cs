@@ -20,13 +20,13 @@ namespace FennoNo.SmartJobManager.Mac.Notification
             ShowsToolbarButton = false;
             StyleMask = NSWindowStyle.Titled | NSWindowStyle.FullSizeContentView;
             var close = StandardWindowButton(NSWindowButton.CloseButton);
-            var genie =  StandardWindowButton(NSWindowButton.FullScreenButton);
+            var fullScreen = StandardWindowButton(NSWindowButton.FullScreenButton);
             var hide = StandardWindowButton(NSWindowButton.MiniaturizeButton);
             var zoom = StandardWindowButton(NSWindowButton.ZoomButton);
             if (close != null)
                 close.Hidden = true;
-            if (genie != null)
-                genie.Hidden = true;
+            if (fullScreen != null)
+                fullScreen.Hidden = true;
             if (hide != null)
                 hide.Hidden = true;
             if (zoom != null)
